@@ -1,0 +1,11 @@
+namespace BelriRel
+{
+    /// <summary>
+    /// Selects the bootloader protocol.
+    /// </summary>
+    public enum BootloaderType
+    {
+        FDCANStdBl,
+        MSBoot
+    }
+}

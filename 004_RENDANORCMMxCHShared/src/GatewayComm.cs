@@ -113,8 +113,8 @@ namespace RENDANOR.CMMxCH.Shared
         {
             UseBrs = canConfigurationEnum.TxFrameFormat == TxFrameFormat.FdWithBrs;
 
-            // The communication layer expects the address and port as one space-separated string,
-            // and the port is always 200.
+            // The communication layer expects the address and the connection timeout in
+            // milliseconds as one space-separated string; the timeout is always 200.
             string ipPort = string.Format("{0} {1}", ip, 200);
 
             TcpComm = new CommunicationCANny();
@@ -300,15 +300,15 @@ namespace RENDANOR.CMMxCH.Shared
         {
             switch (status)
             {
-                case 0xa0: return nameof(Status.Ok) ;
-                case 0xe0: return nameof(Status.UnknownCommand);
-                case 0xe1: return nameof(Status.InvalidDlc);
-                case 0xe2: return nameof(Status.ParameterOutOfRange);
-                case 0xe3: return nameof(Status.FlashError);
-                case 0xe4: return nameof(Status.FlashVerifyError);
-                case 0xe5: return nameof(Status.CommandNotAllowed);
-                case 0xe6: return nameof(Status.FirmwareHardwareMismatch);
-                case 0xe7: return nameof(Status.FileNotFound);
+                case 0xa0: return "Ok";
+                case 0xe0: return "UnknownCommand";
+                case 0xe1: return "InvalidDlc";
+                case 0xe2: return "ParameterOutOfRange";
+                case 0xe3: return "FlashError";
+                case 0xe4: return "FlashVerifyError";
+                case 0xe5: return "CommandNotAllowed";
+                case 0xe6: return "FirmwareHardwareMismatch";
+                case 0xe7: return "FileNotFound";
             }
 
             return "-unknown-";
@@ -326,16 +326,16 @@ namespace RENDANOR.CMMxCH.Shared
             CanBaudrateNominal canBaudrateNominal;
             switch (canConfigurationEnum.NominalBaudrate)
             {
-                case NominalBaudrate.kBitPerSecond500  : canBaudrateNominal = CanBaudrateNominal.kCiaRecommended500kBit; break;
-                case NominalBaudrate.kBitPerSecond1000 : canBaudrateNominal = CanBaudrateNominal.kCiaRecommended1MBit; break;
+                case NominalBaudrate.kBitPerSecond500  : canBaudrateNominal = CanBaudrateNominal.KBit500; break;
+                case NominalBaudrate.kBitPerSecond1000 : canBaudrateNominal = CanBaudrateNominal.KBit1000; break;
                 default: throw new System.NotImplementedException("Cannot convert enum 'NominalBaudrate'.");
             }
             CanBaudrateData canBaudrateData;
             switch (canConfigurationEnum.DataBaudrate)
             {
-                case DataBaudrate.kBitPerSecond1000 : canBaudrateData = CanBaudrateData.kCiaRecommended1MBit; break;
-                case DataBaudrate.kBitPerSecond2000 : canBaudrateData = CanBaudrateData.kCiaRecommended2MBit; break;
-                case DataBaudrate.kBitPerSecond4000 : canBaudrateData = CanBaudrateData.kCiaRecommended4MBit; break;
+                case DataBaudrate.kBitPerSecond1000 : canBaudrateData = CanBaudrateData.KBit1000; break;
+                case DataBaudrate.kBitPerSecond2000 : canBaudrateData = CanBaudrateData.KBit2000; break;
+                case DataBaudrate.kBitPerSecond4000 : canBaudrateData = CanBaudrateData.KBit4000; break;
 
                 default: throw new System.NotImplementedException("Cannot convert enum 'DataBaudrate'.");
             }

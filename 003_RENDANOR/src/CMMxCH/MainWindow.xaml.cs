@@ -880,7 +880,7 @@ namespace RENDANOR.CMMxCH
                         CanConfigurationEnum.Serialize(canConfiguration);
 
                     // A data baudrate is only shown when the frame format is CanFD_BRS.
-                    var fd = canConfiguration.TxFrameFormat == TxFrameFormat.CanFD_BRS;
+                    var fd = canConfiguration.TxFrameFormat == TxFrameFormat.FdWithBrs;
                     // Only the digits of the enum member name are kept for display.
                     var nominal = Regex.Replace(canConfiguration.NominalBaudrate.ToString(), "[^0-9]", "") + " kBit/s";
                     var data = fd ? Regex.Replace(canConfiguration.DataBaudrate.ToString(), "[^0-9]", "") + " kBit/s" : "-BRS not active-";

@@ -34,7 +34,7 @@ namespace RENDANOR.masp1.Shared
         public static bool ToDecimal(string data, string key, out decimal value)
         {
             value = 0;
-            return ToString(data, key, out string text) && decimal.TryParse(text, NumberStyles.Number | NumberStyles.AllowExponent, CultureInfo.InvariantCulture, out value);
+            return ToString(data, key, out string text) && decimal.TryParse(text, NumberStyles.Number | NumberStyles.AllowExponent, CultureInfo.CurrentCulture, out value);
         }
 
         /// <summary>

@@ -1,0 +1,145 @@
+// Stand-in for RENDANOR hardware, on 127.0.0.1 only: the CANny gateway (TCP 65000) with its
+// firmware, and the CAN bus behind it with CMM-MM modules. Each device's numbers are options with
+// plain defaults (see Options).
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+
+namespace DeviceSimulator
+{
+    public class Options
+    {
+        /// <summary>
+        /// CMM-MM modules on the bus as board:channel.
+        /// </summary>
+        public List<(byte Board, byte Channel)> Modules = new List<(byte, byte)> { (0, 0), (0, 1), (1, 0), (1, 1), (1, 2) };
+
+        /// <summary>
+        /// The modules' CAN setup as in cmm_mm.h: TX frame format (1 no BRS, 2 BRS), nominal
+        /// (0 1 MBit/s, 1 500 kBit/s), data (0 4, 1 2, 2 1 MBit/s).
+        /// </summary>
+        public byte[] ModuleCan = { 2, 0, 0 };
+        public ushort ModuleFirmware = 0x0103;
+        public byte GatewayFirmwareMajor = 10, GatewayFirmwareMinor = 1;
+        public string GatewaySerial = "CN2600042", GatewayProduct = "CANny FD Ethernet/CAN gateway";
+        public int CannyPort = 65000;
+
+        public static Options Parse(string[] args)
+        {
+            var options = new Options();
+            for (int i = 0; i + 1 < args.Length; i += 2)
+            {
+                var value = args[i + 1];
+                switch (args[i])
+                {
+                    case "--modules": options.Modules = value.Split(',').Select(m => m.Split(':')).Select(m => (byte.Parse(m[0]), byte.Parse(m[1]))).ToList(); break;
+                    case "--module-can": options.ModuleCan = value.Split(',').Select(byte.Parse).ToArray(); break;
+                    case "--module-firmware": options.ModuleFirmware = Convert.ToUInt16(value, 16); break;
+                    case "--gateway-firmware": var v = value.Split('.'); options.GatewayFirmwareMajor = byte.Parse(v[0]); options.GatewayFirmwareMinor = byte.Parse(v[1]); break;
+                    case "--gateway-serial": options.GatewaySerial = value; break;
+                    case "--gateway-product": options.GatewayProduct = value; break;
+                    default: throw new ArgumentException("Unknown option " + args[i]);
+                }
+            }
+            return options;
+        }
+    }
+
+    public class Simulator : IDisposable
+    {
+        public readonly object World = new object();
+        public readonly Options Options;
+        public readonly CanBus[] Buses = { new CanBus(), new CanBus() };
+        public readonly Firmware Firmware;
+        public readonly List<CmmMmModule> Modules;
+        private readonly List<IDisposable> Servers = new List<IDisposable>();
+        private readonly Stopwatch Clock = Stopwatch.StartNew();
+
+        public Simulator(Options options)
+        {
+            Options = options;
+            Firmware = new Firmware(World, Buses, options.GatewayFirmwareMajor, options.GatewayFirmwareMinor, Clock);
+            Firmware.Files["Serial.txt"] = System.Text.Encoding.ASCII.GetBytes(options.GatewaySerial);
+            Firmware.Files["Product.txt"] = System.Text.Encoding.ASCII.GetBytes(options.GatewayProduct);
+            var bootloader = new FdCanBootloaderNode();
+            Modules = options.Modules.Select(m => new CmmMmModule(Buses[0], World, m.Board, m.Channel, options.ModuleCan, options.ModuleFirmware, $"MM{m.Board:D2}{m.Channel:D2}0815") { Bootloader = bootloader }).ToList();
+        }
+
+        public Simulator Start()
+        {
+            Servers.Add(new TcpServer(Options.CannyPort, CannySession));
+            return this;
+        }
+
+        public void Dispose()
+        {
+            foreach (var server in Servers) server.Dispose();
+            foreach (var module in Modules) module.Dispose();
+        }
+
+        /// <summary>
+        /// CANny framing: "FD", 16-bit big-endian length, request; the reply comes back as "fd",
+        /// length, reply.
+        /// </summary>
+        private void CannySession(NetworkStream stream)
+        {
+            var header = new byte[4];
+            while (TcpServer.ReadExactly(stream, header))
+            {
+                if (header[0] != 'F' || header[1] != 'D') return;
+                var request = new byte[header[2] << 8 | header[3]];
+                if (!TcpServer.ReadExactly(stream, request)) return;
+                var reply = Firmware.Handle(request);
+                stream.Write(new byte[] { (byte)'f', (byte)'d', (byte)(reply.Length >> 8), (byte)reply.Length }.Concat(reply).ToArray());
+            }
+        }
+    }
+
+    /// <summary>
+    /// Accepts TCP connections on 127.0.0.1 and runs a session for each on its own thread.
+    /// </summary>
+    public class TcpServer : IDisposable
+    {
+        private readonly TcpListener Listener;
+
+        public TcpServer(int port, Action<NetworkStream> session)
+        {
+            Listener = new TcpListener(IPAddress.Loopback, port);
+            Listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            Listener.Start();
+            new Thread(() =>
+            {
+                try
+                {
+                    while (true)
+                    {
+                        var client = Listener.AcceptTcpClient();
+                        client.NoDelay = true;
+                        new Thread(() =>
+                        {
+                            using (client)
+                            {
+                                try { session(client.GetStream()); }
+                                catch (Exception ex) when (ex is System.IO.IOException || ex is SocketException || ex is ObjectDisposedException) { }
+                            }
+                        }) { IsBackground = true }.Start();
+                    }
+                }
+                catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException) { }
+            }) { IsBackground = true }.Start();
+        }
+
+        public static bool ReadExactly(NetworkStream stream, byte[] buffer)
+        {
+            for (int read = 0, n; read < buffer.Length; read += n)
+                if ((n = stream.Read(buffer, read, buffer.Length - read)) == 0) return false;
+            return true;
+        }
+
+        public void Dispose() => Listener.Stop();
+    }
+}

@@ -12,7 +12,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using BelriRel;
-using libmasp1;
+using RENDANOR.masp1.Shared;
 
 namespace MileRa
 {
@@ -365,9 +365,9 @@ namespace MileRa
             // startup and after presets, where a popup is not wanted.
             var checkOk = ReadBootloaderType(string.Empty, out BootloaderType bootloaderType);
             this.CheckBoxVerify.IsChecked = false;
-            // Verify-only is offered only for the FdCanStandard bootloader. The box is always
+            // Verify-only is offered only for the FDCANStdBl bootloader. The box is always
             // unchecked, so a stale choice never carries over to a new type.
-            this.CheckBoxVerify.IsEnabled = checkOk && bootloaderType == BootloaderType.FdCanStandard;
+            this.CheckBoxVerify.IsEnabled = checkOk && bootloaderType == BootloaderType.FDCANStdBl;
         }
 
         private bool ReadBootloaderType(string title, out BootloaderType bootloaderType)
@@ -488,67 +488,67 @@ namespace MileRa
 
         private void MenuItemPresetsExpertMSBootUpdate_Click(object sender, RoutedEventArgs e)
         {
-            ApplyPreset(Presets.FdCanUpdateFun, false);
+            ApplyPreset(Presets.MSBootUpdate, false);
         }
 
         private void MenuItemPresetCellSim_Click(object sender, RoutedEventArgs e)
         {
-            ApplyPreset(Presets.FdCanCellSim, false);
+            ApplyPreset(Presets.CellSim, false);
         }
 
         private void MenuItemPresetCellCycle_Click(object sender, RoutedEventArgs e)
         {
-            ApplyPreset(Presets.FdCanCellCycle, false);
+            ApplyPreset(Presets.CellCycle, false);
         }
 
         private void MenuItemPresetHvDcDc_Click(object sender, RoutedEventArgs e)
         {
-            ApplyPreset(Presets.FdCanHvDcDc, false);
+            ApplyPreset(Presets.HvDcDc, false);
         }
 
         private void MenuItemPresetClassD_Click(object sender, RoutedEventArgs e)
         {
-            ApplyPreset(Presets.FdCanClassD, false);
+            ApplyPreset(Presets.ClassD, false);
         }
 
         private void MenuItemPresetPowerSwitch_Click(object sender, RoutedEventArgs e)
         {
-            ApplyPreset(Presets.FdCanPowerSwitch, false);
+            ApplyPreset(Presets.PowerSwitch, false);
         }
 
         private void MenuItemPresetSenseBuck_Click(object sender, RoutedEventArgs e)
         {
-            ApplyPreset(Presets.FdCanSenseBuck, false);
+            ApplyPreset(Presets.SenseBuck, false);
         }
 
         private void MenuItemPresetCmmMm_Click(object sender, RoutedEventArgs e)
         {
-            ApplyPreset(Presets.FdCanCmmMm, false);
+            ApplyPreset(Presets.CmmMm, false);
         }
 
         private void MenuItemPresteSelftestBackplaneClassic_Click(object sender, RoutedEventArgs e)
         {
-            ApplyPreset(Presets.FdCanBackplaneClassTest, false);
+            ApplyPreset(Presets.SelftestBackplaneClassic, false);
         }
 
         private void MenuItemPresteSelftestBackplaneFd_Click(object sender, RoutedEventArgs e)
         {
-            ApplyPreset(Presets.FdCanBackplaneFdTest, false);
+            ApplyPreset(Presets.SelftestBackplaneFd, false);
         }
 
         private void MenuItemPresetCurrentSourceHv_Click(object sender, RoutedEventArgs e)
         {
-            ApplyPreset(Presets.FdCanCurrentSourceHv, false);
+            ApplyPreset(Presets.CurrentSourceHv, false);
         }
 
         private void MenuItemPresetCurrentSourceLaser_Click(object sender, RoutedEventArgs e)
         {
-            ApplyPreset(Presets.FdCanCurrentSourceLhc, false);
+            ApplyPreset(Presets.CurrentSourceLaser, false);
         }
 
         private void MenuItemPresetCurrentSourceMidAdvanced_Click(object sender, RoutedEventArgs e)
         {
-            ApplyPreset(Presets.FdCanCurrentSourceMidAdv, false);
+            ApplyPreset(Presets.CurrentSourceMidAdvanced, false);
         }
 
 #endregion
@@ -568,12 +568,12 @@ namespace MileRa
         private void ComboBoxDevice_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
             ProgrammingDevice device = (ProgrammingDevice)ComboBoxDevice.SelectedItem;
-            // Every device except USB is reached over IP, so Ping and the "IP" label apply to all
+            // Every device except PCAN is reached over IP, so Ping and the "IP" label apply to all
             // of them.
-            bool isPcan = device != ProgrammingDevice.USB;
-            // Only LAN and USBFD use the controller index; for other devices it is disabled but
+            bool isPcan = device != ProgrammingDevice.PCAN;
+            // Only CANny_EcbTcp and MesSy2FD use the controller index; for other devices it is disabled but
             // still kept in the text box.
-            bool isControllerIndexEnabled = device == ProgrammingDevice.LAN || device == ProgrammingDevice.USBFD;
+            bool isControllerIndexEnabled = device == ProgrammingDevice.CANny_EcbTcp || device == ProgrammingDevice.MesSy2FD;
             ButtonPing.IsEnabled = isPcan;
             LabelIpOrHandle.Content = isPcan ? "IP" : "Handle (dec)";
             TextBoxControllerIndex.IsEnabled = isControllerIndexEnabled;
@@ -621,13 +621,13 @@ namespace MileRa
             }
 
             string connection;
-            // USB uses a decimal PCAN handle, ETH a plain IP, and all other devices add the target
+            // PCAN uses a decimal handle, EcbUdp a plain IP, and all other devices add the target
             // and controller index. Clock, FD and BRS are then appended to every form.
-            if (device == ProgrammingDevice.USB)
+            if (device == ProgrammingDevice.PCAN)
             {
                 connection = "handle=" + ipOrHandle;
             }
-            else if (device == ProgrammingDevice.ETH)
+            else if (device == ProgrammingDevice.EcbUdp)
             {
                 connection = "ip=" + ipOrHandle;
             }
@@ -643,19 +643,19 @@ namespace MileRa
             // Flash image
             FlashImageFormat flashImageFormat;
             string filter;
-            if (bootloaderType == BootloaderType.FdCanStandard)
+            if (bootloaderType == BootloaderType.FDCANStdBl)
             {
-                flashImageFormat = FlashImageFormat.Tinyimg;
+                flashImageFormat = FlashImageFormat.TinyImg;
                 filter = "TINYIMG|*.tinyimg; *.tinyimg1; *.tinyimg2";
             }
-            else if (bootloaderType == BootloaderType.MsBoot)
+            else if (bootloaderType == BootloaderType.MSBoot)
             {
-                flashImageFormat = FlashImageFormat.Bootimg;
+                flashImageFormat = FlashImageFormat.BootImg;
                 filter = "BOOTIMG|*.bootimg";
             }
             else
             {
-                // Only FdCanStandard and MsBoot map to an image format; any other parsed type
+                // Only FDCANStdBl and MSBoot map to an image format; any other parsed type
                 // throws here on the UI thread.
                 throw new NotImplementedException("Selected bootloader type not implemented.");
             }
@@ -823,11 +823,11 @@ namespace MileRa
                 Notifier.StatusUpdated += OnStatusUpdated;
 
                 IBootloader bootloader;
-                if (bootloaderType == BootloaderType.FdCanStandard)
+                if (bootloaderType == BootloaderType.FDCANStdBl)
                 {
                     bootloader = new FdCanStandardBootloader(options.VerifyOnly, options.StartCustomBootloader);
                 }
-                else if (bootloaderType == BootloaderType.MsBoot)
+                else if (bootloaderType == BootloaderType.MSBoot)
                 {
                     bootloader = new MsBoot();
                 }

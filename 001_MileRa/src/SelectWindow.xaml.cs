@@ -1,7 +1,5 @@
 using ControlzEx.Theming;
-using MahApps.Metro;
 using MahApps.Metro.Controls;
-using MahApps.Metro.Controls.Dialogs;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;

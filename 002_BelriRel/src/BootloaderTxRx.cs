@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using libmasp1;
+using RENDANOR.masp1.Shared;
 
 namespace BelriRel
 {
@@ -11,10 +11,10 @@ namespace BelriRel
         /// <summary>
         /// Sends one request, then waits for exactly one reply from each node in the map.
         /// </summary>
-        public static List<FdCanMessage> SendReceive(IComm comm, DlcAndData dlcAndData, Identifier identifier, Dictionary<uint, bool> nodes, int timeout)
+        public static List<FdCanMessage> SendReceive(IComm comm, DlcAndData dlcAndData, Identifier identifier, Dictionary<uint, bool> nodes, int responseTimeoutInMs)
         {
             Send(comm, dlcAndData, identifier);
-            return Receive(comm, nodes, timeout);
+            return Receive(comm, nodes, responseTimeoutInMs);
         }
 
         public static void Send(IComm comm, DlcAndData dlcAndData, Identifier identifier)
@@ -28,7 +28,7 @@ namespace BelriRel
         /// and so does a second reply from a node already removed. A reply in the wrong frame
         /// format also throws. An empty map returns an empty list at once.
         /// </summary>
-        public static List<FdCanMessage> Receive(IComm comm, Dictionary<uint, bool> nodes, int timeout, bool throwExceptionOnTimeout = true)
+        public static List<FdCanMessage> Receive(IComm comm, Dictionary<uint, bool> nodes, int timeoutInMs, bool allNodesMustRespond = true)
         {
             List<FdCanMessage> messages = new List<FdCanMessage>();
             // Works on a copy so the caller's map stays intact for later calls.
@@ -39,9 +39,9 @@ namespace BelriRel
             {
                 // The timeout is checked only between reads, so a blocking ReadMessage can overrun
                 // it.
-                if (DateTime.Now.Subtract(start).TotalMilliseconds > timeout)
+                if (DateTime.Now.Subtract(start).TotalMilliseconds > timeoutInMs)
                 {
-                    if (throwExceptionOnTimeout)
+                    if (allNodesMustRespond)
                     {
                         foreach (KeyValuePair<uint, bool> node in nodes_tmp)
                         {

@@ -4,7 +4,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using libmasp1;
+using RENDANOR.masp1.Shared;
 
 namespace BelriRel
 {

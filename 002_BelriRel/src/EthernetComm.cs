@@ -1,5 +1,7 @@
-using RENDANOR.MesSyII.Lib;
-using libmasp1;
+using RENDANOR.StdCmdSet.Shared.Base;
+using RENDANOR.StdCmdSet.Shared.Commands;
+using RENDANOR.StdCmdSet.Shared.Communication;
+using RENDANOR.masp1.Shared;
 using System.Collections.Generic;
 
 namespace BelriRel
@@ -85,7 +87,7 @@ namespace BelriRel
       EthComm.Connect(connectionString);
 
       // Turns on termination and the transceiver before setting the baud rate.
-      CommandsMicrocontroller.SetCanTermination(EthComm, Microcontroller, FdCanController, TerminationResistorValue.Active);
+      CommandsMicrocontroller.SetCanTermination(EthComm, Microcontroller, FdCanController, TerminationResistorValue.Ohm120);
       CommandsMicrocontroller.SetCanTransceiverState(EthComm, Microcontroller, FdCanController, true);
 
       CanFdTimingParameter timingN = new CanFdTimingParameter((ushort)nominalTiming.Prescaler, (ushort)nominalTiming.SynchronizationJumpWidth, (ushort)nominalTiming.TimeSegment1, (ushort)nominalTiming.TimeSegment2);
@@ -98,7 +100,7 @@ namespace BelriRel
     public void ConfigureFilter(bool enableAll)
     {
       // Controller 0 is coded as 1 and any other controller as 2; bit 0x80 clears "enable all".
-      byte fd = (FdCanController == CanController.CanController0) ? (byte)1 : (byte)2;
+      byte fd = (FdCanController == CanController.Can1External) ? (byte)1 : (byte)2;
       if (!enableAll)
       {
         fd |= 0x80;

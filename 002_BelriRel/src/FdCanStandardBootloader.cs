@@ -1,5 +1,5 @@
 using BelriRel;
-using libmasp1;
+using RENDANOR.masp1.Shared;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -101,7 +101,7 @@ namespace BelriRel
       var responses = new FdCanStandardBootloaderResponses();
       IComm comm;
 
-      if (device == ProgrammingDevice.PCAN_Usb)
+      if (device == ProgrammingDevice.PCAN)
       {
         comm = new PcanComm();
       }

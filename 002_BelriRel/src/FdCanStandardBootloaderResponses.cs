@@ -1,6 +1,6 @@
 using System;
 using System.Collections.Generic;
-using libmasp1;
+using RENDANOR.masp1.Shared;
 
 namespace BelriRel
 {

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using libmasp1;
+using RENDANOR.masp1.Shared;
 
 namespace BelriRel
 {

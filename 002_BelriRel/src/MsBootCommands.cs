@@ -1,6 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
-using libmasp1;
+using RENDANOR.masp1.Shared;
 
 namespace BelriRel
 {

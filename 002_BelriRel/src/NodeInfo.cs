@@ -13,12 +13,12 @@ namespace BelriRel
         public uint FlashOffset;
         public bool Bootloader;
 
-        public NodeInfo(bool isExtendedId, uint id, int firmwareVersionMajor, int firmwareVersionMinor, uint flashOffset, bool bootloader)
+        public NodeInfo(bool isExtendedId, uint id, int majorVersionNumber, int minorVersionNumber, uint flashOffset, bool bootloader)
         {
             IsExtendedId         = isExtendedId;
             Id                   = id;
-            FirmwareVersionMajor = firmwareVersionMajor;
-            FirmwareVersionMinor = firmwareVersionMinor;
+            FirmwareVersionMajor = majorVersionNumber;
+            FirmwareVersionMinor = minorVersionNumber;
             FlashOffset          = flashOffset;
             Bootloader           = bootloader;
         }

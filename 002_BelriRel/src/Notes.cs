@@ -1,4 +1,4 @@
-using libmasp1;
+using RENDANOR.masp1.Shared;
 
 namespace BelriRel
 {

@@ -1,5 +1,5 @@
 using System;
-using libmasp1;
+using RENDANOR.masp1.Shared;
 
 namespace BelriRel
 {

@@ -215,11 +215,13 @@ namespace BelriRel
             {
                 EnterLeaveBootloader("LEAVEBOOTLOADER?");
                 UdpTx.Close();
+                UdpTx = null;
             }
 
             if (UdpRx != null)
             {
                 UdpRx.Close();
+                UdpRx = null;
             }
         }
 

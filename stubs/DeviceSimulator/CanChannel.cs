@@ -16,10 +16,12 @@ namespace DeviceSimulator
         public int Overflow;
         public bool FifoOverflowed;
 
-        // Acceptance filter: (id, mask) pairs and single identifiers, for extended and standard
-        // frames. With no entries every frame is accepted.
-        public readonly List<(uint Id, uint Mask, bool Extended)> Masks = new List<(uint, uint, bool)>();
+        // Acceptance filter: (id, mask) pairs or (minimum, maximum) ranges, and single
+        // identifiers, for extended and standard frames. With no entries every frame is accepted
+        // unless unknown identifiers are rejected; an open channel accepts every frame.
+        public readonly List<(uint First, uint Second, bool Extended, bool Range)> Masks = new List<(uint, uint, bool, bool)>();
         public readonly List<(uint Id, bool Extended)> Ids = new List<(uint, bool)>();
+        public bool RejectUnknown, Open;
 
         /// <summary>
         /// Frames offered to the firmware before the FIFO; a handler that returns true consumes
@@ -58,13 +60,14 @@ namespace DeviceSimulator
         {
             Masks.Clear();
             Ids.Clear();
+            RejectUnknown = Open = false;
         }
 
         private bool Accepts(CanFrame frame)
         {
-            if (Masks.Count == 0 && Ids.Count == 0) return true;
+            if (Open || (Masks.Count == 0 && Ids.Count == 0)) return Open || !RejectUnknown;
             foreach (var m in Masks)
-                if (m.Extended == frame.Extended && (frame.Id & m.Mask) == (m.Id & m.Mask)) return true;
+                if (m.Extended == frame.Extended && (m.Range ? frame.Id >= m.First && frame.Id <= m.Second : (frame.Id & m.Second) == (m.First & m.Second))) return true;
             foreach (var i in Ids)
                 if (i.Extended == frame.Extended && i.Id == frame.Id) return true;
             return false;

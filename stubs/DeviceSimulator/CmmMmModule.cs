@@ -25,16 +25,16 @@ namespace DeviceSimulator
         private byte[] Calibration = new byte[64];
         private bool CalibrationDisabled;
         private readonly byte[] SerialNumber = new byte[12];
-        private readonly ushort FirmwareRevision;
+        private ushort FirmwareRevision;
         private float Min, Max, Sum, VoltageDropMax;
         private byte RangeMin, RangeMax;
         private uint Samples;
         private int Tick;
 
         /// <summary>
-        /// The bootloader of the module (command 0x0B); set by the simulator.
+        /// The FDCAN standard bootloader of the module, on command 0x0B.
         /// </summary>
-        public FdCanBootloaderNode Bootloader;
+        public readonly FdCanBootloader Bootloader;
 
         public CmmMmModule(CanBus bus, object world, byte board, byte channel, byte[] canConfig, ushort firmwareRevision, string serialNumber)
         {
@@ -45,6 +45,7 @@ namespace DeviceSimulator
             CanConfig = (byte[])canConfig.Clone();
             SavedCanConfig = (byte[])canConfig.Clone();
             FirmwareRevision = firmwareRevision;
+            Bootloader = new FdCanBootloader((byte)(firmwareRevision >> 8), (byte)firmwareRevision);
             Encoding.ASCII.GetBytes(serialNumber).AsSpan(0, Math.Min(12, serialNumber.Length)).CopyTo(SerialNumber);
             OnOff = OnOffDefault;
             // Identity calibration with five ranges.
@@ -99,7 +100,11 @@ namespace DeviceSimulator
                     break;
                 case 0x06: if (Length(data, 3, command)) { SavedCanConfig = data[..3]; Ack(command, Ok); } break;
                 case 0x07: if (Length(data, 16, command)) { IsoTpConfig = data[..16]; Ack(command, Ok); } break;
-                case 0x0B: Bootloader?.Command(this, data); break;
+                case 0x0B:
+                    var reply = Bootloader.Receive(frame);
+                    if (reply != null) Bus.Send(this, new CanFrame { Id = Identifier(0x4B), Extended = true, Fd = frame.Fd, Brs = frame.Fd && CanConfig[0] == 2, Data = reply });
+                    if (Bootloader.ResetRequested) Restart();
+                    break;
                 case 0x0C: if (Length(data, 64, command)) { Calibration = data[..64]; Ack(command, Ok); } break;
                 case 0x0D: if (Length(data, 1, command)) { CalibrationDisabled = data[0] != 0; Ack(command, Ok); } break;
                 case 0x43: Send(command, new[] { MinRange }); break;
@@ -120,11 +125,13 @@ namespace DeviceSimulator
         }
 
         /// <summary>
-        /// Called by the bootloader on its reset command: the saved CAN setup takes effect and the
-        /// channel starts as after power-on.
+        /// Called by the bootloader on its reset command: the saved CAN setup and the version of
+        /// the image take effect, and the channel starts as after power-on.
         /// </summary>
-        public void Restart()
+        private void Restart()
         {
+            Bootloader.ResetRequested = false;
+            FirmwareRevision = (ushort)(Bootloader.VersionMajor << 8 | Bootloader.VersionMinor);
             CanConfig = (byte[])SavedCanConfig.Clone();
             OnOff = OnOffDefault;
             ClearSamples();

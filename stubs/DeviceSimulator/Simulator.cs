@@ -1,6 +1,8 @@
 // Stand-in for RENDANOR hardware, on 127.0.0.1 only: the CANny gateway (TCP 65000) with its
-// firmware, and the CAN bus behind it with CMM-MM modules. Each device's numbers are options with
-// plain defaults (see Options).
+// firmware, the MesSy-II-FD target (TCP 50064) in front of the same firmware, the ECB (UDP 55111)
+// and a virtual PCAN channel (TCP 65100), all on one CAN bus with CMM-MM modules, a node with the
+// FDCAN standard bootloader for each other preset of that bootloader, and an MSBoot node. Each
+// device's numbers are options with plain defaults (see Options).
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -27,6 +29,12 @@ namespace DeviceSimulator
         public byte GatewayFirmwareMajor = 10, GatewayFirmwareMinor = 1;
         public string GatewaySerial = "CN2600042", GatewayProduct = "CANny FD Ethernet/CAN gateway";
         public int CannyPort = 65000;
+        public ushort[] PcanHandles = { 0x51 };
+        public int PcanPort = PcanServer.DefaultPort;
+        public int EcbBitRate = 500000;
+        public byte EcbFirmwareMajor = 2, EcbFirmwareMinor = 1;
+        public byte BootloaderNodeMajor = 1, BootloaderNodeMinor = 0;
+        public byte MsBootMajor = 1, MsBootMinor = 20;
 
         public static Options Parse(string[] args)
         {
@@ -42,6 +50,8 @@ namespace DeviceSimulator
                     case "--gateway-firmware": var v = value.Split('.'); options.GatewayFirmwareMajor = byte.Parse(v[0]); options.GatewayFirmwareMinor = byte.Parse(v[1]); break;
                     case "--gateway-serial": options.GatewaySerial = value; break;
                     case "--gateway-product": options.GatewayProduct = value; break;
+                    case "--pcan-handles": options.PcanHandles = value.Split(',').Select(ushort.Parse).ToArray(); break;
+                    case "--ecb-bitrate": options.EcbBitRate = int.Parse(value); break;
                     default: throw new ArgumentException("Unknown option " + args[i]);
                 }
             }
@@ -56,6 +66,8 @@ namespace DeviceSimulator
         public readonly CanBus[] Buses = { new CanBus(), new CanBus() };
         public readonly Firmware Firmware;
         public readonly List<CmmMmModule> Modules;
+        public readonly Dictionary<BelriRel.Presets, FdCanBootloaderNode> BootloaderNodes = new Dictionary<BelriRel.Presets, FdCanBootloaderNode>();
+        public readonly MsBootNode MsBoot;
         private readonly List<IDisposable> Servers = new List<IDisposable>();
         private readonly Stopwatch Clock = Stopwatch.StartNew();
 
@@ -65,15 +77,32 @@ namespace DeviceSimulator
             Firmware = new Firmware(World, Buses, options.GatewayFirmwareMajor, options.GatewayFirmwareMinor, Clock);
             Firmware.Files["Serial.txt"] = System.Text.Encoding.ASCII.GetBytes(options.GatewaySerial);
             Firmware.Files["Product.txt"] = System.Text.Encoding.ASCII.GetBytes(options.GatewayProduct);
-            var bootloader = new FdCanBootloaderNode();
-            Modules = options.Modules.Select(m => new CmmMmModule(Buses[0], World, m.Board, m.Channel, options.ModuleCan, options.ModuleFirmware, $"MM{m.Board:D2}{m.Channel:D2}0815") { Bootloader = bootloader }).ToList();
+            Modules = options.Modules.Select(m => new CmmMmModule(Buses[0], World, m.Board, m.Channel, options.ModuleCan, options.ModuleFirmware, $"MM{m.Board:D2}{m.Channel:D2}0815")).ToList();
+
+            // The presets name the identifiers and bit rates that the nodes answer on (40 MHz clock).
+            foreach (BelriRel.Presets name in Enum.GetValues(typeof(BelriRel.Presets)))
+            {
+                var preset = new BelriRel.Preset(name);
+                var settings = preset.CommunicationSettings;
+                var setup = new BusSetup(Rate(BelriRel.BitrateTools.GetBitrateFromIndex(true, settings.IndexNominal)), Rate(BelriRel.BitrateTools.GetBitrateFromIndex(false, settings.IndexData)), true);
+                var id = preset.Identifier;
+                if (settings.Type == BelriRel.BootloaderType.MSBoot)
+                    MsBoot ??= new MsBootNode(Buses[0], setup with { Fd = false }, id.TxId, 0x81, options.MsBootMajor, options.MsBootMinor);
+                else if (name != BelriRel.Presets.CmmMm && !BootloaderNodes.Values.Any(n => n.RequestId == id.TxId))
+                    BootloaderNodes[name] = new FdCanBootloaderNode(Buses[0], setup, settings.Brs, id.TxIsExtendedId, id.TxId, id.RxRangeMinimumId, options.BootloaderNodeMajor, options.BootloaderNodeMinor);
+            }
         }
 
         public Simulator Start()
         {
             Servers.Add(new TcpServer(Options.CannyPort, CannySession));
+            Servers.Add(new MesSyServer(Firmware));
+            Servers.Add(new Ecb(Buses[0], World, Options.EcbBitRate, Options.EcbFirmwareMajor, Options.EcbFirmwareMinor));
+            Servers.Add(new PcanServer(Buses[0], World, Options.PcanPort, Options.PcanHandles));
             return this;
         }
+
+        private static int Rate(BelriRel.BitTiming timing) => 40000000 / (timing.Prescaler * (1 + timing.TimeSegment1 + timing.TimeSegment2));
 
         public void Dispose()
         {

@@ -139,7 +139,7 @@ namespace RENDANOR.DiscoveryTool
             ClearDataGrid = true;
 
             // valid file?
-            if (Content == null)
+            if (FileContent == null)
             {
                 MessageBoxTools.ShowWarning("Ethernet settings", "Failed to read 'EthConfig.bin'.");
                 return;

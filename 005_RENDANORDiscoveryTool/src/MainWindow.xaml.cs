@@ -442,8 +442,8 @@ namespace RENDANOR.DiscoveryTool
                 string version;
                 // Anything other than the two known results is reported as a failed query.
                 var updateStatus = CannyTools.CheckForUpdate(deviceInfo, out version);
-                if (updateStatus == UpdateResult.UpdateAvailable) MessageBoxTools.ShowInformation("CANny firmware update", $"A new firmware version (V{version}) is available. Contact RENDANOR support.");
-                else if (updateStatus == UpdateResult.NoUpdateAvailable) MessageBoxTools.ShowInformation("CANny firmware update", "Application is up-to-date.");
+                if (updateStatus == UpdateResult.NewVersion) MessageBoxTools.ShowInformation("CANny firmware update", $"A new firmware version (V{version}) is available. Contact RENDANOR support.");
+                else if (updateStatus == UpdateResult.UpToDate) MessageBoxTools.ShowInformation("CANny firmware update", "Application is up-to-date.");
                 else MessageBoxTools.ShowWarning("CANny firmware update", "Failed to query update status.");
 
                 // update UI

@@ -1,7 +1,8 @@
 // Stand-in for RENDANOR hardware, on 127.0.0.1 only: the CANny gateway (TCP 65000) with its
 // firmware, the MesSy-II-FD target (TCP 50064) in front of the same firmware, the ECB (UDP 55111)
 // and a virtual PCAN channel (TCP 65100), all on one CAN bus with CMM-MM modules, a node with the
-// FDCAN standard bootloader for each other preset of that bootloader, and an MSBoot node. Each
+// FDCAN standard bootloader for each other preset of that bootloader, and an MSBoot node; the
+// identification datagrams of the gateway and of a MesSy-II-FD; and the update server. Each
 // device's numbers are options with plain defaults (see Options).
 using System;
 using System.Collections.Generic;
@@ -35,6 +36,8 @@ namespace DeviceSimulator
         public byte EcbFirmwareMajor = 2, EcbFirmwareMinor = 1;
         public byte BootloaderNodeMajor = 1, BootloaderNodeMinor = 0;
         public byte MsBootMajor = 1, MsBootMinor = 20;
+        public int IdentificationPort = 50100, UpdatePort = 65080;
+        public string CannyFirmwareStable = "10.2", CmmGuiStable = "1.1";
 
         public static Options Parse(string[] args)
         {
@@ -52,6 +55,10 @@ namespace DeviceSimulator
                     case "--gateway-product": options.GatewayProduct = value; break;
                     case "--pcan-handles": options.PcanHandles = value.Split(',').Select(ushort.Parse).ToArray(); break;
                     case "--ecb-bitrate": options.EcbBitRate = int.Parse(value); break;
+                    case "--identification-port": options.IdentificationPort = int.Parse(value); break;
+                    case "--update-port": options.UpdatePort = int.Parse(value); break;
+                    case "--canny-firmware-stable": options.CannyFirmwareStable = value; break;
+                    case "--cmm-gui-stable": options.CmmGuiStable = value; break;
                     default: throw new ArgumentException("Unknown option " + args[i]);
                 }
             }
@@ -77,6 +84,8 @@ namespace DeviceSimulator
             Firmware = new Firmware(World, Buses, options.GatewayFirmwareMajor, options.GatewayFirmwareMinor, Clock);
             Firmware.Files["Serial.txt"] = System.Text.Encoding.ASCII.GetBytes(options.GatewaySerial);
             Firmware.Files["Product.txt"] = System.Text.Encoding.ASCII.GetBytes(options.GatewayProduct);
+            // "ETH", reserved byte, IPv4 address, subnet mask.
+            Firmware.Files["EthConfig.bin"] = new byte[] { (byte)'E', (byte)'T', (byte)'H', 0, 127, 0, 0, 1, 255, 0, 0, 0 };
             Modules = options.Modules.Select(m => new CmmMmModule(Buses[0], World, m.Board, m.Channel, options.ModuleCan, options.ModuleFirmware, $"MM{m.Board:D2}{m.Channel:D2}0815")).ToList();
 
             // The presets name the identifiers and bit rates that the nodes answer on (40 MHz clock).
@@ -99,6 +108,16 @@ namespace DeviceSimulator
             Servers.Add(new MesSyServer(Firmware));
             Servers.Add(new Ecb(Buses[0], World, Options.EcbBitRate, Options.EcbFirmwareMajor, Options.EcbFirmwareMinor));
             Servers.Add(new PcanServer(Buses[0], World, Options.PcanPort, Options.PcanHandles));
+            Servers.Add(new Identification(Options.IdentificationPort, new[]
+            {
+                new Identification.Device("FDCN", new byte[] { 2, 0x52, 0x44, 0, 0, 2 }, Options.GatewayFirmwareMajor, Options.GatewayFirmwareMinor, 0x12, 1, Options.GatewaySerial, Options.GatewayProduct),
+                new Identification.Device("MSY2", new byte[] { 2, 0x52, 0x44, 0, 0, 1 }, 3, 4, 1, 0, "MS2600007", "MesSy-II-FD real-time target"),
+            }));
+            Servers.Add(new UpdateServer(Options.UpdatePort, new Dictionary<string, string>
+            {
+                ["autoupdater/canny.conf"] = $"[firmware]\nstable={Options.CannyFirmwareStable}\n",
+                ["autoupdater/cmm-mm.conf"] = $"[gui]\nstable={Options.CmmGuiStable}\ndownload=127.0.0.1:{Options.UpdatePort}/download/CMM-xCH.zip\n",
+            }));
             return this;
         }
 

@@ -1,6 +1,6 @@
 // Stand-in for RENDANOR hardware, on 127.0.0.1 only: the CANny gateway (TCP 65000) with its
 // firmware, the MesSy-II-FD target (TCP 50064) in front of the same firmware, the ECB (UDP 55111)
-// and a virtual PCAN channel (TCP 65100), all on one CAN bus with CMM-MM modules, a node with the
+// and a virtual PCAN channel (TCP 65100), all on one CAN bus (both gateway controllers too) with CMM-MM modules, a node with the
 // FDCAN standard bootloader for each other preset of that bootloader, and an MSBoot node; the
 // identification datagrams of the gateway and of a MesSy-II-FD; and the update server. Each
 // device's numbers are options with plain defaults (see Options).
@@ -70,7 +70,7 @@ namespace DeviceSimulator
     {
         public readonly object World = new object();
         public readonly Options Options;
-        public readonly CanBus[] Buses = { new CanBus(), new CanBus() };
+        public readonly CanBus Bus = new CanBus();
         public readonly Firmware Firmware;
         public readonly List<CmmMmModule> Modules;
         public readonly Dictionary<BelriRel.Presets, FdCanBootloaderNode> BootloaderNodes = new Dictionary<BelriRel.Presets, FdCanBootloaderNode>();
@@ -81,12 +81,12 @@ namespace DeviceSimulator
         public Simulator(Options options)
         {
             Options = options;
-            Firmware = new Firmware(World, Buses, options.GatewayFirmwareMajor, options.GatewayFirmwareMinor, Clock);
+            Firmware = new Firmware(World, Bus, options.GatewayFirmwareMajor, options.GatewayFirmwareMinor, Clock);
             Firmware.Files["Serial.txt"] = System.Text.Encoding.ASCII.GetBytes(options.GatewaySerial);
             Firmware.Files["Product.txt"] = System.Text.Encoding.ASCII.GetBytes(options.GatewayProduct);
             // "ETH", reserved byte, IPv4 address, subnet mask.
             Firmware.Files["EthConfig.bin"] = new byte[] { (byte)'E', (byte)'T', (byte)'H', 0, 127, 0, 0, 1, 255, 0, 0, 0 };
-            Modules = options.Modules.Select(m => new CmmMmModule(Buses[0], World, m.Board, m.Channel, options.ModuleCan, options.ModuleFirmware, $"MM{m.Board:D2}{m.Channel:D2}0815")).ToList();
+            Modules = options.Modules.Select(m => new CmmMmModule(Bus, World, m.Board, m.Channel, options.ModuleCan, options.ModuleFirmware, $"MM{m.Board:D2}{m.Channel:D2}0815")).ToList();
 
             // The presets name the identifiers and bit rates that the nodes answer on (40 MHz clock).
             foreach (BelriRel.Presets name in Enum.GetValues(typeof(BelriRel.Presets)))
@@ -96,9 +96,9 @@ namespace DeviceSimulator
                 var setup = new BusSetup(Rate(BelriRel.BitrateTools.GetBitrateFromIndex(true, settings.IndexNominal)), Rate(BelriRel.BitrateTools.GetBitrateFromIndex(false, settings.IndexData)), true);
                 var id = preset.Identifier;
                 if (settings.Type == BelriRel.BootloaderType.MSBoot)
-                    MsBoot ??= new MsBootNode(Buses[0], setup with { Fd = false }, id.TxId, 0x81, options.MsBootMajor, options.MsBootMinor);
+                    MsBoot ??= new MsBootNode(Bus, setup with { Fd = false }, id.TxId, 0x81, options.MsBootMajor, options.MsBootMinor);
                 else if (name != BelriRel.Presets.CmmMm && !BootloaderNodes.Values.Any(n => n.RequestId == id.TxId))
-                    BootloaderNodes[name] = new FdCanBootloaderNode(Buses[0], setup, settings.Brs, id.TxIsExtendedId, id.TxId, id.RxRangeMinimumId, options.BootloaderNodeMajor, options.BootloaderNodeMinor);
+                    BootloaderNodes[name] = new FdCanBootloaderNode(Bus, setup, settings.Brs, id.TxIsExtendedId, id.TxId, id.RxRangeMinimumId, options.BootloaderNodeMajor, options.BootloaderNodeMinor);
             }
         }
 
@@ -106,8 +106,8 @@ namespace DeviceSimulator
         {
             Servers.Add(new TcpServer(Options.CannyPort, CannySession));
             Servers.Add(new MesSyServer(Firmware));
-            Servers.Add(new Ecb(Buses[0], World, Options.EcbBitRate, Options.EcbFirmwareMajor, Options.EcbFirmwareMinor));
-            Servers.Add(new PcanServer(Buses[0], World, Options.PcanPort, Options.PcanHandles));
+            Servers.Add(new Ecb(Bus, World, Options.EcbBitRate, Options.EcbFirmwareMajor, Options.EcbFirmwareMinor));
+            Servers.Add(new PcanServer(Bus, World, Options.PcanPort, Options.PcanHandles));
             Servers.Add(new Identification(Options.IdentificationPort, new[]
             {
                 new Identification.Device("FDCN", new byte[] { 2, 0x52, 0x44, 0, 0, 2 }, Options.GatewayFirmwareMajor, Options.GatewayFirmwareMinor, 0x12, 1, Options.GatewaySerial, Options.GatewayProduct),
@@ -177,7 +177,7 @@ namespace DeviceSimulator
                         }) { IsBackground = true }.Start();
                     }
                 }
-                catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException) { }
+                catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException || ex is InvalidOperationException) { }
             }) { IsBackground = true }.Start();
         }
 

@@ -96,16 +96,16 @@ namespace RENDANOR.StdCmdSet.Shared.Base
         public static ConfigurationData Deserialize(byte[] data)
         {
             // check for length
-            if (data.Length != 180)
+            if (data.Length != 185)
                 throw new FormatException("Insufficient input data.");
 
             ConfigurationData configuration = new ConfigurationData();
 
-            if (Encoding.ASCII.GetString(data, 0, 3) != "RENDANOR" || data[3] != 0x6F)
+            if (Encoding.ASCII.GetString(data, 0, 8) != "RENDANOR" || data[8] != 0x6F)
                 throw new FormatException("Configuration data signature invalid.");
 
             // internal variables
-            int pos = 4;
+            int pos = 9;
 
             // Fields are read in the same order and at the same widths that Serialize writes them.
             configuration.BaseCommHwVersion = data.Skip(pos).Take(4).ToArray();

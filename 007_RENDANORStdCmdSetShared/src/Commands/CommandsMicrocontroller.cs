@@ -1522,8 +1522,8 @@ namespace RENDANOR.StdCmdSet.Shared.Commands
             byte[] rx;
             comm.SendReceive(tx, out rx, controller);
 
-            // 181 = status + 180 serialized configuration bytes.
-            CheckAnswer(rx, 181);
+            // 186 = status + 185 serialized configuration bytes.
+            CheckAnswer(rx, 186);
 
             configuration = ConfigurationData.Deserialize(rx.Skip(1).ToArray());
         }

@@ -188,6 +188,19 @@ namespace RENDANOR.Tests
         }
 
         [Fact]
+        public void EveryPresetLoadsByNameWithAType()
+        {
+            foreach (var name in Enum.GetNames(typeof(Presets)))
+            {
+                // As the window applies "preset=" and reads the type back from its text box.
+                Assert.True(Enum.TryParse(name, out Presets value));
+                var preset = new Preset(value);
+                Assert.True(Enum.TryParse(preset.CommunicationSettings.Type.ToString(), out BootloaderType _));
+                Assert.Equal(4, preset.ModuleId.Length);
+            }
+        }
+
+        [Fact]
         public void PresetRoundTripsThroughXml()
         {
             var file = Path.GetTempFileName();

@@ -93,10 +93,10 @@ namespace RENDANOR.Tests
             Log.Clear();
             var preset = new Preset(Presets.CellCycle);
             new FdCanStandardBootloader(false, false).Start(ProgrammingDevice.CANny_EcbTcp, preset.Identifier, preset.ModuleId,
-                "target=CANny_EcbTcp; ip=127.0.0.1,127.0.0.1; controllerIndex=0; clock=40000000; fd=True; brs=True",
+                "target=CANny_EcbTcp; ip=127.0.0.1,127.0.0.1; controllerIndex=0,1; clock=40000000; fd=True; brs=True",
                 BitrateTools.GetBitrateFromIndex(true, 7), BitrateTools.GetBitrateFromIndex(false, 4), new FlashImage("image", FlashImageFormat.TinyImg, preset.StartAddress, image));
-            Assert.Equal(2, Log.Count(line => line == "---- 127.0.0.1/0 ----"));
-            Assert.Equal(2, Log.Count(line => line == "Operation completed."));
+            Assert.Equal(2, Log.Count(line => line == "---- 127.0.0.1/1 ----"));
+            Assert.Equal(4, Log.Count(line => line == "Operation completed."));
         }
 
         [Fact]

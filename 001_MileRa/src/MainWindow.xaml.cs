@@ -571,8 +571,8 @@ namespace MileRa
             // Every device except PCAN is reached over IP, so Ping and the "IP" label apply to all
             // of them.
             bool isPcan = device != ProgrammingDevice.PCAN;
-            // Only CANny_EcbTcp and MesSy2FD use the controller index; for other devices it is disabled but
-            // still kept in the text box.
+            // Only CANny_EcbTcp and MesSy2FD use the controller index; for other devices it is
+            // disabled but still kept in the text box.
             bool isControllerIndexEnabled = device == ProgrammingDevice.CANny_EcbTcp || device == ProgrammingDevice.MesSy2FD;
             ButtonPing.IsEnabled = isPcan;
             LabelIpOrHandle.Content = isPcan ? "IP" : "Handle (dec)";

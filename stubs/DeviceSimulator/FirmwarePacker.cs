@@ -16,7 +16,6 @@ namespace DeviceSimulator
             public List<(int Command, int Length, int OffsetMessage, int OffsetSlot)> Objects = new List<(int, int, int, int)>();
             public byte[][] Slots;
             public ushort[] Counters;
-            public bool HardwareFilter;
         }
 
         private MessagePacker Packer;

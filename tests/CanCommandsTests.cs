@@ -109,11 +109,11 @@ namespace RENDANOR.Tests
             Assert.Equal(0xA0, status);
             Assert.Equal(new byte[] { 0x50, 0x03, 0x00, 0x32, 0x01, 0xF4 }, data);
 
-            CommandsMicrocontroller.IsoTpRxTimeout(Comm, Uc, 100);
+            CommandsMicrocontroller.IsoTpRxTimeout(Comm, Uc, 300);
             CommandsMicrocontroller.IsoTpRequest(Comm, Uc, new CanIsoTpRequest(C1, 1, true, 0x7E5, true, 0x7ED, new byte[] { 0x22, 0xF1, 0x90 }));
             CommandsMicrocontroller.IsoTpResponse(Comm, Uc, C1, 1, out status, out data);
             Assert.Equal(0xA1, status);
-            Thread.Sleep(150);
+            Thread.Sleep(350);
             CommandsMicrocontroller.IsoTpResponse(Comm, Uc, C1, 1, out status, out data);
             Assert.Equal(0xE7, status);
             Assert.Empty(data);

@@ -27,9 +27,9 @@ namespace RENDANOR.Tests
         {
             CommandsMicrocontroller.Reset(Comm, Uc, true, false, false, false, false, false, false, false);
             CommandsMicrocontroller.CanInit(Comm, Uc, new CanFdInit());
-            CommandsMicrocontroller.CanInit(Comm, Uc, new CanFdInit { Controller = CanController.Can2Onboard });
             // Controller 2's FIFO takes extended frames without bit 28, so not the modules' frames.
             CommandsMicrocontroller.SetCanFilter(Comm, Uc, new CanFilter(CanController.Can2Onboard, 0x00000000u, 0x10000000u));
+            CommandsMicrocontroller.CanInit(Comm, Uc, new CanFdInit { Controller = CanController.Can2Onboard });
         }
 
         public override void Dispose()

@@ -235,6 +235,8 @@ namespace RENDANOR.Tests
 
             CommandsMicrocontroller.MessagePackerReadCounters(Comm, Uc, out int[] counters);
             CommandsMicrocontroller.MessagePackerReadScratchpad(Comm, Uc, 3, 1, 12, out byte[] slot);
+            // Board 1, channel 0 (slot 3) stops sending: channel configuration with interval 0.
+            CommandsMicrocontroller.SendCanMessage(Comm, Uc, Frame(C1, 0x0054D010, 1, 0, 0, 0, 0));
             CommandsMicrocontroller.MessagePackerClearScratchpad(Comm, Uc, 3, 1, 0, 12);
             CommandsMicrocontroller.MessagePackerReadSlotsAndMessageCounters(Comm, Uc, new ushort[] { 3, 5 }, out List<MessagePackerData> data);
             CommandsMicrocontroller.MessagePackerEnableHardwareFilter(Comm, Uc);

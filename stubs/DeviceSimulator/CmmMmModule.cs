@@ -170,6 +170,7 @@ namespace DeviceSimulator
         {
             lock (World)
             {
+                if (Interval <= 0) return;
                 Tick++;
                 float raw = 0.1f * (Channel + 1) + 0.01f * Board + 0.005f * (float)Math.Sin(Tick / 10.0);
                 float current = OnOff == 0 ? 0f : CalibrationDisabled ? raw : Gain(MinRange) * raw + Offset(MinRange);

@@ -47,7 +47,8 @@ namespace DeviceSimulator
         public void Dispose()
         {
             Timer.Dispose();
-            Udp.Close();
+            // A send still running ends on the closed socket, not on a dropped one.
+            Udp.Client.Close();
         }
     }
 

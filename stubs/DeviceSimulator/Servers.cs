@@ -122,7 +122,11 @@ namespace DeviceSimulator
             if (Collecting) Received.Add(frame);
         }
 
-        public void Dispose() => Udp.Close();
+        /// <summary>
+        /// Closing the socket itself ends a pending Receive with an exception that Serve expects;
+        /// UdpClient.Close would drop the socket under it.
+        /// </summary>
+        public void Dispose() => Udp.Client.Close();
 
         private void Serve()
         {
@@ -132,8 +136,9 @@ namespace DeviceSimulator
                 {
                     var remote = new IPEndPoint(IPAddress.Any, 0);
                     var request = Udp.Receive(ref remote);
-                    byte[] reply;
-                    lock (World) reply = Handle(request);
+                    byte[] reply = null;
+                    try { lock (World) reply = Handle(request); }
+                    catch (Exception ex) when (ex is ArgumentException || ex is IndexOutOfRangeException) { }
                     if (reply != null) Udp.Send(reply, reply.Length, new IPEndPoint(remote.Address, ReplyPort));
                 }
             }
@@ -187,7 +192,7 @@ namespace DeviceSimulator
     public class PcanServer : IDisposable
     {
         public const int DefaultPort = 65100;
-        private const uint Ok = 0, ReceiveEmpty = 0x20, IllegalParameter = 0x80000;
+        private const uint Ok = 0, ReceiveEmpty = 0x20, Initialize = 0x40000, IllegalParameter = 0x80000;
         private readonly TcpServer Server;
         private readonly CanBus Bus;
         private readonly object World;
@@ -229,7 +234,8 @@ namespace DeviceSimulator
                 var reply = new byte[0];
                 lock (World)
                 {
-                    switch ((char)header[0])
+                    if (channel == null && header[0] != 'L' && header[0] != 'I') status = Initialize;
+                    else switch ((char)header[0])
                     {
                         case 'L':
                             reply = Handles.SelectMany(h => new byte[] { (byte)(h >> 8), (byte)h, 1, 1, 0, 0 }).ToArray();

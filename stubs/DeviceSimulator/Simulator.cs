@@ -171,8 +171,9 @@ namespace DeviceSimulator
                         {
                             using (client)
                             {
+                                // A broken or malformed session ends its connection, not the simulator.
                                 try { session(client.GetStream()); }
-                                catch (Exception ex) when (ex is System.IO.IOException || ex is SocketException || ex is ObjectDisposedException) { }
+                                catch (Exception) { }
                             }
                         }) { IsBackground = true }.Start();
                     }

@@ -143,6 +143,7 @@ namespace DeviceSimulator
             var reply = Bootloader.Receive(frame);
             if (reply != null)
                 Bus.Send(this, new CanFrame { Id = ReplyId, Extended = Extended, Fd = frame.Fd, Brs = frame.Fd && Brs, Data = reply });
+            Bootloader.ResetRequested = false;
         }
     }
 }

@@ -49,7 +49,6 @@ namespace DeviceSimulator
         private readonly Dictionary<(int, int), CanObject> Repeaters = new Dictionary<(int, int), CanObject>();
         private readonly Dictionary<(int, int), CanObject> TesterPresent = new Dictionary<(int, int), CanObject>();
         private readonly Dictionary<(int, int), Transfer> Transfers = new Dictionary<(int, int), Transfer>();
-        private readonly Dictionary<string, byte[]> Settings = new Dictionary<string, byte[]>();
         private ushort IsoTpTimeout = 1000, EolTimeout = 1000, HostTimeout = 1000;
         private byte[] Configuration;
         private readonly byte[] Scratchpad = new byte[2048];
@@ -74,7 +73,7 @@ namespace DeviceSimulator
         {
             switch (r[0])
             {
-                case 0x11: Settings["streaming" + (r[1] & 0x10)] = new[] { r[1] }; return Reply();
+                case 0x11: return Reply();
                 case 0x12: return IsoTp(r);
                 case 0x13: return TransferResult((r[1] & 0x10) != 0 ? 1 : 0, r[1] & 0x03, true);
                 case 0x14: return ConfigureResidualBus(r);
@@ -85,7 +84,7 @@ namespace DeviceSimulator
                 case 0x19: return ConfigureRepeater(r);
                 case 0x20: return RunStates(r, Repeaters);
                 case 0x21: return ResidualBusExpert(r);
-                case 0x2B: Settings["txDelay" + (r[1] & 0x10)] = new[] { (byte)(r[1] & 0x0F) }; return Reply();
+                case 0x2B: return Reply();
                 case 0xDA:
                     if (r.Length != 186 || Encoding.ASCII.GetString(r, 1, 8) != "RENDANOR" || r[9] != 0x6F) return new[] { OutOfRange };
                     Configuration = r.AsSpan(1).ToArray();
@@ -120,11 +119,10 @@ namespace DeviceSimulator
                 case 0xC1:
                     int read = 4 * BinaryPrimitives.ReadUInt16BigEndian(r.AsSpan(1));
                     return read > Scratchpad.Length ? new[] { OutOfRange } : Reply(Scratchpad.Take(read).ToArray());
-                case 0xC3: Settings["host2uc"] = new[] { r[1] }; return Reply();
+                case 0xC3: return Reply();
                 case 0xC4:
                     InterruptLine = false;
                     InterruptCounter = r[1] == 0x02 ? ((r[2] & 0x40) != 0, (r[2] & 0x80) != 0, BinaryPrimitives.ReadUInt32BigEndian(r.AsSpan(3)), BinaryPrimitives.ReadUInt16BigEndian(r.AsSpan(7)), 0, (r[2] & 0x10) != 0 ? 1 : 0) : default;
-                    Settings["uc2host"] = new[] { r[1] };
                     return Reply();
                 case 0xCD:
                     // Main loop 8,000 and tick handler 800 ticks of the 80 MHz system clock.
@@ -135,9 +133,9 @@ namespace DeviceSimulator
                 // The reply must fit the 1448-byte host buffer.
                 case 0xD1: return r.Length > 1448 ? new[] { InvalidLength } : Reply(r.Skip(1).Select(b => (byte)~b).ToArray());
                 case 0xD3: return Reply(new[] { 1448, 32, CanChannel.FifoSize, CanChannel.FifoSize, 256, 64, 64, 64, 16, 512, 16, 4, 64, 16 }.SelectMany(U16).ToArray());
-                case 0xD4: Settings["spi"] = r.Skip(1).ToArray(); return Reply();
+                case 0xD4: return Reply();
                 case 0xD5: return ReadLog(r[1] != 0);
-                case 0xD7: Settings["led"] = r.Skip(1).ToArray(); return Reply();
+                case 0xD7: return Reply();
                 case 0xD8:
                     foreach (var entry in LogEntries()) Can[0].Send(new CanFrame { Id = 0x7FF, Data = entry });
                     return Reply();
@@ -384,7 +382,7 @@ namespace DeviceSimulator
 
         /// <summary>
         /// "TLV", then entries of type, length and value; type 0x01 (controller, index,
-        /// data) replaces the data of a residual bus object, the other types are kept.
+        /// data) replaces the data of a residual bus object, the other types are accepted.
         /// </summary>
         private byte[] ResidualBusExpert(byte[] r)
         {
@@ -395,7 +393,7 @@ namespace DeviceSimulator
                 int length = r[position + 1];
                 var value = r.AsSpan(position + 2, length).ToArray();
                 position += 2 + length;
-                if (type != 0x01) { Settings["tlv" + type] = value; continue; }
+                if (type != 0x01) continue;
                 if (!ResidualBus.TryGetValue(((value[0] & 0x10) != 0 ? 1 : 0, value[1]), out var o)) return new[] { OutOfRange };
                 o.Frame.Data = value.Skip(2).ToArray();
             }

@@ -162,6 +162,8 @@ namespace RENDANOR.Tests
             Assert.Equal("TINYIMG length must be a multiple of 32.",
                 Assert.ThrowsAny<Exception>(() => Update(Presets.CellSim, ProgrammingDevice.PCAN, TestData.TinyImg("CELL", "V1.0 a b", 1000))).Message);
 
+            Assert.Equal("Unexpected BOOTIMG start address (0x08010000).",
+                Assert.ThrowsAny<Exception>(() => Update(Presets.CurrentSourceHv, ProgrammingDevice.PCAN, TestData.BootImg("hvcs", 0x08010000, new byte[64]))).Message);
             var bootImg = TestData.BootImg("hvcs", 0x08004000, new byte[64]);
             bootImg[30] ^= 0xFF;
             Assert.StartsWith("CRC32 error", Assert.ThrowsAny<Exception>(() => Update(Presets.CurrentSourceHv, ProgrammingDevice.PCAN, bootImg)).Message);

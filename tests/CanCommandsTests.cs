@@ -40,6 +40,8 @@ namespace RENDANOR.Tests
             var received = Assert.Single(Read(C2));
             Assert.Equal((0x0CDA10F1u, true, true), (received.Id, received.FdMode, received.Brs));
             Assert.Equal(new byte[] { 1, 2, 3 }, received.Data);
+            CommandsMicrocontroller.SendCanMessage(Comm, Uc, new CanFdMessage(C1, true, 0x0CDA10F2, 2));
+            Assert.Equal((true, false), Read(C2).Select(m => (m.Rtr, m.Esi)).Single());
 
             // Another bit rate, and then the transceiver off, keep the frames away.
             CommandsMicrocontroller.SetCanBaudrate(Comm, Uc, C1, false, CanBaudrateNominal.KBit500, CanBaudrateData.KBit2000);

@@ -137,6 +137,20 @@ namespace RENDANOR.Tests
         }
 
         [Fact]
+        public void BroadcastAndBoardCommandsReachASingleModule()
+        {
+            Simulator.Dispose();
+            Simulator = new Simulator(new Options { Modules = new List<(byte, byte)> { (7, 0) } }).Start();
+            Connect();
+
+            Comm.SetAllChannelConfigurations(new ChannelConfiguration { OnOffDefaultValue = 1, MeasuredValuesInterval = 0.25f });
+            Comm.ModuleOnOffControl(7, 0x01);
+
+            Comm.GetChannelConfiguration(7, 0, out var configuration);
+            Assert.Equal(0.25f, configuration.MeasuredValuesInterval);
+        }
+
+        [Fact]
         public void MinimumRangeIsSetAndRefusedOutOfRange()
         {
             Connect();

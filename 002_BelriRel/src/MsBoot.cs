@@ -222,7 +222,7 @@ namespace BelriRel
                 {
                     if (startAddress != 0x80C0000)
                     {
-                        throw new BootloaderException($"Unexpected BOOTIMG start address (0x{image.StartAddress:X8}).");
+                        throw new BootloaderException($"Unexpected BOOTIMG start address (0x{startAddress:X8}).");
                     }
                 }
             }

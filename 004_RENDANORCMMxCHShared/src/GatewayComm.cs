@@ -431,9 +431,10 @@ namespace RENDANOR.CMMxCH.Shared
 
             uint rxId = BuildIdentifier(true, commandRx, board, channel);
             uint txId = BuildIdentifier(true,  0x40, board, channel);
-            // A single reply must match the full identifier. Multiple replies only need the high
-            // bits to match, because the board and channel differ.
-            uint mask = (numberResponses == 1) ? 0xffffffff : 0xfffff000;
+            // A reply to one board and channel must match the full identifier. Replies to a board
+            // or broadcast command only need the high bits to match, because they carry each
+            // module's own board and channel.
+            uint mask = (board != 0xff && channel != 0x0f) ? 0xffffffff : 0xfffff000;
             var dateTimeStart = System.DateTime.Now;
 
             var rawCanFdMessages = new List<CanFdMessage>();

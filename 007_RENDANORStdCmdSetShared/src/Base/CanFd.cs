@@ -380,9 +380,9 @@ namespace RENDANOR.StdCmdSet.Shared.Base
             uint timeStamp = masp1.Shared.BigEndianBitConverter.ToUInt32(rx, index);
             index += 4;
 
-            // The parsed RTR flag is passed into the constructor's ESI position, so Rtr stays
-            // false.
-            CanFdMessage msg = new CanFdMessage((RENDANOR.StdCmdSet.Shared.Base.CanController)CanController, isExtendedId, fdMode, brs, rtr, id, data, timeStamp);
+            // The received frame carries no ESI bit.
+            CanFdMessage msg = new CanFdMessage((RENDANOR.StdCmdSet.Shared.Base.CanController)CanController, isExtendedId, fdMode, brs, false, id, data, timeStamp);
+            msg.Rtr = rtr;
 
             return msg;
         }

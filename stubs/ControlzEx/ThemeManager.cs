@@ -1,5 +1,6 @@
 // Stand-in for the ControlzEx theming library (not served by the package registry): only the
-// ThemeManager call that the programs make. It colours the window for a "Theme.Accent" name.
+// ThemeManager call that the programs make. It colours the window for the base theme of a
+// "Theme.Accent" name; the accent is not drawn.
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -12,18 +13,15 @@ namespace ControlzEx.Theming
 
         /// <summary>
         /// Applies a theme name of the form "Dark.Cobalt" or "Light.Red": the base theme sets the
-        /// background and foreground, the accent the border of the window.
+        /// background and foreground.
         /// </summary>
         public void ChangeTheme(FrameworkElement frameworkElement, string themeName, bool highContrast = false)
         {
-            var parts = (themeName ?? string.Empty).Split('.');
-            var dark = parts[0] == "Dark";
+            var dark = (themeName ?? string.Empty).Split('.')[0] == "Dark";
             if (frameworkElement is Control control)
             {
                 control.Background = dark ? Brushes.Black : Brushes.White;
                 control.Foreground = dark ? Brushes.White : Brushes.Black;
-                if (parts.Length > 1 && ColorConverter.ConvertFromString(parts[1]) is Color accent)
-                    control.BorderBrush = new SolidColorBrush(accent);
             }
         }
     }

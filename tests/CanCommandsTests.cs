@@ -120,12 +120,12 @@ namespace RENDANOR.Tests
             Assert.Equal(0xE7, status);
             Assert.Empty(data);
 
-            CommandsMicrocontroller.CanConfigureMessageCounterObject(Comm, Uc, new CanMessageCounter(2, C2, false, 0x7DF));
+            CommandsMicrocontroller.CanConfigureMessageCounterObject(Comm, Uc, new CanMessageCounter(2, C2, true, 0x18DA10F1));
             CommandsMicrocontroller.CanSetRunStateMessageCounter(Comm, Uc, false, true);
             CommandsMicrocontroller.SetTesterPresentMessage(Comm, Uc, C1, 0, true, 10);
             Thread.Sleep(100);
             CommandsMicrocontroller.SetTesterPresentMessage(Comm, Uc, new IsoTpTesterPresent { Enabled = false });
-            CommandsMicrocontroller.CanReadMessageCounter(Comm, Uc, C2, false, 0x7DF, out bool enabled, out uint count, out CanFdMessage tester);
+            CommandsMicrocontroller.CanReadMessageCounter(Comm, Uc, C2, true, 0x18DA10F1, out bool enabled, out uint count, out CanFdMessage tester);
             Assert.True(count > 3);
             Assert.Equal(new byte[] { 0x02, 0x3E, 0x80 }, tester.Data.Take(3));
         }
@@ -137,21 +137,24 @@ namespace RENDANOR.Tests
         {
             Connect(transport);
             InitBothControllers();
-            CommandsMicrocontroller.CanConfigureResidualBusObject(Comm, Uc, new CanResidualBusExtended(1, 10, 0, Frame(C1, 0x400, 0xAA, 0xBB)));
+            CommandsMicrocontroller.CanConfigureResidualBusObject(Comm, Uc, new CanResidualBusExtended(1, 100, 0, Frame(C1, 0x400, 0xAA, 0xBB)));
             CommandsMicrocontroller.CanConfigureMessageCounterObject(Comm, Uc, new CanMessageCounter(3, C2, true, 0x400));
             CommandsMicrocontroller.CanSetRunStateMessageCounter(Comm, Uc, false, new CanObjectRunState(C2, 3, true, true));
             CommandsMicrocontroller.CanFdSetTxDelay(Comm, Uc, new CanTxDelay());
 
+            var run = System.Diagnostics.Stopwatch.StartNew();
             CommandsMicrocontroller.CanSetRunStateResidualBus(Comm, Uc, false, new CanObjectRunState(C1, 1, false, true));
-            Thread.Sleep(60);
+            Thread.Sleep(100);
             CommandsMicrocontroller.CanResidualBusExpert(Comm, Uc, new CanResidualBusExpertSetting(C1, 1, "CCDD"));
-            Thread.Sleep(60);
+            Thread.Sleep(100);
             CommandsMicrocontroller.CanSetRunStateResidualBus(Comm, Uc, false, false);
+            run.Stop();
 
             CommandsMicrocontroller.CanReadMessageCounter(Comm, Uc, C2, 3, out CanMessgeCounterResponse byIndex);
             CommandsMicrocontroller.CanReadMessageCounter(Comm, Uc, C2, true, 0x400, out CanMessgeCounterResponse byId);
             Assert.True(byIndex.ObjectEnabled);
-            Assert.InRange(byIndex.Counter, 4u, 100u);
+            // A cycle time of 100 in 0.1 ms sends every 10 ms.
+            Assert.InRange(byIndex.Counter / (run.Elapsed.TotalMilliseconds / 10), 0.6, 1.4);
             Assert.Equal(byIndex.Counter, byId.Counter);
             Assert.Equal(new byte[] { 0xCC, 0xDD }, byId.LastMessage.Data);
 

@@ -29,7 +29,7 @@ namespace RENDANOR.Tests
             Assert.Equal("CN2600042", Encoding.ASCII.GetString(serial));
 
             CommandsMicrocontroller.ReadText(Comm, Uc);
-            Assert.Equal("CAN1 RX FIFO overflow" + Environment.NewLine + "Host communication timeout", CommandsMicrocontroller.GetRegisterText(0x9));
+            Assert.Equal("CAN buffer full" + Environment.NewLine + "Serial FIFO full", CommandsMicrocontroller.GetRegisterText(0x30));
             Assert.Equal("Command error 0xE0 (Unknown command)", Assert.Throws<ArgumentException>(() => CommandsMicrocontroller.Debug(Comm, Uc, 0x01)).Message);
         }
 

@@ -98,6 +98,10 @@ namespace RENDANOR.Tests
             ReadConfiguration(comm, out content);
             Assert.Equal("255.255.0.0", new IPAddress(content.Skip(8).Take(4).ToArray()).ToString());
             comm.Disconnect();
+
+            // The restarted gateway announces its new subnet mask to the scan.
+            ModuleIdentification.ReceiveAllBlocking(50100, 2, out List<IdentificationMessage> identification);
+            Assert.Equal("255.255.0.0", new DeviceInfo(identification.First(d => d.ModuleId == "FDCN"), string.Empty).SubnetMask);
         }
 
         [Fact]

@@ -89,10 +89,10 @@ namespace RENDANOR.Tests
             var info = Connect();
             Assert.Equal(10, info.SysInfo.FirmwareMajor);
 
-            Simulator.Firmware.Status = 0x5;
+            Simulator.Firmware.Status = 0x30;
             Comm.UpdateSystemInformation(info);
-            Assert.Equal(0x5u, info.SysInfo.Status);
-            Assert.Equal("CAN1 RX FIFO overflow" + Environment.NewLine + "Serial RX overflow", info.StatusDescription);
+            Assert.Equal(0x30u, info.SysInfo.Status);
+            Assert.Equal("CAN buffer full" + Environment.NewLine + "Serial FIFO full", info.StatusDescription);
 
             Comm.UpdateSystemInformation(info);
             Assert.Equal(string.Empty, info.StatusDescription);
@@ -237,14 +237,33 @@ namespace RENDANOR.Tests
         }
 
         [Fact]
-        public void MeasuredValuesAndCountersComeFromTheMessagePacker()
+        public void CounterCheckSeesWhetherTheModulesSend()
         {
             Connect();
-            Comm.ReadCounters(out int[] before);
-            Thread.Sleep(400);
-            Comm.ReadCounters(out int[] after);
-            Assert.Contains(after, counter => counter != 0);
-            Assert.True(after[4] > before[4]);
+            Assert.True(CheckCounters());
+
+            Comm.SetAllChannelConfigurations(new ChannelConfiguration { OnOffDefaultValue = 1, MeasuredValuesInterval = 0f });
+            Assert.False(CheckCounters());
+        }
+
+        /// <summary>
+        /// The steps of the main window's "Check counters" handler.
+        /// </summary>
+        private bool CheckCounters()
+        {
+            Comm.GetChannelConfiguration(1, 2, out var channelConfiguration);
+            var wait = Math.Clamp((int)(1000 * channelConfiguration.MeasuredValuesInterval) + 100, 400, 10000);
+            Comm.ReadCounters(out _);
+            Thread.Sleep(wait);
+            Comm.ReadCounters(out int[] counters);
+            return counters.Any(counter => counter != 0);
+        }
+
+        [Fact]
+        public void MeasuredValuesComeFromTheMessagePacker()
+        {
+            Connect();
+            Thread.Sleep(250);
 
             var values = ReadMeasuredValues();
             Assert.Equal(5, values.Count);

@@ -9,7 +9,7 @@ namespace DeviceSimulator
         public const int FifoSize = 1024;
 
         public readonly CanBus Bus;
-        public BusSetup Configured = new BusSetup(1000000, 4000000, true);
+        public BusSetup Configured;
         public bool Transceiver;
         public byte Termination;
         public readonly Queue<CanFrame> RxFifo = new Queue<CanFrame>();
@@ -36,6 +36,22 @@ namespace DeviceSimulator
             Bus = bus;
             Clock = clock;
             bus.Attach(this);
+            PowerUp();
+        }
+
+        /// <summary>
+        /// The setup at power-up: 1 and 4 MBit/s, transceiver off, no termination, an empty FIFO
+        /// and no filter.
+        /// </summary>
+        public void PowerUp()
+        {
+            Configured = new BusSetup(1000000, 4000000, true);
+            Transceiver = false;
+            Termination = 0;
+            RxFifo.Clear();
+            Overflow = 0;
+            FifoOverflowed = false;
+            ClearFilter();
         }
 
         public BusSetup Setup => Transceiver ? Configured : null;

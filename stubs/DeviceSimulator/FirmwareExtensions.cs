@@ -16,13 +16,13 @@ namespace DeviceSimulator
         private const byte Busy = 0xA1, NotAllowed = 0xE5, RxTimeout = 0xE7;
 
         /// <summary>
-        /// A frame that an object sends; cyclic objects send it every CycleTime milliseconds.
+        /// A frame that an object sends; cyclic objects send it every Cycle, the first after Delay.
         /// </summary>
         private class CanObject
         {
             public int Controller;
             public CanFrame Frame;
-            public uint CycleTime, Offset;
+            public TimeSpan Cycle, Delay;
             public bool Enabled;
             public Timer Timer;
             // Counters and repeaters: the identifier they watch, the count and the last frame.
@@ -39,7 +39,7 @@ namespace DeviceSimulator
         private class Transfer
         {
             public uint ResponseId;
-            public bool ResponseExtended, IsoTp;
+            public bool ResponseExtended, IsoTp, ExtendedAddressing;
             public DateTime Started;
             public byte[] Response;
         }
@@ -49,6 +49,8 @@ namespace DeviceSimulator
         private readonly Dictionary<(int, int), CanObject> Repeaters = new Dictionary<(int, int), CanObject>();
         private readonly Dictionary<(int, int), CanObject> TesterPresent = new Dictionary<(int, int), CanObject>();
         private readonly Dictionary<(int, int), Transfer> Transfers = new Dictionary<(int, int), Transfer>();
+        // The last ISO-TP request of each object, whose settings its tester present message uses.
+        private readonly Dictionary<(int, int), byte[]> IsoTpObjects = new Dictionary<(int, int), byte[]>();
         private ushort IsoTpTimeout = 1000, EolTimeout = 1000, HostTimeout = 1000;
         private byte[] Configuration;
         private readonly byte[] Scratchpad = new byte[2048];
@@ -137,7 +139,7 @@ namespace DeviceSimulator
                 case 0xD5: return ReadLog(r[1] != 0);
                 case 0xD7: return Reply();
                 case 0xD8:
-                    foreach (var entry in LogEntries()) Can[0].Send(new CanFrame { Id = 0x7FF, Data = entry });
+                    foreach (var entry in LogEntries(ReadStatus(false))) Can[0].Send(new CanFrame { Id = 0x7FF, Data = entry });
                     return Reply();
                 case 0xD9:
                     var previous = HostTimeout;
@@ -190,12 +192,13 @@ namespace DeviceSimulator
             foreach (var transfer in Transfers.Where(t => t.Key.Item1 == controller).Select(t => t.Value))
             {
                 if (transfer.Response != null || transfer.ResponseId != frame.Id || transfer.ResponseExtended != frame.Extended) continue;
-                if (!transfer.IsoTp) transfer.Response = frame.Data;
-                else if ((frame.Data[0] >> 4) == 0)
+                var data = transfer.ExtendedAddressing ? frame.Data.Skip(1).ToArray() : frame.Data;
+                if (!transfer.IsoTp) transfer.Response = data;
+                else if ((data[0] >> 4) == 0)
                 {
-                    int length = frame.Data[0] == 0 ? frame.Data[1] : frame.Data[0];
-                    int start = frame.Data[0] == 0 ? 2 : 1;
-                    transfer.Response = frame.Data.Skip(start).Take(length).ToArray();
+                    int length = data[0] == 0 ? data[1] : data[0];
+                    int start = data[0] == 0 ? 2 : 1;
+                    transfer.Response = data.Skip(start).Take(length).ToArray();
                 }
                 return true;
             }
@@ -204,7 +207,8 @@ namespace DeviceSimulator
 
         /// <summary>
         /// Sub command 0x00 sends the request as one frame (ISO-TP single frame, escaped length on
-        /// CAN FD); longer data is refused. 0x01 sets the tester present message, 0x04 the RX
+        /// CAN FD, after the address byte with extended addressing); longer data is refused. 0x01
+        /// sets the tester present message of an object that has sent a request, 0x04 the RX
         /// timeout.
         /// </summary>
         private byte[] IsoTp(byte[] r)
@@ -212,29 +216,40 @@ namespace DeviceSimulator
             switch (r[1])
             {
                 case 0x00:
-                    byte settings = r[2], options = r[3];
+                    byte settings = r[2];
                     int controller = (settings & 0x10) != 0 ? 1 : 0, index = settings & 0x03;
-                    bool fd = (options & 0x40) != 0;
-                    int maxBytes = Math.Min(fd ? Dlc[r[7] & 0x0F] : 8, 64);
-                    var data = r.AsSpan(24, (int)BinaryPrimitives.ReadUInt32BigEndian(r.AsSpan(20))).ToArray();
-                    var pci = data.Length <= 7 ? new[] { (byte)data.Length } : new byte[] { 0, (byte)data.Length };
-                    if (pci.Length + data.Length > maxBytes) return new[] { OutOfRange };
-                    var payload = pci.Concat(data).ToList();
-                    if ((settings & 0x40) != 0)
-                        while (payload.Count < Math.Max(8, Dlc.First(n => n >= payload.Count))) payload.Add(r[6]);
-                    Transfers[(controller, index)] = new Transfer { IsoTp = true, ResponseId = BinaryPrimitives.ReadUInt32BigEndian(r.AsSpan(16)), ResponseExtended = (r[4] & 0x80) != 0, Started = DateTime.Now, Response = (settings & 0x20) != 0 ? new byte[0] : null };
-                    Can[controller].Send(new CanFrame { Id = BinaryPrimitives.ReadUInt32BigEndian(r.AsSpan(12)), Extended = (options & 0x80) != 0, Fd = fd, Brs = fd && (options & 0x20) != 0, Data = payload.ToArray() });
+                    var frame = IsoTpFrame(r, r.AsSpan(24, (int)BinaryPrimitives.ReadUInt32BigEndian(r.AsSpan(20))).ToArray());
+                    if (frame == null) return new[] { OutOfRange };
+                    IsoTpObjects[(controller, index)] = r;
+                    Transfers[(controller, index)] = new Transfer { IsoTp = true, ExtendedAddressing = (settings & 0x80) != 0, ResponseId = BinaryPrimitives.ReadUInt32BigEndian(r.AsSpan(16)), ResponseExtended = (r[4] & 0x80) != 0, Started = DateTime.Now, Response = (settings & 0x20) != 0 ? new byte[0] : null };
+                    Can[controller].Send(frame);
                     return Reply();
                 case 0x01:
                     var key = ((r[2] & 0x10) != 0 ? 1 : 0, r[2] & 0x03);
                     if (TesterPresent.TryGetValue(key, out var old)) old.Timer?.Dispose();
-                    var tester = new CanObject { Controller = key.Item1, Enabled = (r[2] & 0x80) != 0, CycleTime = BinaryPrimitives.ReadUInt32BigEndian(r.AsSpan(3)), Frame = new CanFrame { Id = 0x7DF, Data = new byte[] { 0x02, 0x3E, 0x80, 0, 0, 0, 0, 0 } } };
+                    var request = IsoTpObjects.TryGetValue(key, out var setup) ? IsoTpFrame(setup, new byte[] { 0x3E, 0x80 }) : null;
+                    var tester = new CanObject { Controller = key.Item1, Enabled = (r[2] & 0x80) != 0 && request != null, Cycle = TimeSpan.FromMilliseconds(BinaryPrimitives.ReadUInt32BigEndian(r.AsSpan(3))), Frame = request };
                     TesterPresent[key] = tester;
                     Schedule(tester);
                     return Reply();
                 case 0x04: IsoTpTimeout = BinaryPrimitives.ReadUInt16BigEndian(r.AsSpan(3)); return Reply();
                 default: return new[] { UnknownCommand };
             }
+        }
+
+        /// <summary>
+        /// The single frame of an object's request setup for the data, or null when it does not fit.
+        /// </summary>
+        private static CanFrame IsoTpFrame(byte[] setup, byte[] data)
+        {
+            byte settings = setup[2], options = setup[3];
+            bool fd = (options & 0x40) != 0;
+            var pci = data.Length <= 7 ? new[] { (byte)data.Length } : new byte[] { 0, (byte)data.Length };
+            var payload = ((settings & 0x80) != 0 ? new[] { setup[5] } : new byte[0]).Concat(pci).Concat(data).ToList();
+            if (payload.Count > Math.Min(fd ? Dlc[setup[7] & 0x0F] : 8, 64)) return null;
+            if ((settings & 0x40) != 0)
+                while (payload.Count < Math.Max(8, Dlc.First(n => n >= payload.Count))) payload.Add(setup[6]);
+            return new CanFrame { Id = BinaryPrimitives.ReadUInt32BigEndian(setup.AsSpan(12)), Extended = (options & 0x80) != 0, Fd = fd, Brs = fd && (options & 0x20) != 0, Data = payload.ToArray() };
         }
 
         /// <summary>
@@ -278,14 +293,14 @@ namespace DeviceSimulator
         }
 
         /// <summary>
-        /// Index, cycle time, offset, message (send form), optional TLV parameters.
+        /// Index, cycle time and offset in 0.1 ms, message (send form), optional TLV parameters.
         /// </summary>
         private byte[] ConfigureResidualBus(byte[] r)
         {
             var frame = ParseSendForm(r, 10, out int controller);
             var key = (controller, (int)r[1]);
             if (ResidualBus.TryGetValue(key, out var old)) old.Timer?.Dispose();
-            ResidualBus[key] = new CanObject { Controller = controller, Frame = frame, CycleTime = BinaryPrimitives.ReadUInt32BigEndian(r.AsSpan(2)), Offset = BinaryPrimitives.ReadUInt32BigEndian(r.AsSpan(6)) };
+            ResidualBus[key] = new CanObject { Controller = controller, Frame = frame, Cycle = TimeSpan.FromMilliseconds(BinaryPrimitives.ReadUInt32BigEndian(r.AsSpan(2)) / 10.0), Delay = TimeSpan.FromMilliseconds(BinaryPrimitives.ReadUInt32BigEndian(r.AsSpan(6)) / 10.0) };
             return Reply();
         }
 
@@ -326,15 +341,15 @@ namespace DeviceSimulator
         private void SetEnabled(CanObject o, bool enabled)
         {
             o.Enabled = enabled;
-            if (o.CycleTime > 0) Schedule(o);
+            if (o.Cycle > TimeSpan.Zero) Schedule(o);
         }
 
         private void Schedule(CanObject o)
         {
             o.Timer?.Dispose();
             o.Timer = null;
-            if (!o.Enabled || o.CycleTime == 0) return;
-            o.Timer = new Timer(_ => { lock (World) if (o.Enabled) Can[o.Controller].Send(o.Frame.Copy()); }, null, o.Offset, o.CycleTime);
+            if (!o.Enabled || o.Cycle == TimeSpan.Zero) return;
+            o.Timer = new Timer(_ => { lock (World) if (o.Enabled) Can[o.Controller].Send(o.Frame.Copy()); }, null, o.Delay, o.Cycle);
         }
 
         private byte[] ConfigureCounter(byte[] r)
@@ -415,7 +430,7 @@ namespace DeviceSimulator
 
         private void SerialReceive(SerialPort port, byte[] data)
         {
-            if (port.Rx.Count + data.Length > 512) { port.Overflow++; Status |= 0x4; return; }
+            if (port.Rx.Count + data.Length > 512) { port.Overflow++; Status |= 0x20; return; }
             port.Rx.AddRange(data);
             foreach (var repeater in port.Repeaters.Values.Where(v => v.Enabled && v.Mask.Length > 0 && data.Length >= v.Mask.Length))
                 if (repeater.Mask.Select((m, n) => (byte)(data[n] & m)).SequenceEqual(repeater.Expected))
@@ -527,14 +542,13 @@ namespace DeviceSimulator
         /// </summary>
         private byte[] ReadLog(bool clear)
         {
-            var entries = LogEntries();
-            if (clear) Status = 0;
+            var entries = LogEntries(ReadStatus(clear));
             return Reply(new[] { (byte)0, (byte)entries.Count }.Concat(entries.SelectMany(e => e)).ToArray());
         }
 
-        private List<byte[]> LogEntries()
+        private List<byte[]> LogEntries(uint status)
         {
-            return Enumerable.Range(0, 32).Where(bit => (Status & (1u << bit)) != 0)
+            return Enumerable.Range(0, 32).Where(bit => (status & (1u << bit)) != 0)
                 .Select(bit => new byte[] { 1 }.Concat(U32((uint)Clock.ElapsedMilliseconds)).Concat(new[] { (byte)bit }).ToArray()).ToList();
         }
     }

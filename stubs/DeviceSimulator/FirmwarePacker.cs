@@ -1,6 +1,7 @@
 // Part of the device simulator, a stand-in for RENDANOR hardware: the message packer of the
 // gateway firmware. Frames of the configured module ID are sorted into a scratchpad slot per
 // (board, channel); each configured command copies its bytes into the slot and counts the frame.
+// Reading the counters clears them.
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
@@ -16,6 +17,7 @@ namespace DeviceSimulator
             public List<(int Command, int Length, int OffsetMessage, int OffsetSlot)> Objects = new List<(int, int, int, int)>();
             public byte[][] Slots;
             public ushort[] Counters;
+            public bool Processing = true;
         }
 
         private MessagePacker Packer;
@@ -26,7 +28,8 @@ namespace DeviceSimulator
             switch (data[0])
             {
                 case 0xB0:
-                    // Processing is always on for a configured packer; report its size.
+                    // Turns processing of a configured packer on or off and reports its size.
+                    if (Packer != null) Packer.Processing = data[1] != 0;
                     return Reply(U16(Packer?.Boards ?? 0).Concat(U16(Packer?.Channels ?? 0)).Concat(U16(Packer?.SlotSize ?? 0)).Concat(U16(TcpMss)).ToArray());
                 case 0xB1:
                 {
@@ -35,7 +38,12 @@ namespace DeviceSimulator
                     return Reply(Enumerable.Range(start, count).SelectMany(slot => Packer.Slots[slot].Concat(new byte[Math.Max(0, bytes - Packer.SlotSize)]).Take(bytes)).ToArray());
                 }
                 case 0xB2:
-                    return Reply((Packer?.Counters ?? new ushort[0]).SelectMany(c => U16(c)).ToArray());
+                {
+                    var counters = Packer?.Counters ?? new ushort[0];
+                    var reply = Reply(counters.SelectMany(c => U16(c)).ToArray());
+                    Array.Clear(counters, 0, counters.Length);
+                    return reply;
+                }
                 case 0xB3:
                 {
                     int start = BinaryPrimitives.ReadUInt16BigEndian(data.AsSpan(1)), count = BinaryPrimitives.ReadUInt16BigEndian(data.AsSpan(3));
@@ -58,6 +66,7 @@ namespace DeviceSimulator
                         if (slot >= Packer.Slots.Length) return new[] { OutOfRange };
                         reply.AddRange(Packer.Slots[slot]);
                         reply.AddRange(U16(Packer.Counters[slot]));
+                        Packer.Counters[slot] = 0;
                     }
                     return Reply(reply.ToArray());
                 }
@@ -91,7 +100,7 @@ namespace DeviceSimulator
         private bool PackerReceive(CanFrame frame)
         {
             var p = Packer;
-            if (p == null || !frame.Extended || ((frame.Id >> 12) & 0xFF) != p.ModuleId) return false;
+            if (p == null || !p.Processing || !frame.Extended || ((frame.Id >> 12) & 0xFF) != p.ModuleId) return false;
             int command = (int)((frame.Id >> 20) & 0xFF);
             var objects = p.Objects.Where(o => o.Command == command).ToList();
             if (objects.Count == 0) return false;

@@ -16,19 +16,19 @@ namespace DeviceSimulator
     /// </summary>
     public class Identification : IDisposable
     {
-        public record Device(string ModuleId, byte[] Mac, byte FirmwareMajor, byte FirmwareMinor, byte HardwareMajor, byte HardwareMinor, string Serial, string Product);
+        public record Device(string ModuleId, byte[] Mac, byte FirmwareMajor, byte FirmwareMinor, byte HardwareMajor, byte HardwareMinor, string Serial, string Product, Func<byte[]> SubnetMask);
 
         private readonly UdpClient Udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         private readonly Timer Timer;
 
         public Identification(int port, IEnumerable<Device> devices)
         {
-            var datagrams = devices.Select(Build).ToList();
+            var list = devices.ToList();
             Timer = new Timer(_ =>
             {
                 try
                 {
-                    foreach (var datagram in datagrams)
+                    foreach (var datagram in list.Select(Build))
                         Udp.Send(datagram, datagram.Length, new IPEndPoint(IPAddress.Loopback, port));
                 }
                 catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException) { }
@@ -38,7 +38,7 @@ namespace DeviceSimulator
         private static byte[] Build(Device device)
         {
             return Encoding.ASCII.GetBytes("RNID" + device.ModuleId).Concat(device.Mac)
-                .Concat(new byte[] { 127, 0, 0, 1, 255, 0, 0, 0, device.FirmwareMajor, device.FirmwareMinor, device.HardwareMajor, device.HardwareMinor })
+                .Concat(new byte[] { 127, 0, 0, 1 }).Concat(device.SubnetMask()).Concat(new byte[] { device.FirmwareMajor, device.FirmwareMinor, device.HardwareMajor, device.HardwareMinor })
                 .Concat(Text(device.Serial, 16)).Concat(Text(device.Product, 32)).ToArray();
         }
 

@@ -110,8 +110,8 @@ namespace DeviceSimulator
             Servers.Add(new PcanServer(Bus, World, Options.PcanPort, Options.PcanHandles));
             Servers.Add(new Identification(Options.IdentificationPort, new[]
             {
-                new Identification.Device("FDCN", new byte[] { 2, 0x52, 0x44, 0, 0, 2 }, Options.GatewayFirmwareMajor, Options.GatewayFirmwareMinor, 0x12, 1, Options.GatewaySerial, Options.GatewayProduct),
-                new Identification.Device("MSY2", new byte[] { 2, 0x52, 0x44, 0, 0, 1 }, 3, 4, 1, 0, "MS2600007", "MesSy-II-FD real-time target"),
+                new Identification.Device("FDCN", new byte[] { 2, 0x52, 0x44, 0, 0, 2 }, Options.GatewayFirmwareMajor, Options.GatewayFirmwareMinor, 0x12, 1, Options.GatewaySerial, Options.GatewayProduct, () => Firmware.SubnetMask),
+                new Identification.Device("MSY2", new byte[] { 2, 0x52, 0x44, 0, 0, 1 }, 3, 4, 1, 0, "MS2600007", "MesSy-II-FD real-time target", () => new byte[] { 255, 0, 0, 0 }),
             }));
             Servers.Add(new UpdateServer(Options.UpdatePort, new Dictionary<string, string>
             {

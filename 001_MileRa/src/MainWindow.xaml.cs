@@ -467,6 +467,7 @@ namespace MileRa
             {
                 Preset preset = XmlSerializer<Preset>.DeserializeFromFile(file);
                 LoadPreset(false, preset);
+                ClearCheckboxVerify();
             }
             catch (Exception ex)
             {
@@ -598,9 +599,14 @@ namespace MileRa
             BitTiming dataTiming = BitrateTools.GetBitrateFromIndex(false, ComboBoxData.SelectedIndex);
             ProgrammingDevice device = (ProgrammingDevice)ComboBoxDevice.SelectedItem;
             // The text box holds megahertz but the connection string gets hertz, e.g. "80" becomes
-            // 80000000. int.Parse throws on empty or non-numeric text, and values above 2147
-            // overflow int.
-            int kernelClockMHz = 1000000 * int.Parse(TextBoxKernelClockMHz.Text);
+            // 80000000.
+            if (!int.TryParse(TextBoxKernelClockMHz.Text, out int kernelClockMHz) || Math.Abs((long)kernelClockMHz) > int.MaxValue / 1000000)
+            {
+                MessageBoxTools.ShowWarning("Start update", "Failed to parse kernel clock.");
+                return;
+            }
+
+            kernelClockMHz *= 1000000;
             bool fd = this.CheckBoxFd.IsChecked.GetValueOrDefault();
             bool brs = this.CheckBoxBrs.IsChecked.GetValueOrDefault();
             bool verifyOnly = this.CheckBoxVerify.IsChecked.GetValueOrDefault();

@@ -1,3 +1,4 @@
+using System;
 using RENDANOR.CMMxCH.Shared.Base;
 using Xunit;
 
@@ -61,6 +62,10 @@ namespace RENDANOR.Tests
             var converted = IsoTpConfigurationGrid.Convert(read);
             Assert.Equal(0x18DA10F1u, converted.LocalId);
             Assert.Equal(1, converted.LocalIdIsExtended);
+
+            var unparsed = IsoTpConfigurationGrid.Deserialize(IsoTpConfigurationGrid.Serialize(new IsoTpConfigurationGrid { LocalId = "0x1C3", RemoteId = "12g", CylicLegacyId = "7" }));
+            Assert.Equal("12g", unparsed.RemoteId);
+            Assert.Throws<FormatException>(() => IsoTpConfigurationGrid.Convert(unparsed));
 
             var fallback = IsoTpConfigurationGrid.Deserialize(text.Replace("remoteIdIsExtended=False", "remoteIdIsExtended=maybe"));
             Assert.False(fallback.Result);

@@ -40,15 +40,14 @@ namespace RENDANOR.CMMxCH.Shared.Base
         public static string Serialize(IsoTpConfigurationGrid isoTpConfigurationGrid)
         {
             UInt32 localId;
-            // The parse result is ignored, so identifier text that fails to parse is sent as
-            // whatever localId holds.
-            TextParser.ToUint(isoTpConfigurationGrid.LocalId, out localId);
+            // Identifier text that fails to parse is kept as it stands, so Convert reports it.
+            string localIdText = TextParser.ToUint(isoTpConfigurationGrid.LocalId, out localId) ? string.Format("0x{0:X}", localId) : isoTpConfigurationGrid.LocalId;
             UInt32 remoteId;
-            TextParser.ToUint(isoTpConfigurationGrid.RemoteId, out remoteId);
+            string remoteIdText = TextParser.ToUint(isoTpConfigurationGrid.RemoteId, out remoteId) ? string.Format("0x{0:X}", remoteId) : isoTpConfigurationGrid.RemoteId;
             UInt32 cyclicLegacyId;
-            TextParser.ToUint(isoTpConfigurationGrid.CylicLegacyId, out cyclicLegacyId);
+            string cyclicLegacyIdText = TextParser.ToUint(isoTpConfigurationGrid.CylicLegacyId, out cyclicLegacyId) ? string.Format("0x{0:X}", cyclicLegacyId) : isoTpConfigurationGrid.CylicLegacyId;
             // Identifiers are written again as hex, e.g. "0x1c3" comes out as "localId=0x1C3".
-            return string.Format("localIdIsExtended={0}; localId=0x{1:X}; remoteIdIsExtended={2}; remoteId=0x{3:X}; cyclicLegacyEnabled={4}; cyclicLegacyIdIsExtended={5}; cylicLegacyId=0x{6:X}", isoTpConfigurationGrid.LocalIdIsExtended, localId, isoTpConfigurationGrid.RemoteIdIsExtended, remoteId, isoTpConfigurationGrid.CyclicLegacyEnabled, isoTpConfigurationGrid.CyclicLegacyIdIsExtended, cyclicLegacyId);
+            return string.Format("localIdIsExtended={0}; localId={1}; remoteIdIsExtended={2}; remoteId={3}; cyclicLegacyEnabled={4}; cyclicLegacyIdIsExtended={5}; cylicLegacyId={6}", isoTpConfigurationGrid.LocalIdIsExtended, localIdText, isoTpConfigurationGrid.RemoteIdIsExtended, remoteIdText, isoTpConfigurationGrid.CyclicLegacyEnabled, isoTpConfigurationGrid.CyclicLegacyIdIsExtended, cyclicLegacyIdText);
         }
 
 
@@ -107,11 +106,12 @@ namespace RENDANOR.CMMxCH.Shared.Base
         public static IsoTpConfiguration Convert(IsoTpConfigurationGrid isoTpConfigurationGrid)
         {
             UInt32 localId;
-            TextParser.ToUint(isoTpConfigurationGrid.LocalId, out localId);
             UInt32 remoteId;
-            TextParser.ToUint(isoTpConfigurationGrid.RemoteId, out remoteId);
             UInt32 cyclicLegacyId;
-            TextParser.ToUint(isoTpConfigurationGrid.CylicLegacyId, out cyclicLegacyId);
+            if (!TextParser.ToUint(isoTpConfigurationGrid.LocalId, out localId) || !TextParser.ToUint(isoTpConfigurationGrid.RemoteId, out remoteId) || !TextParser.ToUint(isoTpConfigurationGrid.CylicLegacyId, out cyclicLegacyId))
+            {
+                throw new FormatException("Failed to parse ISOTP identifier.");
+            }
             IsoTpConfiguration isoTpConfiguration = new IsoTpConfiguration
             {
                 LocalId = localId,

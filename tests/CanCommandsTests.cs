@@ -53,8 +53,11 @@ namespace RENDANOR.Tests
             CommandsMicrocontroller.SetCanTransceiverState(Comm, Uc, C2, true);
             Assert.Equal(new byte[] { 5 }, Assert.Single(Read(C2)).Data);
 
-            // The filter passes only its identifier; clearing the buffer empties the FIFO.
-            CommandsMicrocontroller.SetCanFilter(Comm, Uc, new CanFilter(C2, 0x100u, 0x1FFFFFFFu));
+            // The filter passes only its identifiers, and fourteen 29-bit pairs fit one controller;
+            // clearing the buffer empties the FIFO.
+            var filter = new CanFilter(C2, 0x100u, 0x1FFFFFFFu);
+            for (uint i = 1; i < 14; i++) filter.CanOnboard32BitMask.AddRange(new[] { 0x300u + i, 0x1FFFFFFFu });
+            CommandsMicrocontroller.SetCanFilter(Comm, Uc, filter);
             CommandsMicrocontroller.SendCanMessage(Comm, Uc, new List<CanFdMessage> { new CanFdMessage(C1, true, 0x100, new byte[] { 7 }), new CanFdMessage(C1, true, 0x101, new byte[] { 8 }) });
             CommandsMicrocontroller.ClearCanTxRxBuffer(Comm, Uc, C2, false, true, false);
             CommandsMicrocontroller.RestoreFifoDefaultBehaviour(Comm, Uc, C2);

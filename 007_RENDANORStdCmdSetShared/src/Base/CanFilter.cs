@@ -385,8 +385,8 @@ namespace RENDANOR.StdCmdSet.Shared.Base
                 throw new ArgumentException("List configuration invalid.");
 
             // check if number of items per CAN controller exceed maximum number
-            if (CalculateTotal(sizes[0], sizes[1], sizes[2], sizes[3]) > maximumUsableRegisters ||
-                CalculateTotal(sizes[4], sizes[5], sizes[6], sizes[7]) > maximumUsableRegisters)
+            if (CalculateTotal(sizes[0] / 2, sizes[1], sizes[2] / 2, sizes[3]) > maximumUsableRegisters ||
+                CalculateTotal(sizes[4] / 2, sizes[5], sizes[6] / 2, sizes[7]) > maximumUsableRegisters)
                 throw new ArgumentException(string.Format("Number of usable filter registers per CAN controller is limited to {0}.", maximumUsableRegisters));
 
             // calculate register/list entires
@@ -491,9 +491,9 @@ namespace RENDANOR.StdCmdSet.Shared.Base
 
         private static int CalculateTotal(int extendedMask, int extendedList, int standardMask, int standardList)
         {
-            // Weights are per element: a 29-bit mask element costs 4, a 29-bit list entry 2, an
-            // 11-bit mask element 2, an 11-bit list entry 1. Example: 2 + 3 + 2 + 5 elements gives
-            // 8 + 6 + 4 + 5 = 23 of 56.
+            // Masks are counted in filter/mask pairs: a 29-bit pair costs 4, a 29-bit list entry 2,
+            // an 11-bit pair 2, an 11-bit list entry 1. Example: 1 + 3 + 1 + 5 gives
+            // 4 + 6 + 2 + 5 = 17 of 56.
             return (4 * extendedMask) + (2 * extendedList) + (2 * standardMask) + standardList;
         }
 

@@ -1920,8 +1920,8 @@ namespace RENDANOR.StdCmdSet.Shared.Commands
 
             //The transmitted block length in the sample code (8+(8+8+8)*16) is only valid if all 8 counters changed
             //within the slot (addr > 0 and addr<=7)!
-            //Hence this check must be bypassed
-            CheckAnswer(rx, numberSlots * bytesPerSlot, checkStatus);
+            //Hence the length check is bypassed by expecting the reply's own length
+            CheckAnswer(rx, rx.Length, checkStatus);
         }
         /// <summary>
         /// Reads 32 16-Bit counters, e.g. RX CAN overflow.

@@ -2,9 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
 using RENDANOR.StdCmdSet.Shared.Base;
 using RENDANOR.StdCmdSet.Shared.Commands;
+using RENDANOR.StdCmdSet.Shared.Communication;
 using Xunit;
 
 namespace RENDANOR.Tests
@@ -229,6 +234,71 @@ namespace RENDANOR.Tests
             Assert.Null(info.VariantText);
             Assert.Equal(0x21, info.HardwareRevision);
             Assert.Equal("List length mismatch (a=2001 b=1) (status 0xE1).", Assert.Throws<FormatException>(() => CommandsMicrocontroller.Mirror(Comm, Uc, 2000, false)).Message);
+        }
+
+        [Fact]
+        public void FailedConnectsLeaveNoLinkBehind()
+        {
+            // On 127.0.0.2 only a MesSy fallback system port listens; it hands out data port
+            // 50002, where nothing listens.
+            var systemPort = new TcpListener(IPAddress.Parse("127.0.0.2"), 50065);
+            systemPort.Start();
+            try
+            {
+                var accepted = systemPort.AcceptTcpClientAsync();
+                var mesSy = new CommunicationMesSy();
+                var connect = Task.Run(() => mesSy.Connect("127.0.0.2 -1 1 0 FALSE"));
+                Assert.True(accepted.Wait(5000));
+                using (var client = accepted.Result)
+                {
+                    client.GetStream().ReadExactly(new byte[18]);
+                    client.GetStream().Write(new byte[] { 0, 0, 0, 25, 0, 0, 0, 1, 0xC3, 0x52, 0, 0, 0, 1, 0, 0, 0, 0, 0, 0, 0, 1 }.Concat(Encoding.ASCII.GetBytes("V1.0.0 ")).ToArray());
+                    Assert.Throws<TimeoutException>(() => connect.GetAwaiter().GetResult());
+                }
+                var canny = new CommunicationCANny();
+                Assert.ThrowsAny<Exception>(() => canny.Connect("127.0.0.2 1000"));
+
+                foreach (var comm in new ICommunication[] { mesSy, canny })
+                {
+                    comm.Connect(comm == mesSy ? "127.0.0.1 -1 1 0 FALSE" : "127.0.0.1 1000");
+                    CommandsMicrocontroller.ReadSystemInfo(comm, Uc, false, out SystemInformation info);
+                    comm.Disconnect();
+                }
+            }
+            finally
+            {
+                systemPort.Stop();
+            }
+        }
+
+        [Fact]
+        public void GatewayReplyArrivingInPiecesIsReadWhole()
+        {
+            var gateway = new TcpListener(IPAddress.Parse("127.0.0.2"), 65000);
+            gateway.Start();
+            try
+            {
+                var canny = new CommunicationCANny();
+                canny.Connect("127.0.0.2 1000");
+                using (var peer = gateway.AcceptTcpClient())
+                {
+                    var replying = Task.Run(() =>
+                    {
+                        peer.GetStream().ReadExactly(new byte[5]);
+                        peer.GetStream().Write(new byte[] { (byte)'f', (byte)'d', 0, 4, 1, 2 });
+                        Thread.Sleep(100);
+                        peer.GetStream().Write(new byte[] { 3, 4 });
+                    });
+                    canny.SendReceive(new List<byte> { 0xB2 }, out byte[] reply);
+                    replying.Wait();
+                    Assert.Equal(new byte[] { 1, 2, 3, 4 }, reply);
+                }
+                canny.Disconnect();
+            }
+            finally
+            {
+                gateway.Stop();
+            }
         }
     }
 }

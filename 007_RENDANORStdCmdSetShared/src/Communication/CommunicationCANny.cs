@@ -35,9 +35,18 @@ namespace RENDANOR.StdCmdSet.Shared.Communication
             const int tcpPort = 65000;
 
             TcpSocket = new TcpClient { NoDelay = true };
-            if (!TcpSocket.ConnectAsync(rockyIp, tcpPort).Wait(tcpTimeout))
+            try
             {
-                throw new TimeoutException($"TCP connection timeout to {rockyIp}:{tcpPort}.");
+                if (!TcpSocket.ConnectAsync(rockyIp, tcpPort).Wait(tcpTimeout))
+                {
+                    throw new TimeoutException($"TCP connection timeout to {rockyIp}:{tcpPort}.");
+                }
+            }
+            catch
+            {
+                // A failed connect leaves no socket behind, so Connect can be tried again.
+                Disconnect();
+                throw;
             }
             TcpStream = TcpSocket.GetStream();
 
@@ -96,7 +105,13 @@ namespace RENDANOR.StdCmdSet.Shared.Communication
             ushort dataToBeReceived = BigEndianBitConverter.ToUInt16(packet, 2);
             packet = new byte[dataToBeReceived];
 
-            TcpStream.Read(packet, 0, packet.Length);
+            // The payload may arrive in several segments.
+            for (int received = 0, count; received < packet.Length; received += count)
+            {
+                count = TcpStream.Read(packet, received, packet.Length - received);
+                if (count == 0)
+                    throw new FormatException("Connection closed before the data was received.");
+            }
 
             rxData = packet.ToArray();
         }

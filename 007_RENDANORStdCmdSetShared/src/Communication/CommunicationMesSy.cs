@@ -168,7 +168,7 @@ namespace RENDANOR.StdCmdSet.Shared.Communication
             tempSock.SendTimeout = tcpTimeout;
             tempSock.ReceiveTimeout = tcpTimeout;
 
-            if (!tempSock.ConnectAsync(sbRioIp, communicationPort).Wait(tcpTimeout) && !tempSock.ConnectAsync(sbRioIp, communicationPort + 1).Wait(tcpTimeout))
+            if (!WaitConnect(tempSock, sbRioIp, communicationPort, tcpTimeout) && !WaitConnect(tempSock = new TcpClient { SendTimeout = tcpTimeout, ReceiveTimeout = tcpTimeout }, sbRioIp, communicationPort + 1, tcpTimeout))
             {
                 throw new InvalidOperationException(string.Format(
                     $"Failed to open system ports 0x{communicationPort.ToString("X4")}/0x{(communicationPort + 1).ToString("X4")})."));
@@ -230,13 +230,33 @@ namespace RENDANOR.StdCmdSet.Shared.Communication
             TcpSocket.ReceiveTimeout = tcpTimeout;
             TcpSocket.NoDelay = true;
 
-            if (!TcpSocket.ConnectAsync(sbRioIp, firstPort).Wait(tcpTimeout))
+            if (!WaitConnect(TcpSocket, sbRioIp, firstPort, tcpTimeout))
             {
+                TcpSocket = null;
                 throw new TimeoutException(string.Format($"TCP connection timeout to {sbRioIp}:{firstPort}."));
             }
             TcpStream = TcpSocket.GetStream();
 
             return firstPort;
+        }
+
+        /// <summary>
+        /// A port that refuses or does not answer in time leaves its client closed, so the caller
+        /// takes a new client for the next try.
+        /// </summary>
+        private static bool WaitConnect(TcpClient client, string ip, int port, int timeout)
+        {
+            try
+            {
+                if (client.ConnectAsync(ip, port).Wait(timeout))
+                    return true;
+            }
+            catch (AggregateException)
+            {
+            }
+
+            client.Close();
+            return false;
         }
 
         private int ParseErrorCluster(string command, byte[] rxData, int index)

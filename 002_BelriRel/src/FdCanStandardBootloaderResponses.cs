@@ -23,7 +23,7 @@ namespace BelriRel
             uint status = CheckLengthAndStatus(responseFromNode);
 
             // Extract flash memory offset (address where first memory page begins)
-            int majorVersionNumber = (int)(status & 0xFF000000) >> 24;
+            int majorVersionNumber = (int)((status & 0xFF000000) >> 24);
             int minorVersionNumber = (int)((status & 0x00FF0000) >> 16);
             // Only bits 8 to 15 are taken, so the offset ranges from 0 to 255.
             uint flashOffset = (status & 0x0000FF00) >> 8;
@@ -78,7 +78,7 @@ namespace BelriRel
                 {
                     // Wait for the firmware to do its initialization before
                     // sending a new command
-                    delayTimeInMs = (int)delayTime;
+                    delayTimeInMs = (int)Math.Min(delayTime, int.MaxValue);
                 }
             }
 

@@ -1189,6 +1189,7 @@ namespace RENDANOR.CMMxCH
             catch (Exception ex)
             {
                 MessageBoxTools.ShowException(ex, logException: true);
+                return;
             }
             finally
             {

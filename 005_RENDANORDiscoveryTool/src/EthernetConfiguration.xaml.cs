@@ -147,7 +147,7 @@ namespace RENDANOR.DiscoveryTool
 
             // validate IPv4 address
             IPAddress ip;
-            if (!IPAddress.TryParse(TextBoxNewIp.Text, out ip))
+            if (!IPAddress.TryParse(TextBoxNewIp.Text, out ip) || ip.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
             {
                 MessageBoxTools.ShowWarning("Ethernet settings", "Failed to parse new IPv4 address.");
                 return;
@@ -155,7 +155,7 @@ namespace RENDANOR.DiscoveryTool
 
             // validate subnet mask
             IPAddress subnet;
-            if (!IPAddress.TryParse(TextBoxNewSubnetMask.Text, out subnet))
+            if (!IPAddress.TryParse(TextBoxNewSubnetMask.Text, out subnet) || subnet.AddressFamily != System.Net.Sockets.AddressFamily.InterNetwork)
             {
                 MessageBoxTools.ShowWarning("Ethernet settings", "Failed to parse new subnet mask.");
                 return;
@@ -163,8 +163,7 @@ namespace RENDANOR.DiscoveryTool
 
             // store IPv4 address in file content
             var ipBytes = ip.GetAddressBytes();
-            // GetAddressBytes returns 4 bytes for IPv4 but 16 for IPv6. Only the first 4 bytes are
-            // copied.
+            // Only IPv4 addresses pass the checks above, so GetAddressBytes returns 4 bytes.
             for (var cnt = 0; cnt < 4; cnt++) FileContent[4 + cnt] = ipBytes[cnt];
 
             // store subnet mask in file content

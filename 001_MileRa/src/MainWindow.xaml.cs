@@ -81,36 +81,32 @@ namespace MileRa
             }
 
             // Available accents and themes
-            string[] accentsFirst = new[] { "Red", "Green", "Blue", "Purple", "Orange", "Lime", "Emerald", "Teal", "Cyan", "Cobalt", "Indigo", "Violet", "Pink", "Magenta", "Crimson", "Amber", "Yellow", "Brown", "Olive", "Steel", "Mauve", "Taupe", "Sienna" };
-            string[] themesFirst = new[] { "Light", "Dark" };
+            string[] accents = new[] { "Red", "Green", "Blue", "Purple", "Orange", "Lime", "Emerald", "Teal", "Cyan", "Cobalt", "Indigo", "Violet", "Pink", "Magenta", "Crimson", "Amber", "Yellow", "Brown", "Olive", "Steel", "Mauve", "Taupe", "Sienna" };
+            string[] themes = new[] { "Light", "Dark" };
 
-            foreach (var a in accentsFirst)
+            foreach (var a in accents)
             {
                 ComboBoxAccent.Items.Add(a);
             }
 
-            foreach (var t in themesFirst)
+            foreach (var t in themes)
             {
                 ComboBoxTheme.Items.Add(t);
             }
 
             // Style
             string accent = Properties.Settings.Default.Accent;
+            // A saved accent that is not in the list, such as an empty one on first start,
+            // falls back to Cobalt.
+            if (!accents.Contains(accent))
             {
-                // A saved accent that is not in the list, such as an empty one on first start,
-                // falls back to Cobalt.
-                if (!accentsFirst.Contains(accent))
-                {
-                    accent = accentsFirst[9]; // Cobalt
-                }
+                accent = accents[9]; // Cobalt
             }
 
             string theme = Properties.Settings.Default.Theme;
+            if (!themes.Contains(theme))
             {
-                if (!themesFirst.Contains(theme))
-                {
-                    theme = themesFirst[1]; // Dark
-                }
+                theme = themes[1]; // Dark
             }
 
             ComboBoxAccent.SelectedItem = accent;
@@ -164,20 +160,20 @@ namespace MileRa
             {
                 // Only "key=value" arguments are used. Others, including the executable path, are
                 // skipped, as is any value containing a second '='.
-                string[] t = arg.Split('=');
-                if (t.Length == 2)
+                string[] keyValue = arg.Split('=');
+                if (keyValue.Length == 2)
                 {
-                    string t1 = t[1].Trim();
-                    switch (t[0].Trim())
+                    string value = keyValue[1].Trim();
+                    switch (keyValue[0].Trim())
                     {
                         case "style":
-                            string[] t1_splitted = t1.Split('.');
-                            theme = t1_splitted[0];
+                            string[] styleParts = value.Split('.');
+                            theme = styleParts[0];
                             // A style without a dot gives an empty accent, which fails the check
                             // below so the style stays as it was.
-                            accent = t1_splitted.Length > 1 ? t1_splitted[1] : string.Empty;
+                            accent = styleParts.Length > 1 ? styleParts[1] : string.Empty;
 
-                            if (accentsFirst.Contains(accent) && themesFirst.Contains(theme))
+                            if (accents.Contains(accent) && themes.Contains(theme))
                             {
                                 UpdateStyle(accent, theme);
                             }
@@ -185,24 +181,24 @@ namespace MileRa
                             break;
                         case "preset":
                             {
-                                ApplyPreset(t1);
+                                ApplyPreset(value);
                                 break;
                             }
                         case "ipOrHandle":
                             {
-                                TextBoxIpOrHandle.Text = t1;
+                                TextBoxIpOrHandle.Text = value;
                                 break;
                             }
                         case "controllerIndex":
                             {
-                                TextBoxControllerIndex.Text = t1;
+                                TextBoxControllerIndex.Text = value;
                                 break;
                             }
                         case "status":
                             {
                                 // Underscores stand for spaces so a status message can be passed
                                 // as one argument without quotes.
-                                UpdateStatus(t1.Replace('_', ' '));
+                                UpdateStatus(value.Replace('_', ' '));
                                 break;
                             }
                     }
@@ -298,17 +294,16 @@ namespace MileRa
 
             // Write description of selected bootloader to preset file
             string description = string.Empty;
-            {
-                // On a parse failure no preset is produced and the caller skips the file write.
-                // The warning is shown inside ReadProjectSettings.
-                if (!ReadProjectSettings(out bool startCustomBootloader, out Identifier identifier, out uint startAddress, out string moduleId))
-                {
-                    return false;
-                }
 
-                preset = new Preset(startCustomBootloader, communicationSettings, description, identifier, moduleId, startAddress);
-                return true;
+            // On a parse failure no preset is produced and the caller skips the file write.
+            // The warning is shown inside ReadProjectSettings.
+            if (!ReadProjectSettings(out bool startCustomBootloader, out Identifier identifier, out uint startAddress, out string moduleId))
+            {
+                return false;
             }
+
+            preset = new Preset(startCustomBootloader, communicationSettings, description, identifier, moduleId, startAddress);
+            return true;
         }
 
         private bool ReadProjectSettings(out bool startCustomBootloader, out Identifier identifier, out uint startAddress, out string moduleId)
@@ -319,18 +314,18 @@ namespace MileRa
             startCustomBootloader = CheckBoxStartCustomBootloader.IsChecked.GetValueOrDefault();
 
             bool rxGlobalEnable = CheckBoxRxGlobalEnable.IsChecked.GetValueOrDefault();
-            bool flag = GetRxRange(out bool rxRangeIsIsExtended, out uint rangeMinimumId, out uint rangeMaximumId);
+            bool rxRangeParsed = GetRxRange(out bool rxRangeIsExtendedId, out uint rangeMinimumId, out uint rangeMaximumId);
             bool txIsExtendedId = CheckBoxTxIsExtendedId.IsChecked.GetValueOrDefault();
-            bool flag2 = TextParser.ToUint(TextBoxTxId.Text, out uint txId);
+            bool txIdParsed = TextParser.ToUint(TextBoxTxId.Text, out uint txId);
 
             // The non-short-circuit & makes every parse run, so all out values are assigned. The
             // warning is shown once if any of the three failed.
-            if (!(flag & flag2 & TextParser.ToUint(TextBoxEepromStartAddress.Text, out startAddress)))
+            if (!(rxRangeParsed & txIdParsed & TextParser.ToUint(TextBoxEepromStartAddress.Text, out startAddress)))
             {
                 MessageBoxTools.ShowWarning("Read project settings", "Failed to parse identifier/start address.");
                 return false;
             }
-            identifier = new Identifier(rxGlobalEnable, rxRangeIsIsExtended, rangeMinimumId, rangeMaximumId, txIsExtendedId, txId);
+            identifier = new Identifier(rxGlobalEnable, rxRangeIsExtendedId, rangeMinimumId, rangeMaximumId, txIsExtendedId, txId);
             moduleId = TextBoxModuleId.Text.Trim();
             return true;
         }
@@ -389,15 +384,15 @@ namespace MileRa
         {
             try
             {
-                var ChannelsInfo = PcanTools.GetAvailablePlugAndPlayDevices();
-                if (ChannelsInfo.Count < 1)
+                var channelsInfo = PcanTools.GetAvailablePlugAndPlayDevices();
+                if (channelsInfo.Count < 1)
                 {
                     MessageBoxTools.ShowWarning("PCAN handles", "No devices found.");
                     return;
                 }
 
                 string text = string.Empty;
-                foreach (var item in ChannelsInfo)
+                foreach (var item in channelsInfo)
                 {
                     text += PcanTools.FormatChannelName(item) + Environment.NewLine;
                 }
@@ -527,12 +522,12 @@ namespace MileRa
             ApplyPreset(Presets.CmmMm, false);
         }
 
-        private void MenuItemPresteSelftestBackplaneClassic_Click(object sender, RoutedEventArgs e)
+        private void MenuItemPresetSelftestBackplaneClassic_Click(object sender, RoutedEventArgs e)
         {
             ApplyPreset(Presets.SelftestBackplaneClassic, false);
         }
 
-        private void MenuItemPresteSelftestBackplaneFd_Click(object sender, RoutedEventArgs e)
+        private void MenuItemPresetSelftestBackplaneFd_Click(object sender, RoutedEventArgs e)
         {
             ApplyPreset(Presets.SelftestBackplaneFd, false);
         }
@@ -795,14 +790,7 @@ namespace MileRa
 
         private void LockUnlockControls(bool enabled)
         {
-            // The lambda returns a value only so that Dispatcher.Invoke can resolve to an
-            // overload; the return value is not used.
-            Dispatcher.Invoke(() =>
-            {
-                var curser = enabled ? null : Cursors.Wait;
-                Mouse.OverrideCursor = curser;
-                return curser;
-            });
+            Dispatcher.Invoke(() => Mouse.OverrideCursor = enabled ? null : Cursors.Wait);
             Dispatcher.Invoke(() => GroupBoxProgrammingDevice.IsEnabled = enabled);
             Dispatcher.Invoke(() => GroupBoxLog.IsEnabled = enabled);
             Dispatcher.Invoke(() => GroupBoxProject.IsEnabled = enabled);

@@ -9,7 +9,7 @@ using System.Windows.Input;
 namespace MileRa
 {
     /// <summary>
-    /// SelectWindow.xaml の相互作用ロジック
+    /// Interaction logic for SelectWindow.xaml
     /// </summary>
     public partial class SelectWindow : MetroWindow
     {

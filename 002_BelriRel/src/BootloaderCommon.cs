@@ -91,26 +91,26 @@ namespace BelriRel
             versionMinor = -1;
 
             // userText = V1.0 HW3p06 2020-07-31 12:10:06
-            string[] split = userText.Split(' ');
+            string[] fields = userText.Split(' ');
             // At least three space-separated fields are required, although only the first one is
             // read.
-            if (split.Length < 3)
+            if (fields.Length < 3)
             {
                 return false;
             }
 
             // V1.0
-            string[] split2 = split[0].Replace("V", string.Empty).Split('.');
+            string[] versionParts = fields[0].Replace("V", string.Empty).Split('.');
             // Replace drops every 'V'. For example, 'V1.0' gives major 1 and minor 0, while
             // 'V1.0.2' or 'V1' fails.
-            if (split2.Length != 2)
+            if (versionParts.Length != 2)
             {
                 return false;
             }
 
             // The non-short-circuit & runs both parses even when the first fails, so a part that
             // fails to parse reads 0, not -1.
-            return int.TryParse(split2[0], out versionMajor) & int.TryParse(split2[1], out versionMinor);
+            return int.TryParse(versionParts[0], out versionMajor) & int.TryParse(versionParts[1], out versionMinor);
         }
 
         /// <summary>

@@ -100,12 +100,12 @@ namespace BelriRel
     public void ConfigureFilter(bool enableAll)
     {
       // Controller 0 is coded as 1 and any other controller as 2; bit 0x80 clears "enable all".
-      byte fd = (FdCanController == CanController.Can1External) ? (byte)1 : (byte)2;
+      byte filterControl = (FdCanController == CanController.Can1External) ? (byte)1 : (byte)2;
       if (!enableAll)
       {
-        fd |= 0x80;
+        filterControl |= 0x80;
       }
-      CommandsMicrocontroller.Debug(EthComm, Microcontroller, 0xE2, new byte[] { fd });
+      CommandsMicrocontroller.Debug(EthComm, Microcontroller, 0xE2, new byte[] { filterControl });
     }
 
     public void ConfigureFilter(bool isExtendedId, uint rangeMin, uint rangeMax)

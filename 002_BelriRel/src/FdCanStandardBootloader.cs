@@ -1,4 +1,3 @@
-using BelriRel;
 using RENDANOR.masp1.Shared;
 using System;
 using System.Collections.Generic;
@@ -69,13 +68,13 @@ namespace BelriRel
       // front of the remaining keys, so a failure on one target throws and skips all later ones.
       if (isMultiple)
       {
-        string cs = RemoveKeyValuePair(RemoveKeyValuePair(connection, "controllerIndex"), "ip");
+        string remainingKeys = RemoveKeyValuePair(RemoveKeyValuePair(connection, "controllerIndex"), "ip");
         foreach (string ipAddress in ips)
         {
           foreach (string controllerIndex in contrIndices)
           {
             PublishMessage("---- " + ipAddress + "/" + controllerIndex + " ----");
-            string connectionSingle = "ip=" + ipAddress + "; controllerIndex=" + controllerIndex + "; " + cs;
+            string connectionSingle = "ip=" + ipAddress + "; controllerIndex=" + controllerIndex + "; " + remainingKeys;
             Update(device, identifier, moduleId, connectionSingle, nominalTiming, dataTiming, flashImage);
           }
         }
@@ -95,7 +94,7 @@ namespace BelriRel
       BootloaderCommon.LogDeviceConfigurationAndIdentifiers(BootloaderType.FDCANStdBl, device, identifier, connection, nominalTiming, dataTiming, flashImage);
 
       // The returned text is later parsed for the expected application version.
-      string fuserText = BootloaderCommon.CheckModuleId(moduleId, flashImage);
+      string userText = BootloaderCommon.CheckModuleId(moduleId, flashImage);
 
       var commands = new FdCanStandardBootloaderCommands();
       var responses = new FdCanStandardBootloaderResponses();
@@ -136,9 +135,8 @@ namespace BelriRel
         while (comm.ReadMessage(out rxMessage))
         { }
 
-        List<NodeInfo> nodes = new List<NodeInfo>();
         PublishMessage("Detect nodes...");
-        nodes = DetectNodes(comm, commands, responses, identifier);
+        List<NodeInfo> nodes = DetectNodes(comm, commands, responses, identifier);
         if (nodes.Count < 1)
         {
           throw new BootloaderException("No nodes detected.");
@@ -147,21 +145,21 @@ namespace BelriRel
         int i = 0;
         foreach (var node in nodes)
         {
-          string s = string.Format("Node {0}/{1} at 0x{2:X8} ({3})", ++i, nodes.Count, node.Id, BootloaderCommon.BoolToIdentifier(node.IsExtendedId));
+          string line = string.Format("Node {0}/{1} at 0x{2:X8} ({3})", ++i, nodes.Count, node.Id, BootloaderCommon.BoolToIdentifier(node.IsExtendedId));
           if (node.FirmwareVersionMajor > 0 || node.FirmwareVersionMinor > 0)
           {
-            s += string.Format(" (APP V{0}.{1}) (Bootloader", node.FirmwareVersionMajor, node.FirmwareVersionMinor);
+            line += string.Format(" (APP V{0}.{1}) (Bootloader", node.FirmwareVersionMajor, node.FirmwareVersionMinor);
             if (!node.Bootloader)
             {
-              s += " NOT";
+              line += " NOT";
             }
-            s += " active)";
+            line += " active)";
           }
           if (node.FlashOffset > 0)
           {
-            s += string.Format(" (0x{0:X8})", node.FlashOffset);
+            line += string.Format(" (0x{0:X8})", node.FlashOffset);
           }
-          PublishMessage(s);
+          PublishMessage(line);
         }
         var nodesDictionary = BootloaderCommon.BuildDictionaryFromNodes(nodes);
 
@@ -190,7 +188,7 @@ namespace BelriRel
             }
           }
 
-          DateTime t = DateTime.Now;
+          DateTime start = DateTime.Now;
           PublishMessage("Write and verify...");
           int percent;
           int lastPercentPublished = -1;
@@ -214,8 +212,8 @@ namespace BelriRel
               lastPercentPublished = percent;
             }
           }
-          double s = DateTime.Now.Subtract(t).TotalSeconds;
-          PublishMessage(string.Format("Transfer rate [KiB/s]: {0:F1}", ((double)length / 1024.0) / s));
+          double seconds = DateTime.Now.Subtract(start).TotalSeconds;
+          PublishMessage(string.Format("Transfer rate [KiB/s]: {0:F1}", (length / 1024.0) / seconds));
 
           // A reset would leave the bootloader, so it is skipped when the custom bootloader must
           // still be started by command.
@@ -233,21 +231,21 @@ namespace BelriRel
         }
         else
         {
-          int blMajor;
-          int blMinor;
+          int versionMajor;
+          int versionMinor;
           // If the expected version cannot be parsed the run still ends as successful, with only a
           // message.
-          if (BootloaderCommon.ParseUserText(fuserText, out blMajor, out blMinor))
+          if (BootloaderCommon.ParseUserText(userText, out versionMajor, out versionMinor))
           {
-            int cntDeviceWithWrongVersion = VerifyApplicationVersion(comm, commands, responses, identifier, nodesDictionary, blMajor, blMinor);
+            int cntDeviceWithWrongVersion = VerifyApplicationVersion(comm, commands, responses, identifier, nodesDictionary, versionMajor, versionMinor);
             if (cntDeviceWithWrongVersion == 0)
             {
-              PublishMessage(string.Format("Application version (V{0}.{1}) successfully verified for all nodes.", blMajor, blMinor));
+              PublishMessage(string.Format("Application version (V{0}.{1}) successfully verified for all nodes.", versionMajor, versionMinor));
             }
             else
             {
-              string stg = cntDeviceWithWrongVersion == 1 ? "node" : "nodes";
-              throw new BootloaderException(string.Format("Failed to verify application version for {0} {1}.", cntDeviceWithWrongVersion, stg));
+              string nodeWord = cntDeviceWithWrongVersion == 1 ? "node" : "nodes";
+              throw new BootloaderException(string.Format("Failed to verify application version for {0} {1}.", cntDeviceWithWrongVersion, nodeWord));
             }
           }
           else
@@ -284,10 +282,10 @@ namespace BelriRel
       comm.WriteMessage(BootloaderCommon.BuildMessage(commands.QueryEraseStatus(), identifier));
 
       List<NodeInfo> list = new List<NodeInfo>();
-      DateTime t = DateTime.Now;
+      DateTime start = DateTime.Now;
       FdCanMessage rxMessage;
       NodeInfo nodeInfo;
-      while (DateTime.Now.Subtract(t).TotalMilliseconds < 200)
+      while (DateTime.Now.Subtract(start).TotalMilliseconds < 200)
       {
         if (comm.ReadMessage(out rxMessage))
         {
@@ -331,9 +329,9 @@ namespace BelriRel
       PublishMessage("Reset microcontroller(s)...");
       // Waits as long as the nodes report they need to finish the reset, so later traffic does not
       // reach a node that is still restarting.
-      int w = responses.ResetMicrocontroller(BootloaderTxRx.SendReceive(comm, commands.ResetMicrocontroller(), identifier, nodesDictionary, 200));
-      PublishMessage(string.Format("Wait {0} ms until reset is completed...", w));
-      Thread.Sleep(w);
+      int delayTimeInMs = responses.ResetMicrocontroller(BootloaderTxRx.SendReceive(comm, commands.ResetMicrocontroller(), identifier, nodesDictionary, 200));
+      PublishMessage(string.Format("Wait {0} ms until reset is completed...", delayTimeInMs));
+      Thread.Sleep(delayTimeInMs);
     }
 
     /// <summary>

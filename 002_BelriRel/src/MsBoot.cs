@@ -150,10 +150,10 @@ namespace BelriRel
 
                     // Splits the block into frames of at most rxMaxLength bytes. With rxMaxLength
                     // 8, a 1024-byte block takes 128 frames.
-                    for (int payloadindex = 0; payloadindex < currentByteCnt; payloadindex += currentPayloadLength)
+                    for (int payloadIndex = 0; payloadIndex < currentByteCnt; payloadIndex += currentPayloadLength)
                     {
                         // Determine length of current payload
-                        currentPayloadLength = currentByteCnt - payloadindex;
+                        currentPayloadLength = currentByteCnt - payloadIndex;
 
                         if (currentPayloadLength > rxMaxLength)
                         {
@@ -162,7 +162,7 @@ namespace BelriRel
 
                         // Data frames go out without waiting for a reply. Only the frame after the
                         // whole block is checked.
-                        BootloaderTxRx.Send(comm, commands.WriteData(flashImage.Data.Skip(totalBytesWritten + payloadindex).Take(currentPayloadLength).ToArray()), txIdentifier);
+                        BootloaderTxRx.Send(comm, commands.WriteData(flashImage.Data.Skip(totalBytesWritten + payloadIndex).Take(currentPayloadLength).ToArray()), txIdentifier);
                     }
 
                     // One acknowledgement is expected per node per block, and every node must
@@ -172,8 +172,7 @@ namespace BelriRel
                     totalBytesWritten += currentByteCnt;
                 }
 
-                var stopTime = DateTime.Now;
-                var duration = stopTime.Subtract(startTime).TotalSeconds;
+                var duration = DateTime.Now.Subtract(startTime).TotalSeconds;
                 Notifier.PublishMessage("Transfer rate [KiB/s]: " + (effectiveLength / 1024.0 / duration).ToString("F1"));
 
                 /*** Jump ***/
@@ -283,7 +282,7 @@ namespace BelriRel
             byte[] rstCommand = System.Text.Encoding.ASCII.GetBytes("RST!_");
             rstCommand[4] = 0xFF; // All nodes enter bootloader
 
-            var message = new FdCanMessage(isExtendedId: false, id: 0x400, dlc: (byte)rstCommand.Length, data: rstCommand);
+            var message = new FdCanMessage(isExtendedId: false, id: 0x400, dlc: rstCommand.Length, data: rstCommand);
                 
             comm.WriteMessage(message);
 

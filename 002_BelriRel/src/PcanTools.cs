@@ -9,12 +9,12 @@ namespace BelriRel
         {
             // The first call gets the channel count, and the second fills an array of that size.
             Check(PCANBasic.GetValue(PCANBasic.PCAN_NONEBUS, TPCANParameter.PCAN_ATTACHED_CHANNELS_COUNT, out uint channelCount, sizeof(uint)));
-            TPCANChannelInformation[] array = new TPCANChannelInformation[channelCount];
-            Check(PCANBasic.GetValue(PCANBasic.PCAN_NONEBUS, TPCANParameter.PCAN_ATTACHED_CHANNELS, array));
+            TPCANChannelInformation[] channels = new TPCANChannelInformation[channelCount];
+            Check(PCANBasic.GetValue(PCANBasic.PCAN_NONEBUS, TPCANParameter.PCAN_ATTACHED_CHANNELS, channels));
 
             var list = new List<TPCANChannelInformation>();
 
-            foreach (var info in array)
+            foreach (var info in channels)
             {
                 bool available = (info.channel_condition & PCANBasic.PCAN_CHANNEL_AVAILABLE) == PCANBasic.PCAN_CHANNEL_AVAILABLE;
                 bool occupied = (info.channel_condition & PCANBasic.PCAN_CHANNEL_OCCUPIED) == PCANBasic.PCAN_CHANNEL_OCCUPIED;
@@ -39,12 +39,12 @@ namespace BelriRel
             if (channelInfo.channel_handle < 0x100)
             {
                 deviceType = (TPCANDevice)((byte)(channelInfo.channel_handle >> 4));
-                channelNumber = (byte)((byte)channelInfo.channel_handle & 0x0F);
+                channelNumber = (byte)(channelInfo.channel_handle & 0x0F);
             }
             else
             {
                 deviceType = (TPCANDevice)(byte)(channelInfo.channel_handle >> 8);
-                channelNumber = (byte)((byte)channelInfo.channel_handle & 0xFF);
+                channelNumber = (byte)channelInfo.channel_handle;
             }
 
             string isFdCapable = ((channelInfo.device_features & PCANBasic.FEATURE_FD_CAPABLE) == PCANBasic.FEATURE_FD_CAPABLE) ? ":FD" : string.Empty;

@@ -170,12 +170,12 @@ namespace RENDANOR.CMMxCH
                 foreach (var item in themes)
                     ComboBoxTheme.Items.Add(item);
 
-                var style = Settings.Default.Accent;
+                var accent = Settings.Default.Accent;
 
                 // An unknown or missing stored accent falls back to accents[9], which is "Cobalt".
                 // An unknown theme falls back to "Dark".
-                if (!accents.Contains(style))
-                    style = accents[9];
+                if (!accents.Contains(accent))
+                    accent = accents[9];
 
                 var theme = Settings.Default.Theme;
 
@@ -184,7 +184,7 @@ namespace RENDANOR.CMMxCH
 
                 // Setting the selection raises SelectionChanged and with it UpdateStyle. The
                 // accent comes first, so its call returns early until the theme is also set.
-                ComboBoxAccent.SelectedItem = style;
+                ComboBoxAccent.SelectedItem = accent;
                 ComboBoxTheme.SelectedItem = theme;
             }
 
@@ -493,10 +493,8 @@ namespace RENDANOR.CMMxCH
             // on values above 255. With nothing selected the cast yields null and Split throws.
             // Every caller catches the exception.
             var parts = ((string)ComboBoxBoardAndChannel.SelectedItem).Split(new char[] { ',' });
-            var tempBoard = Regex.Replace(parts[0], "[^0-9]", "");
-            var tempChannel = Regex.Replace(parts[1], "[^0-9]", "");
-            board = byte.Parse(tempBoard);
-            channel = byte.Parse(tempChannel);
+            board = byte.Parse(Regex.Replace(parts[0], "[^0-9]", ""));
+            channel = byte.Parse(Regex.Replace(parts[1], "[^0-9]", ""));
         }
 
         #endregion
@@ -515,11 +513,11 @@ namespace RENDANOR.CMMxCH
 
                 GetSelectedBoardAndChannel(out byte selectedBoard, out byte selectedChannel);
 
-                Comm.ReadCyclicMessages(allSlots, out List<MessagePackerDataConverted> cmList);
+                Comm.ReadCyclicMessages(allSlots, out List<MessagePackerDataConverted> cyclicMessages);
 
                 var measuredValuesList = new List<BoardChannelMeasuredValues>();
 
-                foreach (var item in cmList)
+                foreach (var item in cyclicMessages)
                 {
                     Comm.GetBoardAndChannelBySlot(item.Slot, out int board, out int channel);
 
@@ -903,8 +901,7 @@ namespace RENDANOR.CMMxCH
         {
             try
             {
-                var result = NetworkTools.Ping(TextBoxIpAddress.Text, "Quod licet Iovi, non licet bovi.", 100);
-                var status = result.Status;
+                var status = NetworkTools.Ping(TextBoxIpAddress.Text, "Quod licet Iovi, non licet bovi.", 100).Status;
 
                 UpdateStatusMessage("Ping request sent.");
 
@@ -1144,7 +1141,6 @@ namespace RENDANOR.CMMxCH
 
         private void ButtonUpdateCyclicMessages_Click(object sender, RoutedEventArgs e)
         {
-
             UpdateDataGrid(null, null);
         }
 
@@ -1168,12 +1164,11 @@ namespace RENDANOR.CMMxCH
                 else if (wait > 10000)
                     wait = 10000;
 
-                Comm.ReadCounters(out int[] counters);
+                Comm.ReadCounters(out _);
                 Thread.Sleep(wait);
-                Comm.ReadCounters(out int[] countersAfter);
+                Comm.ReadCounters(out int[] counters);
 
                 UpdateStatusMessage("Message packer counters read.");
-                counters = countersAfter;
 
                 // Cyclic messages count as enabled when any counter read after the wait is
                 // non-zero. An empty array counts as disabled.

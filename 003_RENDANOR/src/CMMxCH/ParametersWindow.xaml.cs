@@ -47,7 +47,7 @@ namespace RENDANOR.CMMxCH
         private List<T> FindChildrenByType<T>(DependencyObject dependencyObject)
             where T : DependencyObject
         {
-            var childs = new List<T>();
+            var children = new List<T>();
 
             if (dependencyObject != null)
             {
@@ -61,15 +61,15 @@ namespace RENDANOR.CMMxCH
                     {
                         if (child is T dpChild)
                         {
-                            childs.Add(dpChild);
+                            children.Add(dpChild);
                         }
                     }
 
-                    childs.AddRange(FindChildrenByType<T>(child));
+                    children.AddRange(FindChildrenByType<T>(child));
                 }
             }
 
-            return childs;
+            return children;
         }
 
         private void DataGridParameters_Selected(object sender, RoutedEventArgs e)
@@ -85,28 +85,28 @@ namespace RENDANOR.CMMxCH
 
                 var dataCell = e.OriginalSource as DataGridCell;
                         
-                var TextBoxes = FindChildrenByType<TextBox>(dataCell);
+                var textBoxes = FindChildrenByType<TextBox>(dataCell);
 
-                if (TextBoxes.Count > 0)
+                if (textBoxes.Count > 0)
                 {
-                    TextBoxes[0].Focus();
-                    TextBoxes[0].SelectAll();
+                    textBoxes[0].Focus();
+                    textBoxes[0].SelectAll();
                 }
 
-                var ComboBoxes = FindChildrenByType<ComboBox>(dataCell);
+                var comboBoxes = FindChildrenByType<ComboBox>(dataCell);
 
-                if (ComboBoxes.Count > 0)
+                if (comboBoxes.Count > 0)
                 {
-                    ComboBoxes[0].IsDropDownOpen = true;
+                    comboBoxes[0].IsDropDownOpen = true;
                 }
 
-                var CheckBoxes = FindChildrenByType<CheckBox>(dataCell);
+                var checkBoxes = FindChildrenByType<CheckBox>(dataCell);
 
-                if (CheckBoxes.Count > 0)
+                if (checkBoxes.Count > 0)
                 {
                     // One click on a check box cell flips its value at once. A null state counts
                     // as unchecked, so null becomes checked.
-                    CheckBoxes[0].IsChecked = !CheckBoxes[0].IsChecked.GetValueOrDefault();
+                    checkBoxes[0].IsChecked = !checkBoxes[0].IsChecked.GetValueOrDefault();
                 }
 
             }

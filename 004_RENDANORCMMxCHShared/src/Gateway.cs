@@ -19,7 +19,7 @@ namespace RENDANOR.CMMxCH.Shared
         public void ModuleOnOffControl(byte board, byte channel, bool on)
         {
             byte[] dataRx;
-            CheckCommandResponse(SendReceiveChannel(0x01, 0x40, board, channel, new byte[] { (byte)(on ? 1 : 0) }.ToArray(), out dataRx), dataRx);
+            CheckCommandResponse(SendReceiveChannel(0x01, 0x40, board, channel, new byte[] { (byte)(on ? 1 : 0) }, out dataRx), dataRx);
         }
 
         /// <summary>
@@ -35,7 +35,7 @@ namespace RENDANOR.CMMxCH.Shared
         public void SetMinRange(byte board, byte channel, byte range)
         {
             byte[] dataRx;
-            CheckCommandResponse(SendReceiveChannel(0x03, 0x40, board, channel, new byte[] { range }.ToArray(), out dataRx), dataRx);
+            CheckCommandResponse(SendReceiveChannel(0x03, 0x40, board, channel, new byte[] { range }, out dataRx), dataRx);
         }
 
         /// <summary>
@@ -119,8 +119,7 @@ namespace RENDANOR.CMMxCH.Shared
 
         public void GetCanConfiguration(byte board, byte channel, out TxFrameFormat txFrameFormat, out NominalBaudrate nominalBaudrate, out DataBaudrate dataBaudrate)
         {
-            CanConfiguration canConfiguration;
-            canConfiguration = new CanConfiguration();
+            CanConfiguration canConfiguration = new CanConfiguration();
 
             byte[] dataRx;
             SendReceiveChannel(0x46, 0x46, board, channel, out dataRx);
@@ -234,7 +233,7 @@ namespace RENDANOR.CMMxCH.Shared
         public void CalibrationDisableEnableControl(byte board, byte channel, bool disable)
         {
             byte[] dataRx;
-            CheckCommandResponse(SendReceiveChannel(0x0d, 0x40, board, channel, new byte[] { (byte)(disable ? 1 : 0) }.ToArray(), out dataRx), dataRx);
+            CheckCommandResponse(SendReceiveChannel(0x0d, 0x40, board, channel, new byte[] { (byte)(disable ? 1 : 0) }, out dataRx), dataRx);
         }
 
     }

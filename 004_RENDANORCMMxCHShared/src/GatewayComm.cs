@@ -115,13 +115,13 @@ namespace RENDANOR.CMMxCH.Shared
 
             // The communication layer expects the address and the connection timeout in
             // milliseconds as one space-separated string; the timeout is always 200.
-            string ipPort = string.Format("{0} {1}", ip, 200);
+            string connectionString = string.Format("{0} {1}", ip, 200);
 
             TcpComm = new CommunicationCANny();
 
             // Initialisation runs straight after connecting and also discovers the devices. If it
             // throws, the connection stays open until Close is called.
-            TcpComm.Connect(ipPort);
+            TcpComm.Connect(connectionString);
 
             return MicrocontrollerInit(canConfigurationEnum);
         }
@@ -392,13 +392,11 @@ namespace RENDANOR.CMMxCH.Shared
 
         private List<MessagePackerObject> ConfigureCustomMessagePacker()
         {
-            var messagePackerData = new List<MessagePackerObject>()
+            return new List<MessagePackerObject>()
             {
                 new MessagePackerObject(128, 12, 0x0000,        0x0000),
                 new MessagePackerObject(142,  4, 0x0000,        0x000c)
             };
-
-            return messagePackerData;
         }
 
         private void DetectAllDeviceIds(out List<uint> allDeviceIds, out bool brsActiveForAllMessages)
@@ -513,19 +511,19 @@ namespace RENDANOR.CMMxCH.Shared
         /// <returns>extended CAN identifier</returns>
         private uint BuildIdentifier(bool rx, byte command, byte board, byte channel)
         {
-            uint digit; // rx (1) | command (8) | 0x4d (8) | board (8) | channel (4)
+            uint identifier; // rx (1) | command (8) | 0x4d (8) | board (8) | channel (4)
             // Bit 28 marks replies. Bits 20..27 hold the command, 12..19 the constant 0x4D, 4..11
             // the board and 0..3 the channel. For example, a send of 0x05 to board 1, channel 2
             // gives 0x0054D012.
-            digit  = rx ? (uint)0x10000000 : (uint)0x00000000;
-            digit |= ((uint)command) << 20;
-            digit |= 0x0004D000;
-            digit |= ((uint)board)   << 4;
+            identifier  = rx ? 0x10000000u : 0x00000000u;
+            identifier |= ((uint)command) << 20;
+            identifier |= 0x0004D000;
+            identifier |= ((uint)board)   << 4;
             // Only the low four bits of the channel are kept, so channel values of 16 or more
             // would wrap.
-            digit |= ((uint)channel) & 0x0f;
+            identifier |= ((uint)channel) & 0x0f;
 
-            return digit;
+            return identifier;
         }
 
         /// <summary>
@@ -551,7 +549,7 @@ namespace RENDANOR.CMMxCH.Shared
                 if (board > maxBoard)
                     maxBoard = board;
             }
-            numberBoards = boards.Count();
+            numberBoards = boards.Count;
         }
 
         /// <summary>

@@ -157,7 +157,7 @@ namespace RENDANOR.CMMxCH.Shared.Base
         /// </summary>
         public static Calibration Convert(CalibrationDataGrid calibrationDataGrid)
         {
-            Calibration calibration = new Calibration
+            return new Calibration
             {
                 Year = calibrationDataGrid.Year,
                 Month = calibrationDataGrid.Month,
@@ -176,7 +176,6 @@ namespace RENDANOR.CMMxCH.Shared.Base
                 Offset4 = calibrationDataGrid.Offset4,
                 Offset5 = calibrationDataGrid.Offset5
             };
-            return calibration;
         }
 
 
@@ -185,7 +184,7 @@ namespace RENDANOR.CMMxCH.Shared.Base
         /// </summary>
         public static CalibrationDataGrid Convert(Calibration calibration)
         {
-            CalibrationDataGrid calibrationDataGrid = new CalibrationDataGrid
+            return new CalibrationDataGrid
             {
                 Year = calibration.Year,
                 Month = calibration.Month,
@@ -204,7 +203,6 @@ namespace RENDANOR.CMMxCH.Shared.Base
                 Offset4 = calibration.Offset4,
                 Offset5 = calibration.Offset5
             };
-            return calibrationDataGrid;
         }
 
         #endregion

@@ -44,10 +44,10 @@ namespace RENDANOR.CMMxCH.Shared.Base
             ok &= KeyParser.ToString(data, "nominalBaudrate", out nominalBaudrate);
             String dataBaudrate;
             ok &= KeyParser.ToString(data, "dataBaudrate", out dataBaudrate);
-            TxFrameFormat switchTxFrameFormat;
+            TxFrameFormat txFrameFormatEnum;
             // Enum.TryParse also accepts numeric text, so "5" succeeds even though no member has
             // that value.
-            ok &= Enum.TryParse(txFrameFormat, out switchTxFrameFormat);
+            ok &= Enum.TryParse(txFrameFormat, out txFrameFormatEnum);
             NominalBaudrate nominalBaudrateEnum;
             ok &= Enum.TryParse(nominalBaudrate, out nominalBaudrateEnum);
             DataBaudrate dataBaudrateEnum;
@@ -55,7 +55,7 @@ namespace RENDANOR.CMMxCH.Shared.Base
             CanConfigurationEnum canConfigurationEnum = new CanConfigurationEnum();
             if (ok)
             {
-                canConfigurationEnum.TxFrameFormat = switchTxFrameFormat;
+                canConfigurationEnum.TxFrameFormat = txFrameFormatEnum;
                 canConfigurationEnum.NominalBaudrate = nominalBaudrateEnum;
                 canConfigurationEnum.DataBaudrate = dataBaudrateEnum;
             }

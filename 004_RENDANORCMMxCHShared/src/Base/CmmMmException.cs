@@ -3,7 +3,7 @@ using System;
 namespace RENDANOR.CMMxCH.Shared.Base
 {
     /// <summary>
-    /// Класс исключения, вызываемого системами управления измерениями
+    /// Exception raised by the CMM-MM gateway and module commands.
     /// </summary>
     public class CmmMmException : Exception
     {
@@ -14,19 +14,19 @@ namespace RENDANOR.CMMxCH.Shared.Base
         /// <summary>
         /// Initializes a new instance of the <see cref="CmmMmException"/> class.
         /// </summary>
-        /// <param name="message">Текст исключения</param>
+        /// <param name="message">Exception text</param>
         public CmmMmException(string message) : base(message) { }
         /// <summary>
         /// Initializes a new instance of the <see cref="CmmMmException"/> class.
         /// </summary>
-        /// <param name="text">Текст исключения</param>
-        /// <param name="arguments">Аргументы для формирования текста сообщения</param>
+        /// <param name="text">Exception text</param>
+        /// <param name="arguments">Arguments used to format the text</param>
         public CmmMmException(string text, params object [] arguments) : base(string.Format(text, arguments)) { }
         /// <summary>
         /// Initializes a new instance of the <see cref="CmmMmException"/> class.
         /// </summary>
-        /// <param name="message">Текст исключения</param>
-        /// <param name="inner">Вложенное исключение</param>
+        /// <param name="message">Exception text</param>
+        /// <param name="inner">Inner exception</param>
         public CmmMmException(string message, Exception inner) : base(message, inner) { }
     }
 }

@@ -12,7 +12,7 @@ namespace RENDANOR.CMMxCH.Shared.Base
 
         private const UInt32 LocalIdDefault = 0x1C3;
         private const UInt32 RemoteIdDefault = 0x7FF;
-        private const UInt32 CylicLegacyIdDefault = 0x1C0;
+        private const UInt32 CyclicLegacyIdDefault = 0x1C0;
 
         #endregion
 
@@ -47,7 +47,7 @@ namespace RENDANOR.CMMxCH.Shared.Base
             UInt32 cyclicLegacyId;
             string cyclicLegacyIdText = TextParser.ToUint(isoTpConfigurationGrid.CylicLegacyId, out cyclicLegacyId) ? string.Format("0x{0:X}", cyclicLegacyId) : isoTpConfigurationGrid.CylicLegacyId;
             // Identifiers are written again as hex, e.g. "0x1c3" comes out as "localId=0x1C3".
-            return string.Format("localIdIsExtended={0}; localId={1}; remoteIdIsExtended={2}; remoteId={3}; cyclicLegacyEnabled={4}; cyclicLegacyIdIsExtended={5}; cylicLegacyId={6}", isoTpConfigurationGrid.LocalIdIsExtended, localIdText, isoTpConfigurationGrid.RemoteIdIsExtended, remoteIdText, isoTpConfigurationGrid.CyclicLegacyEnabled, isoTpConfigurationGrid.CyclicLegacyIdIsExtended, cyclicLegacyIdText);
+            return string.Format("localIdIsExtended={0}; localId={1}; remoteIdIsExtended={2}; remoteId={3}; cyclicLegacyEnabled={4}; cyclicLegacyIdIsExtended={5}; cyclicLegacyId={6}", isoTpConfigurationGrid.LocalIdIsExtended, localIdText, isoTpConfigurationGrid.RemoteIdIsExtended, remoteIdText, isoTpConfigurationGrid.CyclicLegacyEnabled, isoTpConfigurationGrid.CyclicLegacyIdIsExtended, cyclicLegacyIdText);
         }
 
 
@@ -70,8 +70,8 @@ namespace RENDANOR.CMMxCH.Shared.Base
             ok &= KeyParser.ToBool(data, "cyclicLegacyEnabled", out cyclicLegacyEnabled);
             bool cyclicLegacyIdIsExtended;
             ok &= KeyParser.ToBool(data, "cyclicLegacyIdIsExtended", out cyclicLegacyIdIsExtended);
-            String cylicLegacyId;
-            ok &= KeyParser.ToString(data, "cylicLegacyId", out cylicLegacyId);
+            String cyclicLegacyId;
+            ok &= KeyParser.ToString(data, "cyclicLegacyId", out cyclicLegacyId);
             IsoTpConfigurationGrid isoTpConfigurationGrid = new IsoTpConfigurationGrid();
             if (ok)
             {
@@ -81,7 +81,7 @@ namespace RENDANOR.CMMxCH.Shared.Base
                 isoTpConfigurationGrid.RemoteId = remoteId;
                 isoTpConfigurationGrid.CyclicLegacyEnabled = cyclicLegacyEnabled;
                 isoTpConfigurationGrid.CyclicLegacyIdIsExtended = cyclicLegacyIdIsExtended;
-                isoTpConfigurationGrid.CylicLegacyId = cylicLegacyId;
+                isoTpConfigurationGrid.CylicLegacyId = cyclicLegacyId;
             }
             else
             {
@@ -93,7 +93,7 @@ namespace RENDANOR.CMMxCH.Shared.Base
                 isoTpConfigurationGrid.RemoteId = string.Format("0x{0:X}", RemoteIdDefault);
                 isoTpConfigurationGrid.CyclicLegacyEnabled = false;
                 isoTpConfigurationGrid.CyclicLegacyIdIsExtended = false;
-                isoTpConfigurationGrid.CylicLegacyId = string.Format("0x{0:X}", CylicLegacyIdDefault);
+                isoTpConfigurationGrid.CylicLegacyId = string.Format("0x{0:X}", CyclicLegacyIdDefault);
             }
             isoTpConfigurationGrid.Result = ok;
             return isoTpConfigurationGrid;
@@ -112,7 +112,7 @@ namespace RENDANOR.CMMxCH.Shared.Base
             {
                 throw new FormatException("Failed to parse ISOTP identifier.");
             }
-            IsoTpConfiguration isoTpConfiguration = new IsoTpConfiguration
+            return new IsoTpConfiguration
             {
                 LocalId = localId,
                 LocalIdIsExtended = isoTpConfigurationGrid.LocalIdIsExtended ? (Byte)1 : (Byte)0,
@@ -122,7 +122,6 @@ namespace RENDANOR.CMMxCH.Shared.Base
                 CyclicLegacyIdIsExtended = isoTpConfigurationGrid.CyclicLegacyIdIsExtended ? (Byte)1 : (Byte)0,
                 CyclicLegacyEnabled = isoTpConfigurationGrid.CyclicLegacyEnabled ? (Byte)1 : (Byte)0
             };
-            return isoTpConfiguration;
         }
 
 
@@ -131,7 +130,7 @@ namespace RENDANOR.CMMxCH.Shared.Base
         /// </summary>
         public static IsoTpConfigurationGrid Convert(IsoTpConfiguration isoTpConfiguration)
         {
-            IsoTpConfigurationGrid isoTpConfigurationGrid = new IsoTpConfigurationGrid
+            return new IsoTpConfigurationGrid
             {
                 LocalId = string.Format("0x{0:X}", isoTpConfiguration.LocalId),
                 LocalIdIsExtended = isoTpConfiguration.LocalIdIsExtended > 0,
@@ -141,7 +140,6 @@ namespace RENDANOR.CMMxCH.Shared.Base
                 CyclicLegacyIdIsExtended = isoTpConfiguration.CyclicLegacyIdIsExtended > 0,
                 CyclicLegacyEnabled = isoTpConfiguration.CyclicLegacyEnabled > 0
             };
-            return isoTpConfigurationGrid;
         }
 
         #endregion

@@ -8,12 +8,12 @@ namespace RENDANOR.CMMxCH.Shared.Base
 
     public class MessagePackerInformation
     {
-        /// <summary>
-        /// Scratchpad size is in bytes, as the report states.
-        /// </summary>
         public int ExtensionIdentifier;
         public int SupportedNumberBoards;
         public int SupportedNumberChannels;
+        /// <summary>
+        /// Scratchpad size is in bytes, as the report states.
+        /// </summary>
         public int ScratchpadSize;
 
         public MessagePackerInformation(int extensionIdentifier, int supportedNumberBoards, int supportedNumberChannels, int scratchpadSize)

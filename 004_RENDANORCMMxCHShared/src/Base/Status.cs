@@ -19,8 +19,7 @@ namespace RENDANOR.CMMxCH.Shared.Base
         {
             String text = String.Empty;
             // CompileTimestamp counts seconds since the Unix epoch and is shown in UTC.
-            DateTimeOffset dateTime = DateTimeOffset.FromUnixTimeSeconds(CompileTimestamp);
-            DateTime compileTimestamp = dateTime.UtcDateTime;
+            DateTime compileTimestamp = DateTimeOffset.FromUnixTimeSeconds(CompileTimestamp).UtcDateTime;
             // The high byte is the major version and the low byte the minor, e.g. 0x0102 gives
             // V1.2.
             int firmwareMajor = FirmwareRevision >> 8;
@@ -32,18 +31,18 @@ namespace RENDANOR.CMMxCH.Shared.Base
             // Warning names are appended only when some bit is set.
             if (WarningRegister != 0)
                 text += " (" + ExplainWarnings(WarningRegister) + ")";
-            return (text);
+            return text;
         }
 
 
         private string ConvertHardwareType(Byte hardwareType)
         {
             if (hardwareType == 1)
-                return ("CMM-MM-2CH");
+                return "CMM-MM-2CH";
             else if (hardwareType == 2)
-                return ("CMM-MM-3CH");
+                return "CMM-MM-3CH";
             else
-                return ("-unknown-");
+                return "-unknown-";
         }
 
 

@@ -77,11 +77,11 @@ namespace RENDANOR.DiscoveryTool
                 Comm.Connect(connStr);
 
                 // sanity check
-                SystemInformation si;
-                CommandsMicrocontroller.ReadSystemInfo(Comm, Microcontroller, false, out si);
+                SystemInformation systemInformation;
+                CommandsMicrocontroller.ReadSystemInfo(Comm, Microcontroller, false, out systemInformation);
                 // The file commands below need firmware V9 or later, so older devices fail here
                 // with a readable message.
-                if (si.FirmwareMajor < 9) throw new ArgumentOutOfRangeException("A firmware version >=V9.0 is required.");
+                if (systemInformation.FirmwareMajor < 9) throw new ArgumentOutOfRangeException("A firmware version >=V9.0 is required.");
 
                 // read file
                 CommandsMicrocontroller.SfsReadFile(Comm, Microcontroller, File, out FileContent);
@@ -199,7 +199,7 @@ namespace RENDANOR.DiscoveryTool
 
             // manual reset DIP switch must always be checked
             if (ResetMode == ResetMode.ByCommand) CommandsMicrocontroller.BootloaderReset(Comm, Microcontroller);
-            else message += $"A manual microcontroller reset is required for the changes to take effect." + Environment.NewLine;
+            else message += "A manual microcontroller reset is required for the changes to take effect." + Environment.NewLine;
 
             message = message.Trim();
             // Shown only when no warning text was collected, i.e. for a variant other than Canny

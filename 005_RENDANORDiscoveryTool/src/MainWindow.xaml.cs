@@ -73,16 +73,16 @@ namespace RENDANOR.DiscoveryTool
             foreach (var theme in themes) this.ComboBoxTheme.Items.Add(theme);
 
             // style selected items
-            var tempStyleAccent = Properties.Settings.Default.Accent;
+            var styleAccent = Properties.Settings.Default.Accent;
             // Unknown or missing stored values fall back to accents[9] "Cobalt" and themes[1]
             // "Dark", which matches the "Dark.Cobalt" default in GetStyle.
-            if (!accents.Contains(tempStyleAccent)) tempStyleAccent = accents[9];
-            var tempStyleTheme = Properties.Settings.Default.Theme;
-            if (!themes.Contains(tempStyleTheme)) tempStyleTheme = themes[1];
+            if (!accents.Contains(styleAccent)) styleAccent = accents[9];
+            var styleTheme = Properties.Settings.Default.Theme;
+            if (!themes.Contains(styleTheme)) styleTheme = themes[1];
 
             // set initial style (stored in settings)
-            this.ComboBoxAccent.SelectedItem = tempStyleAccent;
-            this.ComboBoxTheme.SelectedItem = tempStyleTheme;
+            this.ComboBoxAccent.SelectedItem = styleAccent;
+            this.ComboBoxTheme.SelectedItem = styleTheme;
             // Setting SelectedItem above already raises SelectionChanged. This explicit call makes
             // sure the stored style is applied even if the selection did not change.
             this.UpdateStyle();
@@ -93,33 +93,33 @@ namespace RENDANOR.DiscoveryTool
             {
                 // Only arguments with exactly one '=' are used, e.g. "reset=manual". Other
                 // arguments, including the executable path, are ignored.
-                var temp = arg.Split('=');
+                var keyValue = arg.Split('=');
 
-                if (temp.Length == 2)
+                if (keyValue.Length == 2)
                 {
-                    var value = temp[1].Trim();
+                    var value = keyValue[1].Trim();
                     // Values are compared in lower case, so "Manual" and "MANUAL" both match. The
                     // keys before '=' stay case-sensitive.
-                    var lowerInvariant = value.ToLower();
+                    var lowerValue = value.ToLower();
 
-                    switch (temp[0].Trim())
+                    switch (keyValue[0].Trim())
                     {
                         case "style":
                             // Expects "Theme.Accent", e.g. "Light.Red". If either name is unknown,
                             // the stored style is kept. A valid override updates the combo boxes,
                             // so it is saved on close.
-                            var sa = value.Split('.');
-                            if (sa.Length != 2) break;
-                            tempStyleTheme = sa[0]; tempStyleAccent = sa[1];
-                            if (accents.Contains(tempStyleAccent) && themes.Contains(tempStyleTheme)) this.UpdateStyle(tempStyleAccent, tempStyleTheme);
+                            var styleParts = value.Split('.');
+                            if (styleParts.Length != 2) break;
+                            styleTheme = styleParts[0]; styleAccent = styleParts[1];
+                            if (accents.Contains(styleAccent) && themes.Contains(styleTheme)) this.UpdateStyle(styleAccent, styleTheme);
                             break;
 
                         case "module":
-                            if (lowerInvariant == "cmmmm" || lowerInvariant == "cmm-mm" || lowerInvariant == "cmmxch" || lowerInvariant == "cmm-xch") Variant = Variant.CmmMultiChannel;
+                            if (lowerValue == "cmmmm" || lowerValue == "cmm-mm" || lowerValue == "cmmxch" || lowerValue == "cmm-xch") Variant = Variant.CmmMultiChannel;
                             break;
 
                         case "reset":
-                            if (lowerInvariant == "manual" || lowerInvariant == "manually") ResetMode = ResetMode.Manually;
+                            if (lowerValue == "manual" || lowerValue == "manually") ResetMode = ResetMode.Manually;
                             break;
                     }
                 }
@@ -147,7 +147,7 @@ namespace RENDANOR.DiscoveryTool
         }
 
         /// <summary>
-        /// Get nen style based on combobox selections.
+        /// Get style based on combobox selections.
         /// </summary>
         private string GetStyle()
         {
@@ -258,12 +258,12 @@ namespace RENDANOR.DiscoveryTool
 
         private async void ButtonStart_Click(object sender, RoutedEventArgs e)
         {
-            var destinationPort = (int)Properties.Settings.Default.DestinationPort;
-            var timeout_s = (int)Properties.Settings.Default.TimeoutSeconds;
+            var destinationPort = Properties.Settings.Default.DestinationPort;
+            var timeoutSeconds = Properties.Settings.Default.TimeoutSeconds;
 
             try
             {
-                UpdateStatus($"Waiting for UDP broadcasts (port: {destinationPort}, timeout: {timeout_s} seconds)...");
+                UpdateStatus($"Waiting for UDP broadcasts (port: {destinationPort}, timeout: {timeoutSeconds} seconds)...");
                 DisableEnableControls(false);
                 ClearDataGrid();
                 // Short yield so the status text and wait cursor are drawn before the blocking
@@ -271,8 +271,8 @@ namespace RENDANOR.DiscoveryTool
                 await Task.Delay(100);
 
                 List<IdentificationMessage> identification;
-                // Blocks the UI thread for up to timeout_s seconds while broadcasts are collected.
-                ModuleIdentification.ReceiveAllBlocking(destinationPort, timeout_s, out identification);
+                // Blocks the UI thread for up to timeoutSeconds seconds while broadcasts are collected.
+                ModuleIdentification.ReceiveAllBlocking(destinationPort, timeoutSeconds, out identification);
 
                 var deviceInfoList = new List<DeviceInfo>();
                 foreach (var element in identification)
@@ -283,13 +283,13 @@ namespace RENDANOR.DiscoveryTool
                     // gives 0x0910 = 2320, so only devices at V9.16 or later are queried.
                     if (CannyTools.IsCanny(element.ModuleId) && (element.FirmwareVersionMajor << 8 | element.FirmwareVersionMinor) >= (9 << 8 | 16))
                     {
-                        var temp = new CommunicationCANny();
-                        ((ICommunication)temp).Connect(CannyTools.BuildConnectionString(element.Ipv4, 100)); // no reset required, connectionless protocol
+                        ICommunication comm = new CommunicationCANny();
+                        comm.Connect(CannyTools.BuildConnectionString(element.Ipv4, 100)); // no reset required, connectionless protocol
                         byte[] data;
                         // Debug code 180 returns a reply of at least four bytes. Bytes 2 and 3
                         // carry a version, and any bytes after that are ASCII text.
-                        CommandsMicrocontroller.Debug(temp, Microcontroller, 180, out data);
-                        ((ICommunication)temp).Disconnect();
+                        CommandsMicrocontroller.Debug(comm, Microcontroller, 180, out data);
+                        comm.Disconnect();
 
                         // Only the low nibble of byte 2 is the major version. For example, 0x19
                         // gives major 9.

@@ -10,9 +10,9 @@ namespace RENDANOR.DiscoveryTool.Shared
         /// </summary>
         public static Base.UpdateResult CheckForUpdate(Base.DeviceInfo device, out string stable)
         {
-            // The query is passed by reference so GetValues fills its response fields in place;
+            // The queries are passed by reference so GetValues fills its response fields in place;
             // only the first entry is read afterwards.
-            var query = new masp1.Shared.Base.UpdateQuery[]
+            var queries = new masp1.Shared.Base.UpdateQuery[]
             {
                 new masp1.Shared.Base.UpdateQuery("firmware", "stable")
             };
@@ -23,11 +23,11 @@ namespace RENDANOR.DiscoveryTool.Shared
             // all end as Error rather than an exception.
             try
             {
-                masp1.Shared.Updater.GetValues("https://updates.example/autoupdater/canny.conf", query);
+                masp1.Shared.Updater.GetValues("https://updates.example/autoupdater/canny.conf", queries);
 
-                if (query[0].ResponseValid)
+                if (queries[0].ResponseValid)
                 {
-                    stable = query[0].ResponseValue;
+                    stable = queries[0].ResponseValue;
 
                     var availableVersion = new System.Version(stable);
                     // DeviceInfo formats firmware as "V<major>.<minor>", so the prefix is stripped

@@ -253,14 +253,14 @@ namespace RENDANOR.StdCmdSet.Shared.Base
         /// </summary>
         public static byte[] Serialize(CanFdMessage message, bool addPadding = true)
         {
-            List<byte> rx = new List<byte>();
+            List<byte> serializedBytes = new List<byte>();
 
-            byte tmp = 0;
+            byte flags = 0;
 
-            if (message.IsExtendedId) { tmp |= 0x80; }
-            if (message.ClearRxBuffer) { tmp |= 0x40; }
-            if (message.ClearTxBuffer) { tmp |= 0x20; }
-            if (message.Controller == CanController.Can2Onboard) { tmp |= 0x10; }
+            if (message.IsExtendedId) { flags |= 0x80; }
+            if (message.ClearRxBuffer) { flags |= 0x40; }
+            if (message.ClearTxBuffer) { flags |= 0x20; }
+            if (message.Controller == CanController.Can2Onboard) { flags |= 0x10; }
 
             // Calculate DLC
             int dlcIndex = -1;
@@ -312,7 +312,7 @@ namespace RENDANOR.StdCmdSet.Shared.Base
             if (message.FdMode && dlcIndex > 64) { throw new System.ArgumentException("Length limited to 64 bytes."); }
 
             // Set DLC
-            tmp |= (byte)dlcIndex;
+            flags |= (byte)dlcIndex;
 
             // Parse ID
             uint id = message.Id & 0x1FFFFFFF;
@@ -321,20 +321,20 @@ namespace RENDANOR.StdCmdSet.Shared.Base
             if (message.Brs) { id |= 0x40000000; }
             if (message.Rtr) { id |= 0x20000000; }
 
-            rx.Add(tmp);
-            rx.AddRange(masp1.Shared.BigEndianBitConverter.GetBytes(id));
-            rx.AddRange(message.Data);
+            serializedBytes.Add(flags);
+            serializedBytes.AddRange(masp1.Shared.BigEndianBitConverter.GetBytes(id));
+            serializedBytes.AddRange(message.Data);
 
             // Classic frames always occupy 8 data bytes on the wire, e.g. DLC 3 gets 5 zero bytes.
             if (dlcIndex < 8)
             {
                 for (int i = dlcIndex; i < 8; i++)
                 {
-                    rx.Add(0x00);
+                    serializedBytes.Add(0x00);
                 }
             }
 
-            return rx.ToArray();
+            return serializedBytes.ToArray();
         }
 
         /// <summary>
@@ -342,12 +342,12 @@ namespace RENDANOR.StdCmdSet.Shared.Base
         /// </summary>
         public static CanFdMessage Deserialize(byte[] rx, ref int index)
         {
-            byte tmp = rx[index];
-            int dlc = (tmp & 0xF);
+            byte flags = rx[index];
+            int dlc = (flags & 0xF);
             int byteCnt = DlcToBytes[dlc];
-            bool isExtendedId = ((tmp & 0x80) > 0);
+            bool isExtendedId = ((flags & 0x80) > 0);
             // Bit 4 maps to controller value 1, otherwise 0.
-            int CanController = ((tmp & 0x10) > 0) ? 1 : 0;
+            int controllerIndex = ((flags & 0x10) > 0) ? 1 : 0;
 
             // Requires the flag byte, ID, data (at least 8) and timestamp, i.e. 9 + max(8, bytes).
             if ((9 + ((byteCnt < 8) ? 8 : byteCnt) + index) > rx.Length) { throw new System.FormatException("Insufficient input data."); }
@@ -381,7 +381,7 @@ namespace RENDANOR.StdCmdSet.Shared.Base
             index += 4;
 
             // The received frame carries no ESI bit.
-            CanFdMessage msg = new CanFdMessage((RENDANOR.StdCmdSet.Shared.Base.CanController)CanController, isExtendedId, fdMode, brs, false, id, data, timeStamp);
+            CanFdMessage msg = new CanFdMessage((CanController)controllerIndex, isExtendedId, fdMode, brs, false, id, data, timeStamp);
             msg.Rtr = rtr;
 
             return msg;

@@ -85,49 +85,49 @@ namespace RENDANOR.StdCmdSet.Shared.Base
         /// </summary>
         public static List<byte> Serialize(CanResidualBusExpertSetting settings)
         {
-            List<byte> rx = new List<byte>();
+            List<byte> serializedBytes = new List<byte>();
             string text = String.Empty;
-            rx.AddRange(Encoding.ASCII.GetBytes("TLV"));
+            serializedBytes.AddRange(Encoding.ASCII.GetBytes("TLV"));
 
             if (settings.SerializeNewMessage)
             {
-                rx.Add(0x01); // Type
+                serializedBytes.Add(0x01); // Type
                 // The length byte counts the flag and object index plus the message, so a message
                 // over 253 bytes wraps the length.
-                rx.Add((byte)(2 + settings.NewMessage.Length)); // Length
+                serializedBytes.Add((byte)(2 + settings.NewMessage.Length)); // Length
                 // 0x10 marks the onboard second controller; every other controller encodes as
                 // 0x00.
-                rx.Add(settings.Controller == CanController.Can2Onboard ? (byte)0x10 : (byte)0x00);
-                rx.Add(settings.ObjectIndex);
-                rx.AddRange(settings.NewMessage);
+                serializedBytes.Add(settings.Controller == CanController.Can2Onboard ? (byte)0x10 : (byte)0x00);
+                serializedBytes.Add(settings.ObjectIndex);
+                serializedBytes.AddRange(settings.NewMessage);
             }
 
             // Freshness value offset and CRC offset are not supported at the moment
-            rx.Add(0x02); // Type
-            rx.Add((byte)(5)); // Length
-            rx.AddRange(new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00 });
+            serializedBytes.Add(0x02); // Type
+            serializedBytes.Add((byte)(5)); // Length
+            serializedBytes.AddRange(new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00 });
 
-            rx.Add(0x03); // Type
-            rx.Add((byte)(6)); // Length
-            rx.AddRange(new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 });
+            serializedBytes.Add(0x03); // Type
+            serializedBytes.Add((byte)(6)); // Length
+            serializedBytes.AddRange(new byte[] { 0x00, 0x00, 0x00, 0x00, 0x00, 0x00 });
 
             if (settings.SerializeFreshnessManager)
             {
-                rx.Add(0x04); // Type
+                serializedBytes.Add(0x04); // Type
                 // 11 = 1 flag byte + 8 freshness bytes + 2 tick bytes.
-                rx.Add((byte)(11)); // Length
-                rx.Add(settings.Controller == CanController.Can2Onboard ? (byte)0x10 : (byte)0x00);
-                rx.AddRange(settings.FreshnessValue);
-                rx.AddRange(BigEndianBitConverter.GetBytes(settings.Ticks));
+                serializedBytes.Add((byte)(11)); // Length
+                serializedBytes.Add(settings.Controller == CanController.Can2Onboard ? (byte)0x10 : (byte)0x00);
+                serializedBytes.AddRange(settings.FreshnessValue);
+                serializedBytes.AddRange(BigEndianBitConverter.GetBytes(settings.Ticks));
 
                 text += String.Format(" FreshnessValue=0x{0} Ticks={1}", ByteArrayToHexString(settings.FreshnessValue), settings.Ticks);
             }
 
             if (settings.SerializeCustomTickCounterMessage)
             {
-                byte tmp = 0;
-                if (settings.IsExtendedId) { tmp |= 0x80; }
-                if (settings.Controller == CanController.Can2Onboard) { tmp |= 0x10;  }
+                byte flags = 0;
+                if (settings.IsExtendedId) { flags |= 0x80; }
+                if (settings.Controller == CanController.Can2Onboard) { flags |= 0x10;  }
 
                 uint id = settings.Id;
                 // FD and BRS ride in the top two bits of the ID word, so the ID itself must fit
@@ -135,17 +135,17 @@ namespace RENDANOR.StdCmdSet.Shared.Base
                 if (settings.FdMode)    { id |= (uint)0x80000000; }
                 if (settings.Brs)       { id |= (uint)0x40000000; }
 
-                rx.Add(0x05); // Type
+                serializedBytes.Add(0x05); // Type
                 // 34 = 3 (flags, two indices) + 4 cycle + 4 offset + 4 ID + 3 PDU header + 16 key.
-                rx.Add((byte)(34)); // Length
-                rx.Add(tmp);
-                rx.Add(settings.ObjectIndex);
-                rx.Add(settings.ObjectIndexB);
-                rx.AddRange(BigEndianBitConverter.GetBytes(settings.CycleTime));
-                rx.AddRange(BigEndianBitConverter.GetBytes(settings.Offset));
-                rx.AddRange(BigEndianBitConverter.GetBytes(id));
-                rx.AddRange(settings.PduHeaderId);
-                rx.AddRange(settings.Key);
+                serializedBytes.Add((byte)(34)); // Length
+                serializedBytes.Add(flags);
+                serializedBytes.Add(settings.ObjectIndex);
+                serializedBytes.Add(settings.ObjectIndexB);
+                serializedBytes.AddRange(BigEndianBitConverter.GetBytes(settings.CycleTime));
+                serializedBytes.AddRange(BigEndianBitConverter.GetBytes(settings.Offset));
+                serializedBytes.AddRange(BigEndianBitConverter.GetBytes(id));
+                serializedBytes.AddRange(settings.PduHeaderId);
+                serializedBytes.AddRange(settings.Key);
 
                 text += String.Format(" CycleTime={0} Offset={1} PduHeaderId=0x{2} Key=0x{3}", settings.CycleTime, settings.Offset, ByteArrayToHexString(settings.PduHeaderId), ByteArrayToHexString(settings.Key, true));
             }
@@ -161,11 +161,11 @@ namespace RENDANOR.StdCmdSet.Shared.Base
                 throw new Exception("Text length limited to 255.");
             }
 
-            rx.Add(0xfe); // Type
-            rx.Add((byte)(textLength)); // Length
-            rx.AddRange(Encoding.ASCII.GetBytes(text));
+            serializedBytes.Add(0xfe); // Type
+            serializedBytes.Add((byte)(textLength)); // Length
+            serializedBytes.AddRange(Encoding.ASCII.GetBytes(text));
 
-            return rx;
+            return serializedBytes;
         }
 
         /// <summary>

@@ -69,44 +69,44 @@ namespace RENDANOR.StdCmdSet.Shared.Base
         /// </summary>
         public static List<byte> Serialize(CanResidualBusExtendedTlv parameters)
         {
-            List<byte> rx = new List<byte>();
+            List<byte> serializedBytes = new List<byte>();
 
-            rx.AddRange(Encoding.ASCII.GetBytes("TLV"));
+            serializedBytes.AddRange(Encoding.ASCII.GetBytes("TLV"));
 
-            rx.Add(0xfa); // Type
-            rx.Add((byte)(1)); // Length
-            rx.Add(0x00); // Ethernet MTU 9000 for Jumbo Frames
-            rx.Add(0xfb); // Type
-            rx.Add((byte)(1)); // Length
-            rx.Add(parameters.PduAssembler ? (byte)0x01 : (byte)0x00); // PDU Assembler
-            rx.Add(0xfc); // Type
-            rx.Add((byte)(1)); // Length
-            rx.Add(0xcc); // Enable IP Forwarding
+            serializedBytes.Add(0xfa); // Type
+            serializedBytes.Add((byte)(1)); // Length
+            serializedBytes.Add(0x00); // Ethernet MTU 9000 for Jumbo Frames
+            serializedBytes.Add(0xfb); // Type
+            serializedBytes.Add((byte)(1)); // Length
+            serializedBytes.Add(parameters.PduAssembler ? (byte)0x01 : (byte)0x00); // PDU Assembler
+            serializedBytes.Add(0xfc); // Type
+            serializedBytes.Add((byte)(1)); // Length
+            serializedBytes.Add(0xcc); // Enable IP Forwarding
 
-            rx.Add(0x04); // Type
-            rx.Add((byte)(1)); // Length
-            rx.Add(parameters.UserDataLength);
-            rx.Add(0x06); // Type
-            rx.Add((byte)(2)); // Length
-            rx.Add(parameters.SignalGroupStartIndex);
-            rx.Add(parameters.SignalGroupLength);
+            serializedBytes.Add(0x04); // Type
+            serializedBytes.Add((byte)(1)); // Length
+            serializedBytes.Add(parameters.UserDataLength);
+            serializedBytes.Add(0x06); // Type
+            serializedBytes.Add((byte)(2)); // Length
+            serializedBytes.Add(parameters.SignalGroupStartIndex);
+            serializedBytes.Add(parameters.SignalGroupLength);
 
             // Only the low 24 bits are sent, e.g. 0x01ABCDEF goes out as AB CD EF.
             if (parameters.PduHeaderId != 0)
             {
-                rx.Add(0x05); // Type
-                rx.Add((byte)(3)); // Length
-                rx.Add((byte)(parameters.PduHeaderId >> 16));
-                rx.Add((byte)(parameters.PduHeaderId >> 8));
-                rx.Add((byte)(parameters.PduHeaderId));
+                serializedBytes.Add(0x05); // Type
+                serializedBytes.Add((byte)(3)); // Length
+                serializedBytes.Add((byte)(parameters.PduHeaderId >> 16));
+                serializedBytes.Add((byte)(parameters.PduHeaderId >> 8));
+                serializedBytes.Add((byte)(parameters.PduHeaderId));
             }
 
             if (parameters.E2eProfileId != 0)
             {
-                rx.Add(0x01); // Type
-                rx.Add((byte)(3)); // Length
-                rx.Add(parameters.E2eProfileId);
-                rx.AddRange(BigEndianBitConverter.GetBytes(parameters.E2eDataId));
+                serializedBytes.Add(0x01); // Type
+                serializedBytes.Add((byte)(3)); // Length
+                serializedBytes.Add(parameters.E2eProfileId);
+                serializedBytes.AddRange(BigEndianBitConverter.GetBytes(parameters.E2eDataId));
             }
 
             if (parameters.SecOcProfileId != 0)
@@ -119,14 +119,14 @@ namespace RENDANOR.StdCmdSet.Shared.Base
                 // profile there fails with NullReferenceException.
                 if (parameters.DefaultSecret.Length != 32) { throw new ArgumentException("Size of default secret must be 32."); }
 
-                rx.Add(0x02); // Type
+                serializedBytes.Add(0x02); // Type
                 // 37 = 3 fixed parameter bytes + 2 data ID bytes + 32 secret bytes.
-                rx.Add((byte)(37)); // Length
-                rx.Add((byte)(40)); // AE128_CMAC
-                rx.Add((byte)(8)); // Truncated Authenticator
-                rx.Add((byte)(24)); // Truncated Freshness Value
-                rx.AddRange(BigEndianBitConverter.GetBytes(parameters.SecOcDataId));
-                rx.AddRange(parameters.DefaultSecret);
+                serializedBytes.Add((byte)(37)); // Length
+                serializedBytes.Add((byte)(40)); // AE128_CMAC
+                serializedBytes.Add((byte)(8)); // Truncated Authenticator
+                serializedBytes.Add((byte)(24)); // Truncated Freshness Value
+                serializedBytes.AddRange(BigEndianBitConverter.GetBytes(parameters.SecOcDataId));
+                serializedBytes.AddRange(parameters.DefaultSecret);
             }
 
             // The PDU header ID is printed as six hex digits even when its record was left out.
@@ -139,11 +139,11 @@ namespace RENDANOR.StdCmdSet.Shared.Base
                 throw new Exception("Text length limited to 255.");
             }
 
-            rx.Add(0xfe); // Type
-            rx.Add((byte)(textLength)); // Length
-            rx.AddRange(Encoding.ASCII.GetBytes(text));
+            serializedBytes.Add(0xfe); // Type
+            serializedBytes.Add((byte)(textLength)); // Length
+            serializedBytes.AddRange(Encoding.ASCII.GetBytes(text));
 
-            return rx;
+            return serializedBytes;
         }
     }
 }

@@ -165,7 +165,7 @@ namespace RENDANOR.StdCmdSet.Shared.Commands
 
             return string.Format("Unkown error register entry 0x{0:X8} (not found in dictionary).", mask);
         }
-        private static string GetStatutsText(byte status)
+        private static string GetStatusText(byte status)
         {
             if (StatusCodes == null)
             {
@@ -225,7 +225,7 @@ namespace RENDANOR.StdCmdSet.Shared.Commands
             // leading status use this.
             if (checkStatus && status != 0xA0)
             {
-                throw new ArgumentException(string.Format("Command error 0x{0:X2} ({1})", status, GetStatutsText(status)));
+                throw new ArgumentException(string.Format("Command error 0x{0:X2} ({1})", status, GetStatusText(status)));
             }
 
             if (expectedLength > 0)
@@ -338,7 +338,7 @@ namespace RENDANOR.StdCmdSet.Shared.Commands
             // 13 for three words.
             CheckAnswer(rx, 1 + 4 * numberU32);
 
-            data = rx.Skip(1).ToArray(); ;
+            data = rx.Skip(1).ToArray();
         }
         /// <summary>
         /// Performs a micro-controller restart.
@@ -2192,7 +2192,7 @@ namespace RENDANOR.StdCmdSet.Shared.Commands
 
             // 0x08 plus flags 0x01, 0x02 and 0x04 are always set in the control byte along with
             // the controller index.
-            byte txByte = (byte)(((byte)SerialBase.GetControllerIndex(serialController)) | 0x08);
+            byte txByte = (byte)(SerialBase.GetControllerIndex(serialController) | 0x08);
 
             //always try to get number of bytes transmitted and be nice (release TX line & transceiver)
             txByte |= 0x01;
@@ -2256,7 +2256,7 @@ namespace RENDANOR.StdCmdSet.Shared.Commands
             CheckControllerIndex(controller);
 
             tx.Add(0x43);
-            tx.Add((byte)(((byte)SerialBase.GetControllerIndex(serialController)) | configController));
+            tx.Add((byte)(SerialBase.GetControllerIndex(serialController) | configController));
             tx.AddRange(BigEndianBitConverter.GetBytes(numberRequestedBytes));
 
             byte[] rx;

@@ -26,7 +26,7 @@ namespace RENDANOR.StdCmdSet.Shared.Communication
                 throw new ArgumentException("Connection string must contain 2 values: IP TIMEOUT");
             }
 
-            string rockyIp = splitString[0];
+            string ip = splitString[0];
             if (!int.TryParse(splitString[1], out var tcpTimeout))
             {
                 throw new ArgumentException("Failed to parse timeout.");
@@ -37,9 +37,9 @@ namespace RENDANOR.StdCmdSet.Shared.Communication
             TcpSocket = new TcpClient { NoDelay = true };
             try
             {
-                if (!TcpSocket.ConnectAsync(rockyIp, tcpPort).Wait(tcpTimeout))
+                if (!TcpSocket.ConnectAsync(ip, tcpPort).Wait(tcpTimeout))
                 {
-                    throw new TimeoutException($"TCP connection timeout to {rockyIp}:{tcpPort}.");
+                    throw new TimeoutException($"TCP connection timeout to {ip}:{tcpPort}.");
                 }
             }
             catch
@@ -100,7 +100,7 @@ namespace RENDANOR.StdCmdSet.Shared.Communication
             string signatureOfAnswer = Encoding.ASCII.GetString(packet, 0, 2);
             if (signatureOfAnswer != Signature.ToLower())
             {
-                throw new FormatException($"Invalid signature read.");
+                throw new FormatException("Invalid signature read.");
             }
             ushort dataToBeReceived = BigEndianBitConverter.ToUInt16(packet, 2);
             packet = new byte[dataToBeReceived];
@@ -113,7 +113,7 @@ namespace RENDANOR.StdCmdSet.Shared.Communication
                     throw new FormatException("Connection closed before the data was received.");
             }
 
-            rxData = packet.ToArray();
+            rxData = packet;
         }
     }
 }

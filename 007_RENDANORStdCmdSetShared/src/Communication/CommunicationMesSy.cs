@@ -76,14 +76,14 @@ namespace RENDANOR.StdCmdSet.Shared.Communication
         public void Send(List<byte> txData, string command = "")
         {
             if (command == "")
-                throw new ArgumentException($"TX: Command not specified.");
+                throw new ArgumentException("TX: Command not specified.");
 
             List<byte> packetToBeSent = new List<byte>();
             packetToBeSent.AddRange(BigEndianBitConverter.GetBytes(TransmissionId));
             packetToBeSent.AddRange(BuildLvString(command));
             packetToBeSent.AddRange(BuildLvString(txData));
 
-            int bytesInPacket = packetToBeSent.Count();
+            int bytesInPacket = packetToBeSent.Count;
             packetToBeSent.InsertRange(0, BigEndianBitConverter.GetBytes(bytesInPacket));
 
             TcpStream.Write(packetToBeSent.ToArray(), 0, packetToBeSent.Count);
@@ -92,7 +92,7 @@ namespace RENDANOR.StdCmdSet.Shared.Communication
         public void Receive(out byte[] rxData, string commandSent = "")
         {
             if (commandSent == "")
-                throw new ArgumentException($"RX: Command not specified.");
+                throw new ArgumentException("RX: Command not specified.");
 
             byte[] received = new byte[4];
             // Wait for the entire header reception
@@ -130,7 +130,7 @@ namespace RENDANOR.StdCmdSet.Shared.Communication
             uint transmissionId = BigEndianBitConverter.ToUInt32(received, index);
             if (TransmissionId != transmissionId)
             {
-                throw new FormatException(string.Format($"Transmission ID mismatch (expected={TransmissionId} received={transmissionId})."));
+                throw new FormatException($"Transmission ID mismatch (expected={TransmissionId} received={transmissionId}).");
             }
             TransmissionId++;
             index += 4;
@@ -170,8 +170,8 @@ namespace RENDANOR.StdCmdSet.Shared.Communication
 
             if (!WaitConnect(tempSock, sbRioIp, communicationPort, tcpTimeout) && !WaitConnect(tempSock = new TcpClient { SendTimeout = tcpTimeout, ReceiveTimeout = tcpTimeout }, sbRioIp, communicationPort + 1, tcpTimeout))
             {
-                throw new InvalidOperationException(string.Format(
-                    $"Failed to open system ports 0x{communicationPort.ToString("X4")}/0x{(communicationPort + 1).ToString("X4")})."));
+                throw new InvalidOperationException(
+                    $"Failed to open system ports 0x{communicationPort.ToString("X4")}/0x{(communicationPort + 1).ToString("X4")}).");
             }
 
             List<byte> packetToBeSent = new List<byte>();
@@ -207,7 +207,7 @@ namespace RENDANOR.StdCmdSet.Shared.Communication
             uint assignedConnectionId = BigEndianBitConverter.ToUInt32(fullData, bytePosition);
             if (assignedConnectionId != connectionId)
             {
-                throw new FormatException(string.Format($"Connection ID mismatch (requested: {connectionId}, received: {assignedConnectionId})."));
+                throw new FormatException($"Connection ID mismatch (requested: {connectionId}, received: {assignedConnectionId}).");
             }
 
             bytePosition = 14;
@@ -220,7 +220,7 @@ namespace RENDANOR.StdCmdSet.Shared.Communication
             int compatibilityLevelDll = Assembly.GetExecutingAssembly().GetName().Version.Revision;
             if (checkCompatibilityLevel && compatibilityLevel != compatibilityLevelDll)
             {
-                throw new InvalidOperationException(string.Format($"Compatibility level mismatch (RT: {compatibilityLevel}, DLL: {compatibilityLevelDll})."));
+                throw new InvalidOperationException($"Compatibility level mismatch (RT: {compatibilityLevel}, DLL: {compatibilityLevelDll}).");
             }
 
             tempSock.Close();
@@ -233,7 +233,7 @@ namespace RENDANOR.StdCmdSet.Shared.Communication
             if (!WaitConnect(TcpSocket, sbRioIp, firstPort, tcpTimeout))
             {
                 TcpSocket = null;
-                throw new TimeoutException(string.Format($"TCP connection timeout to {sbRioIp}:{firstPort}."));
+                throw new TimeoutException($"TCP connection timeout to {sbRioIp}:{firstPort}.");
             }
             TcpStream = TcpSocket.GetStream();
 
@@ -261,7 +261,7 @@ namespace RENDANOR.StdCmdSet.Shared.Communication
 
         private int ParseErrorCluster(string command, byte[] rxData, int index)
         {
-            bool status = rxData[index++] == 0 ? false : true;
+            bool status = rxData[index++] != 0;
             int errorCode = BigEndianBitConverter.ToInt32(rxData, index);
             index += 4;
             int lengthOfSource = BigEndianBitConverter.ToInt32(rxData, index);
@@ -270,7 +270,7 @@ namespace RENDANOR.StdCmdSet.Shared.Communication
             string source = Encoding.ASCII.GetString(rxData, index, lengthOfSource);
             if (status)
             {
-                throw new Exception(string.Format($"LabVIEW error ({command}) {errorCode} ({source})"));
+                throw new Exception($"LabVIEW error ({command}) {errorCode} ({source})");
             }
 
             return index + lengthOfSource;

@@ -16,7 +16,7 @@ namespace RENDANOR.Tests
     {
         [Theory]
         [InlineData("003_RENDANOR/src/CMMxCH/App.xaml", "RENDANOR.CMMxCH.exe")]
-        [InlineData("001_MileRa/src/App.xaml", "RENDANOR-FDCANBootloader/RENDANOR-FDCANBootloader-GUI.exe")]
+        [InlineData("MileRa/src/App.xaml", "RENDANOR-FDCANBootloader/RENDANOR-FDCANBootloader-GUI.exe")]
         [InlineData("005_RENDANORDiscoveryTool/src/App.xaml", "RENDANOR.DiscoveryTool/RENDANOR.DiscoveryTool.exe")]
         public void TheStartupPageIsInTheProgram(string app, string exe)
         {

@@ -15,7 +15,7 @@ namespace RENDANOR.Tests
     public class StartTests
     {
         [Theory]
-        [InlineData("003_RENDANOR/src/CMMxCH/App.xaml", "RENDANOR.CMMxCH.exe")]
+        [InlineData("RENDANOR.CMMxCH/src/App.xaml", "RENDANOR.CMMxCH.exe")]
         [InlineData("MileRa/src/App.xaml", "RENDANOR-FDCANBootloader/RENDANOR-FDCANBootloader-GUI.exe")]
         [InlineData("005_RENDANORDiscoveryTool/src/App.xaml", "RENDANOR.DiscoveryTool/RENDANOR.DiscoveryTool.exe")]
         public void TheStartupPageIsInTheProgram(string app, string exe)
@@ -29,7 +29,7 @@ namespace RENDANOR.Tests
             var startupUri = XDocument.Load(Path.Combine(root, app)).Root.Attribute("StartupUri").Value;
             var page = new Uri(new Uri("http://application/"), startupUri).AbsolutePath.TrimStart('/').ToLowerInvariant();
 
-            var assembly = Assembly.LoadFile(Path.Combine(root, "003_RENDANOR", "bin", configuration, "net48", exe));
+            var assembly = Assembly.LoadFile(Path.Combine(root, "RENDANOR.CMMxCH", "bin", configuration, "net48", exe));
             var pages = new List<string>();
             using (var reader = new ResourceReader(assembly.GetManifestResourceStream(assembly.GetName().Name + ".g.resources")))
             {

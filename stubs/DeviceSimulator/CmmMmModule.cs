@@ -1,5 +1,5 @@
 // Part of the device simulator, a stand-in for RENDANOR hardware: one CMM-MM channel module on the
-// CAN bus. Payloads use the byte layout of 004_RENDANORCMMxCHShared/native/cmm_mm.h.
+// CAN bus. Payloads use the byte layout of RENDANOR.CMMxCH.Shared/native/cmm_mm.h.
 using System;
 using System.Buffers.Binary;
 using System.Text;

@@ -17,7 +17,7 @@ namespace RENDANOR.Tests
         [Theory]
         [InlineData("RENDANOR.CMMxCH/src/App.xaml", "RENDANOR.CMMxCH.exe")]
         [InlineData("MileRa/src/App.xaml", "RENDANOR-FDCANBootloader/RENDANOR-FDCANBootloader-GUI.exe")]
-        [InlineData("005_RENDANORDiscoveryTool/src/App.xaml", "RENDANOR.DiscoveryTool/RENDANOR.DiscoveryTool.exe")]
+        [InlineData("RENDANOR.DiscoveryTool/src/App.xaml", "RENDANOR.DiscoveryTool/RENDANOR.DiscoveryTool.exe")]
         public void TheStartupPageIsInTheProgram(string app, string exe)
         {
             var root = AppContext.BaseDirectory;

@@ -178,7 +178,7 @@ namespace BelriRel
               throw new BootloaderException("Failed to clear EEPROM.");
             }
             PublishMessage(string.Format("Query EEPROM erase state ({0}/{1})...", q + 1, 10));
-            if (responses.QueryEraseStatus(BootloaderTxRx.SendReceive(comm, commands.QueryEraseStatus(), identifier, nodesDictionary, 200)))
+            if (responses.QueryEraseStatus(BootloaderTxRx.SendReceive(comm, commands.QueryEraseStatus(), identifier, nodesDictionary, BootloaderCommon.DefaultTimeout)))
             {
               break;
             }
@@ -197,7 +197,7 @@ namespace BelriRel
             // Data always advances by 32 bytes, since the length check above guarantees a multiple
             // of 32.
             byte[] data = flashImage.Data.Skip(j).Take(32).ToArray();
-            responses.WriteAndVerify(BootloaderTxRx.SendReceive(comm, commands.WriteAndVerify(flashImage.StartAddress + (uint)j, data), identifier, nodesDictionary, 200));
+            responses.WriteAndVerify(BootloaderTxRx.SendReceive(comm, commands.WriteAndVerify(flashImage.StartAddress + (uint)j, data), identifier, nodesDictionary, BootloaderCommon.DefaultTimeout));
             j += data.Length;
 
             // Integer percent; progress is published only when it crosses a new multiple of 10,
@@ -310,7 +310,7 @@ namespace BelriRel
     /// </summary>
     int VerifyApplicationVersion(IComm comm, FdCanStandardBootloaderCommands commands, FdCanStandardBootloaderResponses responses, Identifier identifier, Dictionary<uint, bool> nodesDictionary, int versionMajor, int versionMinor)
     {
-      List<FdCanMessage> rxMessages = BootloaderTxRx.SendReceive(comm, commands.QueryEraseStatus(), identifier, nodesDictionary, 200);
+      List<FdCanMessage> rxMessages = BootloaderTxRx.SendReceive(comm, commands.QueryEraseStatus(), identifier, nodesDictionary, BootloaderCommon.DefaultTimeout);
       int cntDevicesWithWrongVersion = 0;
       foreach (var rxMessage in rxMessages)
       {
@@ -329,7 +329,7 @@ namespace BelriRel
       PublishMessage("Reset microcontroller(s)...");
       // Waits as long as the nodes report they need to finish the reset, so later traffic does not
       // reach a node that is still restarting.
-      int delayTimeInMs = responses.ResetMicrocontroller(BootloaderTxRx.SendReceive(comm, commands.ResetMicrocontroller(), identifier, nodesDictionary, 200));
+      int delayTimeInMs = responses.ResetMicrocontroller(BootloaderTxRx.SendReceive(comm, commands.ResetMicrocontroller(), identifier, nodesDictionary, BootloaderCommon.DefaultTimeout));
       PublishMessage(string.Format("Wait {0} ms until reset is completed...", delayTimeInMs));
       Thread.Sleep(delayTimeInMs);
     }

@@ -101,7 +101,7 @@ namespace BelriRel
                 Notifier.PublishMessage($"Set options (0x{options:X2})...");
 
                 responses.SetOptions(BootloaderTxRx.SendReceive(comm, commands.SetOptions(options),
-                                                                identifier, nodeDict, responseTimeoutInMs: 200));
+                                                                identifier, nodeDict, responseTimeoutInMs: BootloaderCommon.DefaultTimeout));
 
                 /*** Clear EEPROM ***/
                 Notifier.PublishMessage("Clear EEPROM...");
@@ -144,7 +144,7 @@ namespace BelriRel
                     // The block length is cast to ushort, so blockSize must stay at or below
                     // 65535.
                     responses.PrepareWrite(BootloaderTxRx.SendReceive(comm, commands.PrepareWrite(flashImage.StartAddress + (uint)totalBytesWritten, (UInt16)currentByteCnt, crc),
-                                                                        identifier, nodeDict, responseTimeoutInMs: 200));
+                                                                        identifier, nodeDict, responseTimeoutInMs: BootloaderCommon.DefaultTimeout));
 
                     int currentPayloadLength;
 
@@ -167,7 +167,7 @@ namespace BelriRel
 
                     // One acknowledgement is expected per node per block, and every node must
                     // answer.
-                    responses.WriteData(BootloaderTxRx.Receive(comm, nodeDict, timeoutInMs: 200, allNodesMustRespond: true));
+                    responses.WriteData(BootloaderTxRx.Receive(comm, nodeDict, timeoutInMs: BootloaderCommon.DefaultTimeout, allNodesMustRespond: true));
 
                     totalBytesWritten += currentByteCnt;
                 }
@@ -182,7 +182,7 @@ namespace BelriRel
                 // replies are tolerated here.
                 BootloaderTxRx.Send(comm, commands.Jump(flashImage.StartAddress), identifier);
 
-                var responseFromNodes = BootloaderTxRx.Receive(comm, nodeDict, timeoutInMs: 200, allNodesMustRespond: false);
+                var responseFromNodes = BootloaderTxRx.Receive(comm, nodeDict, timeoutInMs: BootloaderCommon.DefaultTimeout, allNodesMustRespond: false);
 
                 responses.Jump(responseFromNodes);
 

@@ -432,7 +432,7 @@ namespace RENDANOR.CMMxCH.Shared
             // A reply to one board and channel must match the full identifier. Replies to a board
             // or broadcast command only need the high bits to match, because they carry each
             // module's own board and channel.
-            uint mask = (board != 0xff && channel != 0x0f) ? 0xffffffff : 0xfffff000;
+            uint mask = (board != 0xff && channel != 0x0f) ? 0xffffffff : BroadcastMask;
             var dateTimeStart = System.DateTime.Now;
 
             var rawCanFdMessages = new List<CanFdMessage>();

@@ -132,8 +132,8 @@ namespace RENDANOR.StdCmdSet.Shared.Base
                 uint id = settings.Id;
                 // FD and BRS ride in the top two bits of the ID word, so the ID itself must fit
                 // below bit 30.
-                if (settings.FdMode)    { id |= (uint)0x80000000; }
-                if (settings.Brs)       { id |= (uint)0x40000000; }
+                if (settings.FdMode)    { id |= 0x80000000; }
+                if (settings.Brs)       { id |= 0x40000000; }
 
                 serializedBytes.Add(0x05); // Type
                 // 34 = 3 (flags, two indices) + 4 cycle + 4 offset + 4 ID + 3 PDU header + 16 key.

@@ -184,6 +184,7 @@ namespace RENDANOR.Tests
         {
             Connect();
             var grid = IsoTpConfigurationGrid.Deserialize("localIdIsExtended=True; localId=0x18DA10F1; remoteIdIsExtended=False; remoteId=0x7E8; cyclicLegacyEnabled=True; cyclicLegacyIdIsExtended=False; cylicLegacyId=0x123");
+            Assert.True(grid.Result);
             Comm.SetIsoTpConfiguration(0, 0, IsoTpConfigurationGrid.Convert(grid));
 
             Comm.GetIsoTpConfiguration(0, 0, out var read);

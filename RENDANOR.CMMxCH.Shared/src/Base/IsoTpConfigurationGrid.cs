@@ -47,7 +47,7 @@ namespace RENDANOR.CMMxCH.Shared.Base
             UInt32 cyclicLegacyId;
             string cyclicLegacyIdText = TextParser.ToUint(isoTpConfigurationGrid.CylicLegacyId, out cyclicLegacyId) ? string.Format("0x{0:X}", cyclicLegacyId) : isoTpConfigurationGrid.CylicLegacyId;
             // Identifiers are written again as hex, e.g. "0x1c3" comes out as "localId=0x1C3".
-            return string.Format("localIdIsExtended={0}; localId={1}; remoteIdIsExtended={2}; remoteId={3}; cyclicLegacyEnabled={4}; cyclicLegacyIdIsExtended={5}; cyclicLegacyId={6}", isoTpConfigurationGrid.LocalIdIsExtended, localIdText, isoTpConfigurationGrid.RemoteIdIsExtended, remoteIdText, isoTpConfigurationGrid.CyclicLegacyEnabled, isoTpConfigurationGrid.CyclicLegacyIdIsExtended, cyclicLegacyIdText);
+            return string.Format("localIdIsExtended={0}; localId={1}; remoteIdIsExtended={2}; remoteId={3}; cyclicLegacyEnabled={4}; cyclicLegacyIdIsExtended={5}; cylicLegacyId={6}", isoTpConfigurationGrid.LocalIdIsExtended, localIdText, isoTpConfigurationGrid.RemoteIdIsExtended, remoteIdText, isoTpConfigurationGrid.CyclicLegacyEnabled, isoTpConfigurationGrid.CyclicLegacyIdIsExtended, cyclicLegacyIdText);
         }
 
 
@@ -71,7 +71,7 @@ namespace RENDANOR.CMMxCH.Shared.Base
             bool cyclicLegacyIdIsExtended;
             ok &= KeyParser.ToBool(data, "cyclicLegacyIdIsExtended", out cyclicLegacyIdIsExtended);
             String cyclicLegacyId;
-            ok &= KeyParser.ToString(data, "cyclicLegacyId", out cyclicLegacyId);
+            ok &= KeyParser.ToString(data, "cylicLegacyId", out cyclicLegacyId);
             IsoTpConfigurationGrid isoTpConfigurationGrid = new IsoTpConfigurationGrid();
             if (ok)
             {
